@@ -1,0 +1,178 @@
+using System;
+using System.Collections;
+using System.Text;
+
+namespace AntiDebugging
+{ 
+	/// <summary>
+	/// Key/value entries of one LicenseBase, stored as one UTF-8 string of backtick-separated
+	/// segments that alternate key and value.
+	/// </summary>
+	internal class EntryStore
+	{
+		internal LicenseBase Store;         // parent node
+		internal Hashtable Entries = new Hashtable();
+		private bool _loaded = false;
+		
+		public EntryStore(LicenseBase store)
+		{
+			this.Store = store;
+		}
+
+		private void EnsureLoaded()
+		{
+			if(!_loaded)
+			{
+				LoadEntries();
+				_loaded = true;
+			}
+		}
+	
+		public void PersistNow()
+		{  
+			bool d = PersistEntries();
+		}
+
+		// Writes the entries to the store.
+		internal virtual bool PersistEntries()
+		{
+			byte[] data = ToBytes();
+			// With no bytes an empty array is written, so the store is overwritten with nothing
+			// rather than left unchanged.
+			if(data == null)
+				data =  new byte[0];
+			
+			if(data != null)
+			{
+				Store.WriteEntries(data);
+			}
+			return false;
+		}
+
+		internal virtual void LoadEntries()
+		{
+			// Entries are loaded only through Refresh; the other members use Entries as it stands.
+			_loaded = true;
+			byte[] data = Store.ReadEntries(); 
+			if(data != null) 
+			{
+				if(data.Length > 0)
+					FromBytes(data);
+			}
+		}
+
+		internal void Commit()
+		{
+			bool ge = PersistEntries();
+		}
+
+		internal void Refresh()
+		{
+			EnsureLoaded();
+		}
+
+		internal void Flush()
+		{
+			bool d = PersistEntries(); 
+		}
+
+		// Create a byte array with the string array entries
+		private byte[] ToBytes()
+		{
+			EntryWriter inc = new EntryWriter(); // get the entry string
+
+			//Build a string of the hash table
+			foreach(string key in Entries.Keys)
+			{ 
+				string a;
+				inc.Add(key.ToString());
+					
+				object obj; // get the entries which can be null 
+				obj = Entries[key]; 
+				if(obj != null)
+					a = obj.ToString();
+				else
+					a = null;
+
+				inc.Add(a);
+			}
+
+			return inc.ToBytes();
+		}
+
+		// Called with the byte array loaded from the register/file and load local values
+		private void FromBytes(byte[] data)
+		{
+			// Clear the entry list
+			Entries.Clear();
+
+			// Convert the byte array to a string
+			if(data != null)
+			{
+				string eol = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
+				ArrayList al = SplitEscaped(eol);   // Create a string array with the segments (if any)
+				// Segments pair up as key then value. An odd count leaves the last key without a
+				// value, and reading al[i+1] past the end throws.
+				for(int i = 0;i < al.Count;i += 2)
+				{ string key = (string)al[i];
+					Entries[key] = al[i+1];
+				}
+			}
+		}
+
+		// Converts a segmented string to an array
+		internal static System.Collections.ArrayList SplitEscaped(string text)  
+		{
+			ArrayList result = new ArrayList();
+
+			int i2 = 0;
+			int i1 = i2;
+			if(text == null || text.Length == 0)
+			{
+		      return result;
+			}
+			while(i2 < text.Length)
+			{
+				int i = text.IndexOf('`',i2);
+				if(i == -1)
+				{
+					string segment= text.Substring(i2,text.Length-i2);
+					segment= EncodingHelper.Unescape(segment);
+					result.Add(segment);
+					break;
+				}
+				if(i > 0)            // Guard from accessing -1 if there is an escape sequence at the start
+				{
+					// A backtick preceded by a tilde is escaped and stays inside the current
+					// segment.
+					if(text[i-1] == '~')     
+					{
+						i2 = i + 1;
+						continue;   // This segment needs to be combined with the next
+					}
+				}
+				// An empty segment between two separators is added as null.
+				if(i == i1)
+					result.Add(null);
+				else
+				{
+					string segment= text.Substring(i1,i-i1);
+					
+					segment= EncodingHelper.Unescape(segment);
+					// The two marker strings are swapped on read: the first becomes an empty
+					// string, the second becomes the first marker.
+					if(segment == StringResources.GetString(40583))  // This is the undefined string (old logic caused deserialization issues 
+						segment = string.Empty;
+					else
+						if(segment == StringResources.GetString(40586))  // This is the null string
+						segment = StringResources.GetString(40583);  // Use the undefined string instead
+					result.Add(segment);
+				}
+				i2 = i + 1;
+				i1 = i2;
+			}
+
+			return result;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Cyvaza.Core.Extensions
+{
+    using Microsoft.FSharp.Core;
+
+    public static class FSharpFuncExtensions
+    {
+
+    }
+}

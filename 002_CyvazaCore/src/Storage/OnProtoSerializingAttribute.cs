@@ -1,0 +1,12 @@
+using System;
+
+namespace Cyvaza.Core.Storage
+{
+    /// <summary>
+    /// The first method in a type with this attribute becomes the before-serialize callback.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public class OnProtoSerializingAttribute : Attribute
+    {
+    }
+}

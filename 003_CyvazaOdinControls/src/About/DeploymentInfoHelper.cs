@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using Cyvaza.Core.Extensions;
+
+namespace Cyvaza.Odin.Controls.About
+{
+	public static class DeploymentInfoHelper
+	{
+		public static DateTimeOffset RetrieveLinkerTimestamp(string peFile)
+		{
+			if (peFile == null)
+			{
+				throw new ArgumentNullException("peFile");
+			}
+
+			var startOfEpoc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+			if (!File.Exists(peFile))
+			{
+				throw new ArgumentException("File {0} does not exist.".ToFormat(peFile));
+			}
+
+			const int peHeaderOffset = 60;
+			const int linkerTimestampOffset = 8;
+			using (var s = File.OpenRead(peFile))
+			{
+				var b = new byte[4096];
+				s.Read(b, 0, b.Length);
+				// Offset 60 holds the PE header's file position; the timestamp sits 8 bytes past
+				// it.
+				var dt = BitConverter.ToInt32(b, peHeaderOffset);
+				var secondsSince = BitConverter.ToInt32(b, dt + linkerTimestampOffset);
+				DateTimeOffset utcTime = startOfEpoc.AddSeconds(secondsSince);
+
+				// Default deployment time to Pacific Standard Time
+				TimeZoneInfo tzi = TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time");
+				// The offset depends on the instant, so summer builds get -7 hours and winter
+				// builds -8.
+				TimeSpan utcOffset = tzi.GetUtcOffset(utcTime);
+				utcTime = utcTime.ToOffset(utcOffset);
+
+				return utcTime;
+			}
+		}
+	}
+}

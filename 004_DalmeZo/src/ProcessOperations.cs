@@ -1,0 +1,24 @@
+using Microsoft.Deployment.WindowsInstaller;
+using System.ServiceProcess;
+
+namespace DalmeZo
+{
+    public static class ProcessOperations
+    {
+        [CustomAction]
+        public static ActionResult StopSqlWriter(Session session)
+        {
+            // Only a running service is stopped; Stop asks the service to stop and does not wait
+            // for it to reach Stopped.
+            var svc = new ServiceController("SQLWriter");
+
+            var status = svc.Status;
+            if (status == ServiceControllerStatus.Running)
+            {
+                svc.Stop();
+            }
+
+            return ActionResult.Success;
+        }
+    }
+}
