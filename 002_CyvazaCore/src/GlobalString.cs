@@ -26,7 +26,7 @@ namespace Cyvaza.Core {
   /// superseded, etc.</summary>
   [Serializable]
   [XmlSchemaProvider("GetSchema")]
-  [XmlRoot(Namespace="http://ns.exlx.example/2013/exlx")]
+  [XmlRoot(Namespace=Namespaces.ExlxNamespaceValue)]
   public class GlobalString : IEquatable<GlobalString>, IEquatable<string>, IComparable<GlobalString>, IComparable<string>, ISerializable, IXmlSerializable {
 
     public struct Translation {
@@ -325,13 +325,13 @@ namespace Cyvaza.Core {
       // name, then whatever entry the dictionary yields first, then empty. For the invariant
       // culture the parent is itself, so the same lookups repeat.
       return this[CultureInfo.CurrentCulture] ?? this[CultureInfo.CurrentCulture.Parent] 
-        ?? this[CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Parent.Name)] ?? this[_strings.Keys.FirstOrDefault()] ?? string.Empty;
+        ?? this[CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Parent.Name)] ?? _strings.Values.FirstOrDefault() ?? string.Empty;
     }
 
     public override bool Equals(object obj) {
       // A GlobalString argument uses all translations; a string argument compares only with the
-      // current-culture translation.
-      return Equals(obj as GlobalString) || Equals(obj as string);
+      // current-culture translation; anything else, null included, is unequal.
+      return obj is GlobalString ? Equals((GlobalString)obj) : obj is string && Equals((string)obj);
     }
 
     public override int GetHashCode() {

@@ -61,12 +61,10 @@ namespace Cyvaza.Odin.Controls
                 // throws InvalidCastException.
                 switch ((LicensedProducts)value)
                 {
-                    case LicensedProducts.FoodPro: return FoodPro;
+                    case LicensedProducts.FoodProcessor: return FoodPro;
                     case LicensedProducts.Genesis: return Genesis;
-                    case LicensedProducts.CYVAZASecurity: return CyvazaSecurity;
-                    case LicensedProducts.CYVAZAPort: return CyvazaPort;
-                    // iCare has no logo of its own and shows the Genesis image.
-                    case LicensedProducts.iCare: return Genesis;
+                    case LicensedProducts.Security: return CyvazaSecurity;
+                    case LicensedProducts.CyvazaPort: return CyvazaPort;
                     // Unlisted products get no image, while a null or unset input is passed back
                     // unchanged.
                     default: return null;

@@ -222,7 +222,7 @@ namespace DalmeZo
             session.Log("Begin addPowershellKey");
             var key = "POWERSHELL";
             int clrVersion;
-            string psVersion;
+            int psVersion;
             bool is64bit;
 
             Properties.GetInstallVersionInfo(
@@ -379,7 +379,7 @@ namespace DalmeZo
             var localFilename = dependency.Filename;
             var localFilePath = Path.Combine(localTargetPath, localFilename);
 
-            if (dependency.IsHashPresent && File.Exists(localFilePath) && hashFile(localFilePath) == dependency.Hash)
+            if (dependency.IsHashPresent && File.Exists(localFilePath) && string.Equals(hashFile(localFilePath), dependency.Hash, StringComparison.OrdinalIgnoreCase))
             {
                 log(string.Format("Local copy of {0} found with matching file signature; skipping download.", localFilePath));
                 return;
@@ -451,7 +451,7 @@ namespace DalmeZo
                 {
                     // If the computed hash doesn't match our expected hash, fail out.
                     var downloadedDependencyHash = hashFile(localFilePath);
-                    if (downloadedDependencyHash != dependency.Hash)
+                    if (!string.Equals(downloadedDependencyHash, dependency.Hash, StringComparison.OrdinalIgnoreCase))
                     {
                         log("Error: The downloaded file is incomplete. Please try downloading again.");
                         File.Delete(localFilePath);

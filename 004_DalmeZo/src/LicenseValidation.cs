@@ -44,7 +44,7 @@ namespace DalmeZo
 
          var product = productOpt.Value;
 
-         const LicenseProfiles profile = LicenseProfiles.Sql;
+         const LicenseProfiles profile = LicenseProfiles.Normal;
          var key = ProductRegistry.GetKeyForProduct(product, profile, productVersion);
 
          var serverSettingsFile = ProductRegistry.GetServerSettingsFileForProduct(product, profile, productVersion);

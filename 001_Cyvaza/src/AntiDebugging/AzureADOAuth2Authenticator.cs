@@ -100,7 +100,7 @@ namespace AntiDebugging
             request.Headers[HttpRequestHeader.Authorization] = StringResources.GetString(553) + new string(array);
             // Wipes the encoded credentials, though the header string built from them stays in
             // managed memory.
-            MemoryWiper.Clear<char>(array);
+            Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(array);
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace AntiDebugging
                         {
                             // Returns how many of the 48 output bytes were written; only that many
                             // become characters.
-                            num2 = MemoryWiper.EncodeBytes(ptr, 24, ptr2, 48);
+                            num2 = Cyvaza.Licensing.UnmanagedHelpers.BytesToBase64StringUnmanaged(ptr, 24, ptr2, 48);
                         }
                     }
                     int num3 = 0;
@@ -158,10 +158,10 @@ namespace AntiDebugging
             {
                 if (array2 != null)
                 {
-                    MemoryWiper.Clear<byte>(array2);
+                    Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(array2);
                 }
-                MemoryWiper.Clear<byte>(array3);
-                MemoryWiper.Clear<byte>(array);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(array3);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(array);
                 Marshal.ZeroFreeCoTaskMemUnicode(intPtr);
                 gCHandle.Free();
             }
@@ -243,7 +243,7 @@ namespace AntiDebugging
             }
             finally
             {
-                MemoryWiper.Clear<char>(array);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(array);
             }
             return result;
         }
@@ -276,8 +276,8 @@ namespace AntiDebugging
                     char c = array2[j];
                     secureString.AppendChar(c);
                 }
-                MemoryWiper.Clear<byte>(bytes);
-                MemoryWiper.Clear<char>(array);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(bytes);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(array);
                 gCHandle2.Free();
                 gCHandle.Free();
                 num *= 2;

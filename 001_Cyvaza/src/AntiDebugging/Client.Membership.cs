@@ -9,7 +9,7 @@ namespace AntiDebugging
     /// </summary>
     internal interface ILicenseCredentials
     {
-        event EventHandler<InitWebRequestEventArgs> CredentialChanged;
+        event EventHandler<WebRequestEventArgs> CredentialChanged;
         string Username { get; set; }
         string Serial { get; set; }
 
@@ -19,5 +19,7 @@ namespace AntiDebugging
         string ProductKey { get; set; }
         byte[] GetLocalMachineCode();
         Exception GetLastError();
+        string ServiceUrl { get; set; }
+        string SettingsFilePath { get; set; }
     }
 }

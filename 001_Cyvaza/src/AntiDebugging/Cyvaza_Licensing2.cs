@@ -110,7 +110,7 @@ namespace AntiDebugging
 
                     // The packed buffer holds the password in clear, so it is zeroed before being
                     // handed back to the allocator.
-                    MemoryWiper.ZeroMemory((byte*)(void*) outBuffer, (int) outBufferSize);
+                    Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory((byte*)(void*) outBuffer, (int) outBufferSize);
                     CoTaskMemFree(outBuffer);
 
                     // The returned lengths count the terminating null, so one is dropped: "bob"
@@ -360,8 +360,8 @@ namespace AntiDebugging
                 var cred = (NativeCredential*) (void*) handle;
                 // The blob is zeroed first, because its pointer lives inside the structure that is
                 // zeroed next.
-                MemoryWiper.ZeroMemory((byte*) (void*) (cred->CredentialBlob), unchecked((int) cred->CredentialBlobSize));
-                MemoryWiper.ZeroMemory((byte*) (void*) handle, sizeof(NativeCredential));
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory((byte*) (void*) (cred->CredentialBlob), unchecked((int) cred->CredentialBlobSize));
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory((byte*) (void*) handle, sizeof(NativeCredential));
 
                 CredFree(handle);
                 

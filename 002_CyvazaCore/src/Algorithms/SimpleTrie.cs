@@ -23,7 +23,7 @@ namespace Cyvaza.Core.Algorithms
 
             foreach (var value in values)
             {
-                Insert(value, value);
+                Insert((IEnumerable<byte>)(object)value, value);
             }
         }
 

@@ -9,8 +9,8 @@ namespace Cyvaza.Core.Algorithms
     using System.Linq;
     using System.Text;
     using Cyvaza.Core.Extensions;
-    using QuickGraph;
-    using QuickGraph.Graphviz;
+    using QuikGraph;
+    using QuikGraph.Graphviz;
 
     #endregion
 
@@ -258,7 +258,7 @@ namespace Cyvaza.Core.Algorithms
                                                                          {
                                                                              if( a.Edge is SuffixEdge )
                                                                              {
-                                                                                 a.EdgeFormatter.Style = QuickGraph.Graphviz.Dot.GraphvizEdgeStyle.Dotted;
+                                                                                 a.EdgeFormatter.Style = QuikGraph.Graphviz.Dot.GraphvizEdgeStyle.Dotted;
                                                                                  return;
                                                                              }
 

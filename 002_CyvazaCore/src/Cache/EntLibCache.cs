@@ -205,7 +205,7 @@ namespace Cyvaza.Core.Cache
             
             _cache.Add(keyStr, new KeyValuePair<TKey, TValue>(key, value), cp, _refreshAction, expirations);
 
-            var changeType = added ? CacheChangeType.Added : CacheChangeType.Updated;
+            var changeType = added ? CacheChangeType.Added : CacheChangeType.Modified;
             PublishNext(new CacheChange<TKey, TValue>(changeType, key, value));
 
             return added;

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Caching;
 using System.Security.AccessControl;
 
-using Cyvaza.Core.Cache.Instrumentation;
-using Cyvaza.Framework;
-using Cyvaza.Framework.Cache.Service;
 
 namespace Cyvaza.Core.Cache
 {
@@ -67,7 +64,7 @@ namespace Cyvaza.Core.Cache
                     _memoryCache.Set(ci, new CacheItemPolicy()
                     {
                         AbsoluteExpiration = DateTimeOffset.MaxValue,
-                        Priority = CacheItemPriority.Default,
+                        Priority = System.Runtime.Caching.CacheItemPriority.Default,
                         SlidingExpiration = TimeSpan.FromDays(365),
                     });
                 } while (!_memoryCache.Contains(keyStr));
@@ -167,9 +164,7 @@ namespace Cyvaza.Core.Cache
 
         protected override void OnDispose(bool isDisposing)
         {
-            if (!isDisposing) return;
-
-            if (_memoryCache != null) _memoryCache.Dispose();
+            // MemoryCache.Default is shared by every instance and other users, so it stays open.
         }
 
         private CacheItemPolicy initPolicy()

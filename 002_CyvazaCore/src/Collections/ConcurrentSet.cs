@@ -193,9 +193,9 @@ namespace Cyvaza.Core.Collections {
                 throw new ArgumentNullException("other");
             }
 
-            // Lazy input is materialized once so it can be enumerated twice below without running
-            // again.
-            var otherCollection = other as ICollection<T> ?? new HashSet<T>(other);
+            // Input that is not a set is copied once into a HashSet, which drops its duplicates and
+            // lets it be enumerated twice below.
+            var otherCollection = other as ISet<T> ?? new HashSet<T>(other);
             if ( otherCollection.Count == 0 ) {
                 return Enumerable.Empty<T>();
             }

@@ -51,12 +51,12 @@ namespace Cyvaza.Core.Collections
                 throw new ArgumentNullException("elements");
             }
 
-            // Distinct keeps the first occurrence of each item in input order. For a sortable T
-            // nothing sorts the result here, so the sorted order is not established by this
-            // constructor.
+            // Distinct keeps the first occurrence of each item in input order; a sortable T is then
+            // sorted, as the binary-search lookups need.
             this._list = elements.Distinct(this._equalityComparer)
                                  .ToList();
             this.init();
+            if (IsSortable) this._list.Sort(this._comparer);
         }
 
         public ListSet(int capacity, IEqualityComparer<T> equalityComparer)
@@ -191,7 +191,7 @@ namespace Cyvaza.Core.Collections
                 throw new ArgumentNullException("other");
             }
             var tmpVector = new List<T>();
-            foreach (var i in other)
+            foreach (var i in other.Distinct(this._equalityComparer))
             {
                 if (this.Contains(i))
                 {
@@ -248,9 +248,8 @@ namespace Cyvaza.Core.Collections
                 throw new ArgumentNullException("other");
             }
 
-            // other is materialised once so it can be both tested and counted. Its count includes
-            // duplicates.
-            var otherList = other.ToList();
+            // other is materialised once, without duplicates, so it can be both tested and counted.
+            var otherList = other.Distinct(this._equalityComparer).ToList();
             return this.IsSupersetOf(otherList) && (this._list.Count > otherList.Count);
         }
 
@@ -261,7 +260,7 @@ namespace Cyvaza.Core.Collections
                 throw new ArgumentNullException("other");
             }
 
-            var otherList = other.ToList();
+            var otherList = other.Distinct(this._equalityComparer).ToList();
             return this.IsSubsetOf(otherList) && (this._list.Count < otherList.Count);
         }
 
@@ -281,9 +280,8 @@ namespace Cyvaza.Core.Collections
 				throw new ArgumentNullException("other");
 			}
             List<T> copy = this._list.ToList();
-            // Each item of other must remove at least one remaining copy. A repeated item in other
-            // finds nothing left to remove and yields false.
-            if (other.Any(i => copy.RemoveAll(c => this._equalityComparer.Equals(i, c)) == 0))
+            // Each distinct item of other must remove one remaining copy.
+            if (other.Distinct(this._equalityComparer).Any(i => copy.RemoveAll(c => this._equalityComparer.Equals(i, c)) == 0))
             {
                 return false;
             }
@@ -356,7 +354,7 @@ namespace Cyvaza.Core.Collections
             }
             else
             {
-                return this._list.BinarySearch(item);
+                return System.Math.Max(-1, this._list.BinarySearch(item));
             }
         }
 

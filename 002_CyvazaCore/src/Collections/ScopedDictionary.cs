@@ -91,7 +91,7 @@ namespace Cyvaza.Core.Collections
 
 		void ICollection<KeyValuePair<TKey, TValue>>.CopyTo(KeyValuePair<TKey, TValue>[] array, Int32 arrayIndex)
 		{
-			((IEnumerable<KeyValuePair<TKey, TValue>>) this).ToArray().CopyTo(array, arrayIndex);
+			foreach (var pair in this) array[arrayIndex++] = pair;
 		}
 
 		bool ICollection<KeyValuePair<TKey, TValue>>.Remove(KeyValuePair<TKey, TValue> item)

@@ -1,5 +1,4 @@
 using System;
-using Castle.Facilities.FactorySupport;
 using Castle.Windsor;
 using Castle.Windsor.Installer;
 using Castle.Windsor.Proxy;

@@ -113,7 +113,7 @@ namespace Cyvaza.Core.Container
 					}
 					).ToList();
 
-				var cont = _model.Constructors;
+				var cont = (Castle.Core.Internal.IMutableCollection<ConstructorCandidate>)_model.Constructors;
 				// Removal walks the snapshot, not the live collection, so the collection is never
 				// changed while it is being enumerated.
 				foreach (var c in OriginalConstructors.Where(c => !res.Contains(c)))

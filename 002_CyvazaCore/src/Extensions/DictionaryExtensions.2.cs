@@ -6,7 +6,7 @@ using Microsoft.FSharp.Collections;
 
 namespace Cyvaza.Core.Extensions
 {
-	public static class DictionaryExtensions
+	public static partial class DictionaryExtensions
 	{
 		/// <summary>
 		/// Gets the value of an item specified by key, or default

@@ -7,7 +7,7 @@ namespace Cyvaza.Core.Extensions
     /// <remarks>
     /// http://extensionmethod.net/Details.aspx?ID=135
     /// </remarks>
-    public static class DictionaryExtensions
+    public static partial class DictionaryExtensions
     {
         public static KeyValuePair<TKey, TValue> MaxKeyValuePair<TKey, TValue>(this IDictionary<TKey, TValue> source)
         {
@@ -140,21 +140,6 @@ namespace Cyvaza.Core.Extensions
                     }
                     return copy;
             }
-        }
-
-        /// <typeparam name="TKey"></typeparam>
-        /// <typeparam name="TValue"></typeparam>
-        /// <param name="source"></param>
-        /// <param name="key"></param>
-        /// <param name="defaultValue"></param>
-        /// <returns></returns>
-        public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> source, TKey key, TValue defaultValue)
-        {
-            if (source == null) { throw new ArgumentNullException("source"); }
-
-            TValue value;
-
-            return source.TryGetValue(key, out value) ? value : defaultValue;
         }
 
         public static ICollection<T> Add<T>(this ICollection<T> source, IEnumerable<T> collection)

@@ -10,13 +10,15 @@ using System.Text;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 
+#if IESI
 using Iesi.Collections;
+#endif
 
 using Cyvaza.Core.Collections;
 using Cyvaza.Core.Math;
@@ -98,8 +100,10 @@ namespace Cyvaza.Core.Extensions
 			IEnumerator<T> left = sequence.GetEnumerator();
 			IEnumerator<T> right = other.GetEnumerator();
 			// Short-circuit order matters: when left is exhausted, right.MoveNext is not called in
-			// this loop, so line 105 still sees right's next element.
-			while (left.MoveNext() && right.MoveNext())
+			// this loop, so the return still sees right's next element; leftMoved keeps whether
+			// left still had an element when right ran out.
+			bool leftMoved;
+			while ((leftMoved = left.MoveNext()) && right.MoveNext())
 			{
 				T leftCurrent = left.Current;
 				T rightCurrent = right.Current;
@@ -110,7 +114,7 @@ namespace Cyvaza.Core.Extensions
 			}
 			// Both enumerators must be exhausted together; for [1,2] against [1,2,3] the loop ends
 			// with all pairs equal, then right.MoveNext returns true and the result is false.
-			return !left.MoveNext() && !right.MoveNext();
+			return !leftMoved && !right.MoveNext();
 		}
 
 		/// <summary>
@@ -464,6 +468,7 @@ namespace Cyvaza.Core.Extensions
 			return Tuple.Create(left.Select(projector).ToSet(), right);
 		}
 
+#if IESI
 		/// <summary>
 		/// Converts a sequence to an Iesi.net <see cref="ISet{T}" />.
 		/// </summary>
@@ -495,6 +500,7 @@ namespace Cyvaza.Core.Extensions
 			}
 			return result;
 		}
+#endif
 
 		/// <summary>
 		/// Converts a sequence to a LinkedList.
@@ -582,9 +588,9 @@ namespace Cyvaza.Core.Extensions
 				throw new ArgumentNullException("other");
 			}
 
-			// Starting from other and removing set's elements yields other minus set.
-			var result = new HashSet<T>(other);
-			result.ExceptWith(set);
+			// Starting from set and removing other's elements yields set minus other.
+			var result = new HashSet<T>(set);
+			result.ExceptWith(other);
 			return result;
 		}
 
@@ -964,6 +970,14 @@ namespace Cyvaza.Core.Extensions
 		}
 
 		/// <summary>
+		/// Prints a byte sequence as text, one character per byte, or else as its numbers separated by spaces.
+		/// </summary>
+		public static string PrintSequence(this IEnumerable<byte> sequence, bool asString)
+		{
+			return asString ? sequence.PrintSequence(b => ((char)b).ToString()) : sequence.PrintSequence(itemSeparator: " ");
+		}
+
+		/// <summary>
 		/// Prints the sequence using each item's overided ToString() implementation.
 		/// </summary>
 		/// <param name="sequence">The sequence.</param>
@@ -1015,9 +1029,8 @@ namespace Cyvaza.Core.Extensions
 			{
 				throw new ArgumentOutOfRangeException("start", start, "Parameter ouside the bounds of the collection indexes.");
 			}
-			// The check uses >=, so a range reaching the last element is rejected: with 5 items,
-			// start 2 and count 3 throws even though indices 2..4 exist.
-			if (count < 0 || start + count >= collection.Count)
+			// A range may reach the last element: with 5 items, start 2 and count 3 removes 2..4.
+			if (count < 0 || start + count > collection.Count)
 			{
 				throw new ArgumentOutOfRangeException("count", count, "Parameter must be greater than 0 and less than collection.Count - start.");
 			}
@@ -1138,9 +1151,8 @@ namespace Cyvaza.Core.Extensions
 			{
 				throw new ArgumentOutOfRangeException("start", start, "Must be zero or greater.");
 			}
-			// This compares count minus start with the length, while the segment on line 1080
-			// needs start plus count within bounds; ArraySegment throws when that is not met.
-			if (count - start > bytes.Length)
+			// The segment below needs start plus count within bounds.
+			if (start + count > bytes.Length)
 			{
 				throw new ArgumentOutOfRangeException("count", count, "Exceeds length of array given start value.");
 			}
@@ -1166,13 +1178,11 @@ namespace Cyvaza.Core.Extensions
 			{
 				throw new ArgumentNullException("list");
 			}
-			// The bound allows index == Count, so an index one past the end passes this check and
-			// then throws in the indexer below.
-			if (index1 < 0 || index1 > list.Count)
+			if (index1 < 0 || index1 >= list.Count)
 			{
 				throw new ArgumentOutOfRangeException("index1", index1, "Parameter outside list index range.");
 			}
-			if (index2 < 0 || index2 > list.Count)
+			if (index2 < 0 || index2 >= list.Count)
 			{
 				throw new ArgumentOutOfRangeException("index2", index2, "Parameter outside list index range.");
 			}
@@ -1321,15 +1331,15 @@ namespace Cyvaza.Core.Extensions
 		public static T2 MaxOrDefault<T1, T2>(this IEnumerable<T1> items, Func<T1, T2> selector, T2 @default = default(T2), IComparer<T2> comparer = null)
 		{
 			var result = @default;
+			var chosen = false;
 			comparer = comparer ?? Comparer<T2>.Default;
 			var seq = items.Select(selector);
 			foreach (T2 current in seq)
 			{
-				// A result equal to @default is treated as "nothing chosen yet", so any item equal
-				// to @default is replaced by the next item; with @default 0 and [5, 0, 3] the
-				// result is 3, not 5.
-				if (Object.Equals(result, @default))
+				// The first item is taken as it is; @default is given only for an empty sequence.
+				if (!chosen)
 				{
+					chosen = true;
 					result = current;
 					continue;
 				}
@@ -1368,15 +1378,15 @@ namespace Cyvaza.Core.Extensions
 		public static T2 MinOrDefault<T1, T2>(this IEnumerable<T1> items, Func<T1, T2> selector, T2 @default = default(T2), IComparer<T2> comparer = null)
 		{
 			var result = @default;
+			var chosen = false;
 			comparer = comparer ?? Comparer<T2>.Default;
 			var seq = items.Select(selector);
 			foreach (T2 current in seq)
 			{
-				// A result equal to @default means "nothing chosen yet", so a real minimum equal
-				// to @default is replaced by the next item; with @default 0 and [0, 4, 2] the
-				// result is 2.
-				if (Object.Equals(result, @default))
+				// The first item is taken as it is; @default is given only for an empty sequence.
+				if (!chosen)
 				{
+					chosen = true;
 					result = current;
 					continue;
 				}

@@ -1,12 +1,12 @@
 namespace Cyvaza.Core.Extensions
 {
   using System;
-  using System.Data.Entity.Design.PluralizationServices;
+  using System.Data.Entity.Infrastructure.Pluralization;
   using System.Globalization;
   using System.Numerics;
   using System.Text;
   using Cyvaza.Core.Money;
-  using EF = System.Data.Entity.Design.PluralizationServices.PluralizationService;
+  using BigRational = Fractions.Fraction;
 
   /// <summary>
   /// Contains extensions methods for the <see cref="String"/> type.
@@ -65,7 +65,7 @@ namespace Cyvaza.Core.Extensions
       cultureInfo = cultureInfo ?? CultureInfo.CurrentCulture;
 
       // Get binary sort key for the specified culture.
-      byte[] key = cultureInfo.CompareInfo.GetSortKey(s).KeyData;
+      byte[] key = cultureInfo.CompareInfo.GetSortKey(s, CompareOptions.IgnoreCase).KeyData;
 
       // Build floating point value from key so floating point values always reflect
       // the sort order of their source strings
@@ -166,9 +166,8 @@ namespace Cyvaza.Core.Extensions
     /// <param name="source">The source.</param>
     public static string Pluralize(this string source)
     {
-      // A new service is created on each call. Culture support depends on the pluralization
-      // library, so an unsupported current culture makes CreateService throw.
-      var service = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+      // A new service is created on each call; it knows English only, whatever the current culture.
+      var service = new EnglishPluralizationService();
       return service.Pluralize(source);
     }
 
@@ -178,7 +177,7 @@ namespace Cyvaza.Core.Extensions
     /// <param name="source">The source.</param>
     public static string Singularize(this string source)
     {
-      var service = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+      var service = new EnglishPluralizationService();
       return service.Singularize(source);
     }
   }

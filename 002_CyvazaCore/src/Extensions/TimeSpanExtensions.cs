@@ -23,8 +23,8 @@ namespace Cyvaza.Core.Extensions
             string yearString = (years == 1) ? "year" : "years";
             string dayString = (totalDays == 1) ? "day" : "days";
 
-            // Negative spans also take this branch, for example "-5 days".
-            if (years <= 0)
+            // Spans under a year, negative ones too, take this branch, for example "-5 days".
+            if (years == 0)
             {
                 return String.Format("{0} {1}", totalDays, dayString);
             }

@@ -6,8 +6,8 @@ namespace Cyvaza.Core.Paths
     {
         public override string Path
         {
-            // Null when the variable is undefined, in which case Exists is false.
-            get { return Environment.GetEnvironmentVariable("ProgramData"); }
+            // The framework's common application data folder (ProgramData on Windows, /usr/share under Mono on Linux).
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData); }
         }
     }
 }

@@ -60,9 +60,8 @@ namespace Cyvaza.Core.Search {
                 return true;
             }
 
-            // IsInclusive is ignored, so [1,5] equals (1,5); GetHashCode is not overridden to
-            // match.
-            if (this.LowerBound.Equals(other.LowerBound) && this.UpperBound.Equals(other.UpperBound)) {
+            // GetHashCode is not overridden to match.
+            if (this.LowerBound.Equals(other.LowerBound) && this.UpperBound.Equals(other.UpperBound) && this.IsInclusive == other.IsInclusive) {
                 return true;
             }
 

@@ -80,7 +80,7 @@ namespace Cyvaza.Core.Tasks
             checkState();
             // Reports cancellation with progress marked complete; this disposes the control, so
             // Canceled can be called only once.
-            Update(new TaskProgressDetails(TaskProgressState.Cancelled, TaskProgressDetails.ProgressCompleteValue));
+            Update(new TaskProgressDetails(TaskProgressState.Cancelled, 0d, TaskProgressDetails.ProgressCompleteValue));
             // Throws only when the token is actually cancelled; otherwise the cancellation is
             // reported without an exception.
             if (throwIfCancelled) _token.ThrowIfCancellationRequested();

@@ -9,6 +9,11 @@ namespace Cyvaza.Core.Tasks
     /// </summary>
     public class TaskProgressDetails
     {
+        public TaskProgressDetails(TaskProgressState state)
+            : this(state, 0d)
+        {
+        }
+
         public TaskProgressDetails(TaskProgressState state, double overallCount, double? overallProgress = null, string subtaskName = null, double? subtaskCount = null, double? subtaskProgress = null)
         {
             if (overallProgress.HasValue)

@@ -173,7 +173,7 @@ namespace Cyvaza.Core.Units
 		/// </summary>
 		public bool IsCloseTo(Kilograms other, Kilograms delta)
 		{
-			return Math.Abs(_value - other._value) <= Math.Abs(delta._value);
+			return System.Math.Abs(_value - other._value) <= System.Math.Abs(delta._value);
 		}
 
 		#region Explicit IConvertible

@@ -162,7 +162,7 @@ namespace Cyvaza.Core.Xml
       // declares.
       foreach (var key in Keys)
       {
-        writer.WriteStartElement(ItemName);
+        writer.WriteStartElement(ItemName, "http://ns.example/2013/exlx");
         _keySerializer.Serialize(writer, key);
         var value = this[key];
         _valueSerializer.Serialize(writer, value);

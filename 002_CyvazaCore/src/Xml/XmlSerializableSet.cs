@@ -124,10 +124,11 @@ namespace Cyvaza.Core.Xml
 
         void IXmlSerializable.ReadXml(XmlReader reader)
         {
-            // <Set/> yields an empty set. Read does not advance the reader here, so the serializer
-            // can continue past the element.
+            // <Set/> yields an empty set. The empty element is read past, so the serializer
+            // continues after it.
             if (reader.IsEmptyElement)
             {
+                reader.Read();
                 return;
             }
             // Steps into the first child. Each Deserialize call then consumes one whole item

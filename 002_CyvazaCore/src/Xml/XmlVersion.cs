@@ -31,7 +31,7 @@ namespace Cyvaza.Core.Xml
             {
                 throw new ArgumentNullException("value");
             }
-            _value = new Version(value.Major, value.Minor, Math.Max(0, value.Build), Math.Max(0, value.Revision));
+            _value = new Version(value.Major, value.Minor, System.Math.Max(0, value.Build), System.Math.Max(0, value.Revision));
         }
 
         public static explicit operator Version(XmlVersion xmlVersion)

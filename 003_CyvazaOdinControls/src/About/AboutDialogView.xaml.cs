@@ -42,7 +42,7 @@ namespace Cyvaza.Odin.Controls.About
       AssemblySource.Instance.Add(System.Reflection.Assembly.GetExecutingAssembly());
       IoC.BuildUp = _container.BuildUp;
       IoC.GetInstance = _container.GetInstance;
-      IoC.GetAllInstances = _container.GetAllInstances;
+      IoC.GetAllInstances = service => _container.GetAllInstances(service, null);
 
       // Must come after the IoC setup, because the bindings in the XAML resolve through Caliburn.
       InitializeComponent();

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 
 using Caliburn.Micro;
 
@@ -30,7 +32,7 @@ namespace Cyvaza.Odin.Controls.About
         throw new ArgumentNullException("storage");
       if(productDeploymentInformation == null)
         throw new ArgumentNullException("productDeploymentInformation");
-      Execute.InitializeWithDispatcher();
+      PlatformProvider.Current = new XamlPlatformProvider();
       // An InvalidLicense counts as no licence, so the unlicensed home screen is shown.
       _currentLicense = currentLicense is InvalidLicense ? null : currentLicense;
       _storage = storage;
@@ -84,27 +86,27 @@ namespace Cyvaza.Odin.Controls.About
       }
     }
 
-    public override void ActivateItem(Screen item)
+    public override Task ActivateItemAsync(Screen item, CancellationToken cancellationToken = default(CancellationToken))
     {
       // Any screen other than the first counts as leaving home, which shows the Back button.
       if(item != null && item != Items.FirstOrDefault())
         navigateFromHome();
-      base.ActivateItem(item);
+      return base.ActivateItemAsync(item, cancellationToken);
     }
-    void IHandle<RenewalProgressMessage>.Handle(RenewalProgressMessage message)
+    async Task IHandle<RenewalProgressMessage>.HandleAsync(RenewalProgressMessage message, CancellationToken cancellationToken)
     {
       // Moves one screen forward or back; stepping past the last screen closes the dialog.
       int offset = message.IsForward ? 1 : -1;
       int newIndex = Items.IndexOf(ActiveItem) + offset;
 
       if (newIndex >= Items.Count)
-        TryClose();
+        await TryCloseAsync();
 
       if (newIndex >= 0 && newIndex < Items.Count)
         ActiveItem = Items[newIndex];
     }
 
-    void IHandle<EnterLicenseInfoMessage>.Handle(EnterLicenseInfoMessage message)
+    Task IHandle<EnterLicenseInfoMessage>.HandleAsync(EnterLicenseInfoMessage message, CancellationToken cancellationToken)
     {
       // The active item is cleared before the list, so the conductor never holds a screen that has
       // already been removed.
@@ -120,13 +122,16 @@ namespace Cyvaza.Odin.Controls.About
         addEnterLicenseScreen();
 
       ActiveItem = Items.FirstOrDefault();
+      // The entry screen is the only item, so ActivateItemAsync does not count it as leaving home.
+      navigateFromHome();
+      return Task.CompletedTask;
     }
 
-    void IHandle<NavigateMessage>.Handle(NavigateMessage message)
+    async Task IHandle<NavigateMessage>.HandleAsync(NavigateMessage message, CancellationToken cancellationToken)
     {
       if (message == NavigateMessage.Exit)
       {
-        TryClose();
+        await TryCloseAsync();
         return;
       }
 
@@ -142,12 +147,12 @@ namespace Cyvaza.Odin.Controls.About
 
     public void Back()
     {
-      _eventAggregator.Publish(NavigateMessage.Home);
+      _eventAggregator.PublishOnUIThreadAsync(NavigateMessage.Home);
     }
 
     public void DialogClose()
     {
-      _eventAggregator.Publish(NavigateMessage.Exit);
+      _eventAggregator.PublishOnUIThreadAsync(NavigateMessage.Exit);
     }
 
     private void navigateHome()

@@ -448,7 +448,7 @@ namespace Cyvaza.Odin.Controls.About
 
 		public void NavigateToRenewal( )
 		{
-			_eventAggregator.Publish( RenewalProgressMessage.Forward );
+			_eventAggregator.PublishOnUIThreadAsync( RenewalProgressMessage.Forward );
 		}
 
 		public Task RefreshActivations( )
@@ -515,13 +515,13 @@ namespace Cyvaza.Odin.Controls.About
 			if ( license.LicenseType == LicenseTypes.Subscription )
 			{
 				var autoRenew = await license.GetIsSubscriptionAutoRenewAsync( );
-				// An unknown auto-renew value gives a null Engagement, true gives Subscriber and
-				// false gives Registrant.
+				// An unknown auto-renew value gives a null Engagement, true gives AutoRenew and
+				// false gives ManualRenew.
 				Engagement = autoRenew == null
 								 ? (EngagementType?)null
 								 : ( autoRenew.Value
-										 ? EngagementType.Subscriber
-										 : EngagementType.Registrant );
+										 ? EngagementType.AutoRenew
+										 : EngagementType.ManualRenew );
 
 				var notRenewable = license.InvalidStatus == InvalidStatus.SubscriptionNotRenewable;
 				SubscriptionStatusDescription = notRenewable

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Cyvaza.Core.Extensions;
 
 namespace Cyvaza.Odin.Controls.About
@@ -32,8 +33,8 @@ namespace Cyvaza.Odin.Controls.About
 				var secondsSince = BitConverter.ToInt32(b, dt + linkerTimestampOffset);
 				DateTimeOffset utcTime = startOfEpoc.AddSeconds(secondsSince);
 
-				// Default deployment time to Pacific Standard Time
-				TimeZoneInfo tzi = TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time");
+				// Default deployment time to Pacific Standard Time (Windows id, or the IANA id elsewhere)
+				TimeZoneInfo tzi = TimeZoneInfo.GetSystemTimeZones().First(z => z.Id == "Pacific Standard Time" || z.Id == "America/Los_Angeles");
 				// The offset depends on the instant, so summer builds get -7 hours and winter
 				// builds -8.
 				TimeSpan utcOffset = tzi.GetUtcOffset(utcTime);

@@ -71,8 +71,8 @@ namespace Cyvaza.Odin.Controls.About
 
         // The text is checked against both the evaluation and the production key; only one of them
         // has to accept it.
-        ValidationKey key = ProductRegistry.GetKeyForProduct(product, LicenseProfiles.Evaluation, productVersion);
-        ValidationKey productKey = ProductRegistry.GetKeyForProduct(product, LicenseProfiles.Production, productVersion);
+        ValidationKey key = ProductRegistry.GetKeyForProduct(product, LicenseProfiles.Demo, productVersion);
+        ValidationKey productKey = ProductRegistry.GetKeyForProduct(product, LicenseProfiles.Normal, productVersion);
         try
         {
           License licenseEvaluation = new License(_licenseText, key);

@@ -20,7 +20,7 @@ namespace Cyvaza.Odin.Controls.About
     private bool? _isValidSerial;
     private License _license;
     private bool? _isNotValidCustomerNumber;
-    private readonly Logger _log = LogManager.GetCurrentClassLogger();
+    private readonly Logger _log = NLog.LogManager.GetCurrentClassLogger();
 
     public EnterSerialViewModel(LicenseStorage storage, IProductDeploymentInformation productDeployment)
     {
@@ -165,7 +165,7 @@ namespace Cyvaza.Odin.Controls.About
             LicensedProducts product = _productDeployment.Product;
             System.Version productVersion = _productDeployment.ProductVersion;
 
-            ValidationKey key = ProductRegistry.GetKeyForProduct(product, LicenseProfiles.Evaluation, productVersion);
+            ValidationKey key = ProductRegistry.GetKeyForProduct(product, LicenseProfiles.Demo, productVersion);
             // Runs on a pool thread; Serial and CustomerNumber are read at this point, so edits
             // made while activating are not picked up by this attempt.
             _license = new License(Serial, key){CustomerNumber = CustomerNumber};

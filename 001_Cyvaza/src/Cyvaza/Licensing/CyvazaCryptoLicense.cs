@@ -41,9 +41,9 @@ namespace Cyvaza.Licensing
         }
         #endregion
 
-        private event EventHandler<InitWebRequestEventArgs> CredentialChanged;
+        private event EventHandler<WebRequestEventArgs> CredentialChanged;
 
-        event EventHandler<InitWebRequestEventArgs> ILicenseCredentials.CredentialChanged
+        event EventHandler<WebRequestEventArgs> ILicenseCredentials.CredentialChanged
         {
             add
             {
@@ -158,14 +158,14 @@ namespace Cyvaza.Licensing
                 return;
             }
 
-            CredentialHelper.Apply(new NetworkCredential(Username, Password), request);
+            OAuth2Credentials.ApplyBasicAuthorization(new NetworkCredential(Username, Password), request);
         }
 
         #region Events
 
         private void OnRequestCreated(HttpWebRequest request)
         {
-            CredentialChanged?.Invoke(this, new InitWebRequestEventArgs(request));
+            CredentialChanged?.Invoke(this, new WebRequestEventArgs(request));
         }
 
         #endregion

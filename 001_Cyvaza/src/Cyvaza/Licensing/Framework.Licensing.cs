@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Cyvaza.Licensing.Storage;
 
 namespace Cyvaza.Licensing
 {
@@ -356,6 +355,10 @@ namespace Cyvaza.Licensing
         Unspecified,
         [Description("Malformed Serial Code")]
         SerialCodeMalformed,
+        [Description("Inactive Customer")]
+        InactiveCustomer,
+        [Description("Subscription Not Renewable")]
+        SubscriptionNotRenewable,
         /// <summary>
         /// Count of the reasons declared above it, usable as an array size or loop bound; it must
         /// stay last.
@@ -378,7 +381,8 @@ namespace Cyvaza.Licensing
         Online,
         Offline,
         Subscription,
-        Installment
+        Installment,
+        Trial
     }
     /// <summary>
     /// Identifies the licensed products.  

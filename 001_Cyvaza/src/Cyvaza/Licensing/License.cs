@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using AntiDebugging;
 using Cyvaza.Licensing.Config;
 using NLog;
+using Semver;
 
 
 
@@ -76,14 +77,14 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
     public License ( LicensedProducts product, LicenseProfiles profile, Version version )
     {
 
-        if ( product == LicensedProducts.Undefined )
+        if ( product == LicensedProducts.None )
         {
 
             throw new ArgumentOutOfRangeException("product", product, "Cannot use undefined licensed product.");
 
         }
 
-        if ( profile == LicenseProfiles.Undefined )
+        if ( profile == LicenseProfiles.None )
         {
 
             throw new ArgumentOutOfRangeException("profile", profile, "Cannot use undefined license profile.");
@@ -340,9 +341,12 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
         {
 
             // The comma-to-dot replacement accepts product versions written like "1,2,3". The
-            // property returns null if the version cannot be parsed.
+            // property returns null if the version cannot be parsed. The program's own file is
+            // read (under Mono the process's main module is the runtime).
             using var process = Process.GetCurrentProcess();
-            var (success, result) = SemVersion.TryParse(process.MainModule.FileVersionInfo.ProductVersion.Replace(',', '.'), false);
+            var entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+            var versionInfo = entryAssembly != null ? FileVersionInfo.GetVersionInfo(entryAssembly.Location) : process.MainModule.FileVersionInfo;
+            var success = SemVersion.TryParse(versionInfo.ProductVersion?.Replace(',', '.'), SemVersionStyles.Any, out var result);
 
             return success ? result : null;
 
@@ -455,7 +459,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             this.EnsureNotDisposed();
 
-            return new ValidationKey(this.cryptoLicense.ActivationCode);
+            return new ValidationKey(((ILicenseCredentials)this.cryptoLicense).ActivationCode);
 
         }
 
@@ -721,7 +725,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             this.EnsureNotDisposed();
 
-            return this.cryptoLicense.GetExtendedData(CustomerNumberKey, SettingsSection);
+            return this.customerNumber ?? this.cryptoLicense.GetExtendedData(CustomerNumberKey, SettingsSection);
 
         }
         set
@@ -1894,7 +1898,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             this.ForProduct = GetProductFromKey(validationKey);
             this.Profile = GetProfileFromKey(validationKey);
 
-            if ( this.ForProduct != LicensedProducts.Undefined )
+            if ( this.ForProduct != LicensedProducts.None )
             {
 
                 highestVersion = ProductRegistry.GetHighestMajorVersionForProduct(this.ForProduct);
@@ -2044,8 +2048,8 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             this.serial = null;
             this.LicenseService.Url = null;
-            this.cryptoLicense.ProductKey = null;
-            this.cryptoLicense.MachineCode = null;
+            ((ILicenseCredentials)this.cryptoLicense).ProductKey = null;
+            ((ILicenseCredentials)this.cryptoLicense).MachineCode = null;
 
         }
 
@@ -2146,7 +2150,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
 
 
-    private void HandleInitWebRequest ( object sender, InitWebRequestEventArgs args )
+    private void HandleInitWebRequest ( object sender, WebRequestEventArgs args )
     {
 
         if ( this.invalidStatusLog.IsDebugEnabled )

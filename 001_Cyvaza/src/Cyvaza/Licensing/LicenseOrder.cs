@@ -191,7 +191,10 @@ namespace Cyvaza.Licensing {
           }
           var suffix = Value.Remove( 0, prefix.Length );
           Value = prefix;
+          var moved = children.ToList();
+          children.Clear();
           AddChild( suffix, cardTypes.ToArray() );
+          foreach ( var child in moved ) { children[ 0 ].Children.Add( child ); }
           cardTypes.Clear();
         }
         public void RemoveChild( PrefixNode child ) {
@@ -205,7 +208,7 @@ namespace Cyvaza.Licensing {
         }
       }
       // Regex to filter out any common punctuation from the input card number.
-      private static readonly Regex FilterPattern = new Regex( @"\s+-", RegexOptions.Compiled | RegexOptions.Singleline );
+      private static readonly Regex FilterPattern = new Regex( @"[\s-]+", RegexOptions.Compiled | RegexOptions.Singleline );
       private static readonly IDictionary<BankCardType, BinRule> TypesByDefinition = new Dictionary<BankCardType, BinRule> {
         { BankCardType.AmericanExpress, new BinRule( true, 15, "34", "37" ) },
         { BankCardType.ChinaUnionPay, new BinRule( false, 16, 19, "62", "88" ) },
@@ -284,13 +287,14 @@ namespace Cyvaza.Licensing {
                 string leftPrefix, righSuffix;
                 if ( suffix.StartsWith( cursor.Value ) ) {
                   var length = cursor.Value.Length;
-                  suffix = suffix.Substring( length, suffix.Length - length );
+                  var rest = suffix.Substring( length, suffix.Length - length );
                   // Children are picked by their first character only, so at most one child per
                   // leading digit is expected.
-                  PrefixNode child = cursor.Children.FirstOrDefault( _ => IsApplicable( suffix, _.Value ) );
+                  PrefixNode child = cursor.Children.FirstOrDefault( _ => IsApplicable( rest, _.Value ) );
                   if ( child != null ) {
                     // The continue skips the reset to root below, so the walk goes on from the
                     // child with the shortened suffix.
+                    suffix = rest;
                     cursor = child;
                     continue;
                   }

@@ -26,10 +26,10 @@ namespace Cyvaza.Licensing
             var order = new LicenseOrder(
                 licenseType: license.LicenseType,
                 userCount: license.UserCount,
-                forProduct: license.ForProduct,
+                product: license.ForProduct,
                 features: license.Features,
-                minVersion: license.MinVersion,
-                maxVersion: license.MaxVersion,
+                fromVersion: license.MinVersion,
+                toVersion: license.MaxVersion,
                 customerNumber: license.CustomerNumber
             );
 
@@ -45,10 +45,10 @@ namespace Cyvaza.Licensing
             var order = new LicenseOrder(
                 licenseType: license.LicenseType,
                 userCount: license.UserCount,
-                forProduct: license.ForProduct,
+                product: license.ForProduct,
                 features: license.Features,
-                minVersion: license.MinVersion,
-                maxVersion: license.MaxVersion,
+                fromVersion: license.MinVersion,
+                toVersion: license.MaxVersion,
                 customerNumber: license.CustomerNumber
             );
 
@@ -105,6 +105,20 @@ namespace Cyvaza.Licensing
                     // Any licence type without a case here is rejected rather than priced.
                     throw new ArgumentOutOfRangeException(nameof(type));
             }
+        }
+
+        /// <summary>
+        /// Prices changing a licence to the given features and user count (its own count when none
+        /// is given), keeping its type, product, version range and customer.
+        /// </summary>
+        public async Task<decimal> PriceUpdateAsync(
+            ILicense license, FeatureSet features, int? userCount = null,
+            CancellationToken? cancellation = null
+        )
+        {
+            var order = new LicenseOrder(license.LicenseType, userCount ?? license.UserCount, license.ForProduct, features,
+                license.MinVersion, license.MaxVersion, customerNumber: license.CustomerNumber, licenseId: license.Id);
+            return await PriceOrder(order, cancellation);
         }
 
         #region Private methods

@@ -37,7 +37,7 @@ namespace Cyvaza.Licensing
       {
          // The service counts as available only while the crypto license reports no error; any
          // non-null error makes this false.
-         get { return (license.CryptoLicense.GetError() == null); }
+         get { return (license.CryptoLicense.GetLastError() == null); }
       }
 
       /// <summary>

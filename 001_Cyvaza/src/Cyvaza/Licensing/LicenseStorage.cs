@@ -213,7 +213,7 @@ namespace Cyvaza.Licensing
             }
 
             // Already know that serial number is not null
-            ((LicenseWithSerial)license).SetSerialParameters( textValue, serialNumber );
+            ((ILicenseImpl)license).LoadFromTextAndSerial( textValue, serialNumber );
             return license;
          }
       }

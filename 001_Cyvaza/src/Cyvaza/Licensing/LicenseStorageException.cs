@@ -1,4 +1,5 @@
 using System;
+using AntiDebugging;
 
 namespace Cyvaza.Licensing
 {

@@ -69,7 +69,7 @@ namespace Cyvaza.Licensing
                 // 3600 the token counts as expired one hour after this time.
                 cachedTokenExpiry = DateTime.UtcNow;
                 cachedTokenText = oauth2Response.AccessToken;
-                cachedJwtToken = new System.IdentityModel.Tokens.JwtSecurityToken(cachedTokenText);
+                cachedJwtToken = new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(cachedTokenText);
                 return httpClient;
             }
             catch (Exception ex)
@@ -138,6 +138,23 @@ namespace Cyvaza.Licensing
             public ICollection<ProductFeatureOrder> OrderedFeatures { get; set; }
 
             /// <summary>
+            /// Active while it has no expiry date or the date has not passed.
+            /// </summary>
+            public bool IsActive => ExpiryDate == null || ExpiryDate.Value >= DateTime.UtcNow;
+
+            /// <summary>
+            /// True when this licence is for the product (by its description) and its version range
+            /// covers the requested one.
+            /// </summary>
+            public bool IsMatchForProduct(string productDescription, ProductVersion version)
+            {
+                if (Product?.Name != productDescription || Version == null || version == null)
+                    return false;
+                return new System.Version(Version.FromMajor, Version.FromMinor) <= new System.Version(version.FromMajor, version.FromMinor)
+                    && new System.Version(Version.ToMajor, Version.ToMinor) >= new System.Version(version.ToMajor, version.ToMinor);
+            }
+
+            /// <summary>
             /// Builds a local order from this item and its parent web order. The version range uses
             /// only major and minor numbers, so FromMajor 2 with FromMinor 1 gives 2.1.
             /// </summary>
@@ -154,8 +171,8 @@ namespace Cyvaza.Licensing
                 var customerNumber = order.CustomerNumber;
 
                 return new LicenseOrder(type, userCount, licensedProducts, featureSet, fromVersion, toVersion, expiryDate, 
-                    customerNumber, purchaseDate: order.PurchasedDate, parentId: LicenseId,
-                    webOrderId: order.Id.ToString(StringResources.GetString(3654)), startsOnChargeDate: order.StartsOnChargeDate);
+                    customerNumber, orderDate: order.PurchasedDate, licenseId: LicenseId,
+                    referenceNumber: order.Id.ToString(StringResources.GetString(3654)), startsOnChargeDate: order.StartsOnChargeDate);
 
             }
 

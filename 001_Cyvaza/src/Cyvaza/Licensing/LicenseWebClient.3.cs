@@ -76,6 +76,9 @@ namespace Cyvaza.Licensing
 
             [JsonProperty]
             public IEnumerable<ActivationRecord> Activations { get; set; }
+
+            [JsonProperty]
+            public IEnumerable<LicenseOrderItem> Licenses { get; set; }
         }
 
         public sealed class ActivationRecord
@@ -279,6 +282,16 @@ namespace Cyvaza.Licensing
 
         public class ProductFeature
         {
+            public ProductFeature()
+            {
+            }
+
+            public ProductFeature(FeatureDescriptor feature)
+            {
+                Name = feature.Name.ToString();
+                Domain = feature.Domain.ToString();
+            }
+
             [JsonProperty]
             public string Name { get; set; }
 

@@ -82,8 +82,8 @@ namespace Cyvaza.Licensing
                 logger.Debug(string.Format("GetCustomerLicenseAsync for licenseId '{0}'.", licenseId));
             }
 
-            // Despite the method's name, this call sends a DELETE request for the license id.
-            HttpResponseMessage response = await SendDeleteAsync(licenseId, cancellationToken);
+            // Reads the licence by its id.
+            HttpResponseMessage response = await GetAsync(licenseId, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 

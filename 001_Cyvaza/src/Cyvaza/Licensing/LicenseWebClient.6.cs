@@ -51,7 +51,7 @@ namespace Cyvaza.Licensing
             return new UriBuilder(licensesUri) { Query = newQuery }.Uri;
         }
 
-        private static async Task<T> ReadJsonContentAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken) where T : class
+        private static async Task<T> ReadJsonContentAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
         {
             var content = await response.Content.ReadAsStringAsync();
             cancellationToken.ThrowIfCancellationRequested();

@@ -13,7 +13,7 @@ using NLog;
 using NetworkCredential = System.Net.NetworkCredential;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using System.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
 using Cyvaza.Licensing.Config;
 using AntiDebugging;
 
@@ -51,7 +51,7 @@ namespace Cyvaza.Licensing
         {
             // When no base URI is given, the configured license web URL is used.
             if (baseUri == null)
-                baseUri = new Uri(LicensingConfig.Current().LicenseWebUrl, nameof(baseUri));
+                baseUri = LicensingConfig.Current().LicenseWebUrl;
             // Without a credential source the credential stays null.
             if (credentialSource != null)
                 credential = credentialSource.GetCredential(baseUri);
@@ -66,7 +66,7 @@ namespace Cyvaza.Licensing
             // is fully deserialized inside the using blocks.
             using (var request = await CreateRequestAsync(HttpMethod.Put, "api/licenses/renew", cancellationToken).ConfigureAwait(false))
             {
-                request.Content = CreateJsonContent(BuildChargeRequest(license.LicenseId, charge));
+                request.Content = CreateJsonContent(BuildChargeRequest(license.Id, charge));
 
                 using (var response = await SendAsync(request, cancellationToken).ConfigureAwait(false))
                 {
@@ -104,22 +104,6 @@ namespace Cyvaza.Licensing
             }
         }
 
-        public async Task<decimal> GetLicenseCostAsync(LicenseOrder licenseOrder, CancellationToken cancellationToken)
-        {
-            using (var request = await CreateRequestAsync(HttpMethod.Post, "api/licenses/priceNew", cancellationToken).ConfigureAwait(false))
-            {
-                var transactionForOrder = BuildUpdateRequest(licenseOrder);
-
-                request.Content = CreateJsonContent(transactionForOrder);
-                using (var response = await SendAsync(request, cancellationToken).ConfigureAwait(false))
-                {
-                    // The reply body must be a bare JSON number. It is deserialized straight into
-                    // a decimal price.
-                    return await ReadJsonContentAsync<decimal>(response, cancellationToken).ConfigureAwait(false);
-                }
-            }
-        }
-
         public async Task<CustomerLicenseQueryResponse> QueryLicenseAsync(string customerNumber, CancellationToken cancellationToken)
         {
             // The customer number goes into the query string unescaped, so it must already be
@@ -149,23 +133,6 @@ namespace Cyvaza.Licensing
                     // matches the product's description text and the requested version range.
                     // Inactive matches are ignored.
                     return licenses.Licenses.Any(l => l.IsActive && l.IsMatchForProduct(EnumRegistry.ToDescription(forProduct), version));
-                }
-            }
-        }
-
-        public async Task DisableLicenseAsync(long licenseId, CancellationToken cancellationToken)
-        {
-            using (var request = await CreateRequestAsync(HttpMethod.Delete, "api/licenses/disable", cancellationToken).ConfigureAwait(false))
-            {
-                LicenseIdList model = CreateLicenseIdsRequest(licenseId);
-
-                request.Content = CreateJsonContent(model);
-
-                using (var response = await SendAsync(request, cancellationToken).ConfigureAwait(false))
-                {
-                    // Throws HttpRequestException on any non-success status. The reply body is
-                    // never read, so a successful reply carries no data back.
-                    response.EnsureSuccessStatusCode();
                 }
             }
         }
@@ -213,17 +180,9 @@ namespace Cyvaza.Licensing
             return JsonSerializer.Create(settings);
         }
 
-        static async Task<T> ReadJsonContentAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
-        {
-            string responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            // This reads with only the VersionConverter, not with the settings from
-            // CreateJsonSerializer. So reading and writing can treat dates differently.
-            return JsonConvert.DeserializeObject<T>(responseContent, new VersionConverter());
-        }
-
         static string JoinHeaderValues(HttpResponseMessage response)
         {
-            IEnumerable<string> headers = response.Headers.GetValues(",");
+            IEnumerable<string> headers = response.Headers.SelectMany(h => h.Value);
             StringBuilder stringBuilder = headers.Aggregate(new StringBuilder(), (b, acc) => b.Append(acc));
             return stringBuilder.ToString();
         }

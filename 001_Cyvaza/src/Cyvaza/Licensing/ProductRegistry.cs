@@ -153,7 +153,7 @@ namespace Cyvaza.Licensing
                         LicenseProfiles.Normal,
                         new Version(3, 0),
                         new Version(4, 0),
-                        new Guid("4DC33A75-090F-42F8-AD8A-6D51CB6A+7F75")),
+                        new Guid("4DC33A75-090F-42F8-AD8A-6D51CB6A7F75")),
                     new ProductInfo(
                         keyForSecurity,
                         @"GenesisFolderManagement\GenesisFolderManagement.ProductKeys.csproj",
@@ -485,9 +485,11 @@ namespace Cyvaza.Licensing
         /// </summary>
         public static RegistryLicenseStorage GetDefaultRegistryStorage(LicensedProducts product, RegistryHive? registryHive = null)
         {
-            // The second argument is true only when no hive was given.
+            // The second argument is true only when no hive was given; a given hive leads the key
+            // ("CurrentUser\..."), which pins the storage to it.
+            var key = ProductRegistry.GetLegacyRegistryKey(product, registryHive);
             return new RegistryLicenseStorage(
-                ProductRegistry.GetLegacyRegistryKey(product, registryHive),
+                registryHive == null ? key : registryHive + @"\" + key,
                 registryHive == null);
         }
 
@@ -713,7 +715,7 @@ namespace Cyvaza.Licensing
             private readonly string _projectFile;
             private readonly string _projectName;
 
-            public ProductInfo(ValidationKey validationKey, string serverSettings, string projectFile, string projectName)
+            public ProductInfo(ValidationKey validationKey, string projectFile, string serverSettings, string projectName)
             {
                 if (validationKey == null) { throw new ArgumentNullException(nameof(validationKey)); }
                 if (serverSettings == null) { throw new ArgumentNullException(nameof(serverSettings)); }

@@ -34,6 +34,9 @@ namespace Cyvaza.Licensing {
         }
 
         protected override void StoreBytes(byte[] data) {
+            // A save replaces what the stream held.
+            _stream.SetLength(0);
+            _stream.Position = 0;
             _stream.Write(data, 0, data.Length);
         }
 

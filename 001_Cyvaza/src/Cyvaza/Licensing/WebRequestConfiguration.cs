@@ -14,7 +14,7 @@ namespace Cyvaza.Licensing {
             // The proxy is configured before custom authorization so that both kinds of
             // credentials are set on the same request.
             configureProxy(request);
-            Authenticator.ConfigureLicenseServiceCustomAuthorization(credential, request);
+            AntiDebugging.OAuth2Credentials.ApplyBasicAuthorization(credential, request);
 
             return request;
         }

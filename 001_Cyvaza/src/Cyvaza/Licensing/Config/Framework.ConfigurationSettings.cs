@@ -1,6 +1,5 @@
 using System;
 using Cyvaza.Licensing.Properties;
-using Cyvaza.Licensing.Storage;
 
 namespace Cyvaza.Licensing.Config
 {

@@ -1,0 +1,13 @@
+namespace Cyvaza.Odin.Controls.About
+{
+  /// <summary>
+  /// Interaction logic for RenewLicenseView.xaml
+  /// </summary>
+  public partial class RenewLicenseView
+  {
+    public RenewLicenseView()
+    {
+      InitializeComponent();
+    }
+  }
+}

@@ -1,0 +1,13 @@
+namespace Cyvaza.Odin.Controls.About
+{
+  /// <summary>
+  /// Interaction logic for UnlicensedView.xaml
+  /// </summary>
+  public partial class UnlicensedView
+  {
+    public UnlicensedView()
+    {
+      InitializeComponent();
+    }
+  }
+}
