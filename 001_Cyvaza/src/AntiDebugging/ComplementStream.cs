@@ -39,7 +39,7 @@ namespace AntiDebugging
         public override int Read(byte[] buffer, int offset, int count)
         {
             int bytesRead = innerStream.Read(buffer, offset, count);
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < bytesRead; i++)
             {
                 buffer[offset + i] = (byte)~buffer[offset + i];
             }

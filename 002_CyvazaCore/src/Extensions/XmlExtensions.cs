@@ -133,8 +133,7 @@ namespace Cyvaza.Core.Extensions
                         return new XElement(element.Name,
                             normalizeAttributes(element, havePsvi),
                             element.Nodes().Select(n => normalizeNode(n, havePsvi)),
-                            (element.IsEmpty ||
-                                element.Nodes().OfType<XText>().Any()) ? null : string.Empty);
+                            element.Nodes().OfType<XText>().Any() ? null : string.Empty);
                 }
             }
             // Without a schema, only structure is normalized: comments and processing instructions
@@ -142,8 +141,7 @@ namespace Cyvaza.Core.Extensions
             return new XElement(element.Name,
                 normalizeAttributes(element, havePsvi),
                 element.Nodes().Select(n => normalizeNode(n, havePsvi)),
-                (element.IsEmpty ||
-                    element.Nodes().OfType<XText>().Any()) ? null : string.Empty);
+                element.Nodes().OfType<XText>().Any() ? null : string.Empty);
         }
     }
 }

@@ -72,6 +72,7 @@ namespace Cyvaza.Core.Tasks
             DateTimeOffset start;
             var managedTask = createTask(actionWithCallback, ref token, out start);
             var taskRef = addTaskInternal(managedTask, token ?? default(CancellationToken), start);
+            if (managedTask.Status == TaskStatus.Created) managedTask.Start();
             return taskRef;
         }
 
@@ -156,8 +157,8 @@ namespace Cyvaza.Core.Tasks
         {
             token = token ?? default(CancellationToken);
 
-            // Declared before the callback so the closure reads the started task; a progress
-            // report sent before StartNew returns would find a null task.
+            // Declared before the callback so the closure reads the task; it is created unstarted
+            // and Run starts it once registered, so even a first progress report finds it.
             Task task = null;
 
             var callback = new Action<TaskProgressDetails>(
@@ -166,7 +167,7 @@ namespace Cyvaza.Core.Tasks
             start = DateTimeOffset.Now;
             // The callback travels as task state, and the token only stops the task from starting
             // if it is already cancelled.
-            task = _taskFactory.StartNew(o => actionWithCallback((Action<TaskProgressDetails>) o), callback, token.Value);
+            task = new Task(o => actionWithCallback((Action<TaskProgressDetails>) o), callback, token.Value);
             return task;
         }
 

@@ -141,6 +141,7 @@ namespace Cyvaza.Tests.Installer
             var written = session.LogLines[0];
             var exe = written.Substring(written.IndexOf(" to ") + 4).Replace(" and running...", "");
             Assert.Equal(File.ReadAllBytes(typeof(ProcessList).Assembly.Location), File.ReadAllBytes(exe));
+            File.Delete(exe);
         }
 
         [Theory]

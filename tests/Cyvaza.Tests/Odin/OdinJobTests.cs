@@ -14,27 +14,30 @@ namespace Cyvaza.Tests.Odin
         [Fact]
         public void DialogWithoutLicenceLeadsToSerialEntryAndBack()
         {
-            var dialog = Odin.Dialog(null, out var ui, out _);
-            var home = Assert.IsType<UnlicensedViewModel>(dialog.ActiveItem);
-            Assert.Equal("About Genesis R&D 10.0", dialog.Title);
+            using (var ui = Odin.Ui())
+            {
+                var dialog = Odin.Dialog(null, out _);
+                var home = Assert.IsType<UnlicensedViewModel>(dialog.ActiveItem);
+                Assert.Equal("About Genesis R&D 10.0", dialog.Title);
 
-            home.EnterSerial();
-            ui.Pump();
-            Assert.IsType<EnterSerialViewModel>(dialog.ActiveItem);
-            Assert.Equal("Enter Serial", dialog.Title);
-            Assert.True(dialog.IsBackVisible);
+                home.EnterSerial();
+                ui.Pump();
+                Assert.IsType<EnterSerialViewModel>(dialog.ActiveItem);
+                Assert.Equal("Enter Serial", dialog.Title);
+                Assert.True(dialog.IsBackVisible);
 
-            dialog.Back();
-            ui.Pump();
-            Assert.IsType<UnlicensedViewModel>(dialog.ActiveItem);
-            Assert.False(dialog.IsBackVisible);
+                dialog.Back();
+                ui.Pump();
+                Assert.IsType<UnlicensedViewModel>(dialog.ActiveItem);
+                Assert.False(dialog.IsBackVisible);
+            }
         }
 
         [Fact]
         public void AboutScreenLoadsStoredLicenceRefreshesAndDeactivates()
         {
-            var ui = Odin.Ui();
             var storage = Odin.EmptyStorage();
+            using (var ui = Odin.Ui())
             using (var license = new License(LicenseText, GenesisKey))
             {
                 Assert.True(storage.Save(license));
@@ -43,7 +46,10 @@ namespace Cyvaza.Tests.Odin
                 Assert.Equal("Genesis R&D", about.ProductName);
                 Assert.StartsWith("Genesis R&D", about.BadgeCopyAndCredits.CopyAndCredits);
 
-                ui.PumpUntil(() => about.IsLicenseLoaded);
+                var loaded = false; // the load ends by refreshing every property
+                about.PropertyChanged += (sender, e) => loaded |= e.PropertyName == string.Empty;
+                ui.PumpUntil(() => loaded);
+                Assert.True(about.IsLicenseLoaded);
                 Assert.Equal("10.0.0", about.ProductVersion);
                 Assert.Equal("3.2.1", about.SchemaVersion);
                 Assert.Equal(string.Empty, about.ContentVersion);
@@ -80,19 +86,21 @@ namespace Cyvaza.Tests.Odin
         [Fact]
         public void EnteredSerialIsRefusedAndNotSaved()
         {
-            var ui = Odin.Ui();
             var storage = Odin.EmptyStorage();
-            var screen = new EnterSerialViewModel(storage, new TestDeployment());
-            Assert.Equal("C1001", screen.CustomerNumber);
+            using (var ui = Odin.Ui())
+            {
+                var screen = new EnterSerialViewModel(storage, new TestDeployment());
+                Assert.Equal("C1001", screen.CustomerNumber);
 
-            screen.Serial = " " + Serial + " ";
-            Assert.True(screen.IsActivating);
-            ui.PumpUntil(() => !screen.IsActivating);
+                screen.Serial = " " + Serial + " ";
+                Assert.True(screen.IsActivating);
+                ui.PumpUntil(() => !screen.IsActivating);
 
-            Assert.False(screen.IsValidSerial);
-            Assert.True(screen.IsNotValidSerial);
-            Assert.False(screen.IsNotValidCustomerNumber);
-            Assert.Null(storage.Load());
+                Assert.False(screen.IsValidSerial);
+                Assert.True(screen.IsNotValidSerial);
+                Assert.False(screen.IsNotValidCustomerNumber);
+                Assert.Null(storage.Load());
+            }
         }
 
         [Fact]
@@ -108,25 +116,6 @@ namespace Cyvaza.Tests.Odin
             Assert.True(screen.IsNotValidLicenseText);
             Assert.Null(storage.Load());
             Assert.False(string.IsNullOrEmpty(screen.MachineId));
-        }
-
-        [Fact]
-        public void RenewalStepsAndUnlicensedHomePublishTheirMessages()
-        {
-            var ui = Odin.Ui();
-            var events = new EventAggregator();
-            var recorder = new Recorder();
-            events.SubscribeOnPublishedThread(recorder);
-
-            new RenewLicenseReviewViewModel(events).Next();
-            ui.Pump();
-            Assert.Same(RenewalProgressMessage.Forward, recorder.Last);
-            new RenewLicenseConfirmViewModel(events).Previous();
-            ui.Pump();
-            Assert.Same(RenewalProgressMessage.Backward, recorder.Last);
-            new UnlicensedViewModel(events, new TestDeployment()).EnterLicenseText();
-            ui.Pump();
-            Assert.Same(EnterLicenseInfoMessage.LicenseText, recorder.Last);
         }
     }
 }

@@ -9,37 +9,55 @@ namespace Cyvaza.Tests.Odin
     [Collection("Odin")]
     public class OdinNavigationTests
     {
-        [Theory]
-        [InlineData(true, typeof(EnterSerialViewModel), "Enter Serial")]
-        [InlineData(false, typeof(EnterLicenseTextViewModel), "Enter License Text")]
-        public void EntryScreensShowBack(bool serial, Type screen, string title)
+        [Fact]
+        public void LicenceTextEntryShowsBack()
         {
-            var dialog = Odin.Dialog(null, out var ui, out _);
-            var home = (UnlicensedViewModel)dialog.ActiveItem;
-            Assert.False(dialog.IsBackVisible);
+            using (var ui = Odin.Ui())
+            {
+                var dialog = Odin.Dialog(null, out _);
+                Assert.False(dialog.IsBackVisible);
 
-            if (serial) home.EnterSerial(); else home.EnterLicenseText();
-            ui.Pump();
+                ((UnlicensedViewModel)dialog.ActiveItem).EnterLicenseText();
+                ui.Pump();
 
-            Assert.IsType(screen, dialog.ActiveItem);
-            Assert.Single(dialog.Items);
-            Assert.Equal(title, dialog.Title);
-            Assert.True(dialog.IsBackVisible);
+                Assert.IsType<EnterLicenseTextViewModel>(Assert.Single(dialog.Items));
+                Assert.Same(dialog.Items[0], dialog.ActiveItem);
+                Assert.Equal("Enter License Text", dialog.Title);
+                Assert.True(dialog.IsBackVisible);
+            }
+        }
+
+        [Theory]
+        [InlineData("ABCDE-12345-FGHIJ-67890", "C1001")]
+        [InlineData(Serial, " ")]
+        public void ActivationWaitsForASerialAndACustomerNumber(string serial, string customerNumber)
+        {
+            using (Odin.Ui())
+            {
+                var screen = new EnterSerialViewModel(Odin.EmptyStorage(), new TestDeployment { CustomerNumber = customerNumber });
+                screen.Serial = serial;
+                Assert.False(screen.IsActivating);
+                Assert.Null(screen.IsValidSerial);
+            }
         }
 
         [Fact]
         public void InvalidLicenceCountsAsNone()
         {
-            var dialog = Odin.Dialog(new InvalidLicense(LicensedProducts.Genesis, new Version(10, 0), InvalidStatus.Expired), out _, out _);
-            Assert.IsType<UnlicensedViewModel>(dialog.ActiveItem);
+            using (Odin.Ui())
+            {
+                var dialog = Odin.Dialog(new InvalidLicense(LicensedProducts.Genesis, new Version(10, 0), InvalidStatus.Expired), out _);
+                Assert.IsType<UnlicensedViewModel>(dialog.ActiveItem);
+            }
         }
 
         [Fact]
         public void RenewalStepsMoveForwardAndBackAndCloseAfterTheLast()
         {
+            using (var ui = Odin.Ui())
             using (var license = new License(LicenseText, GenesisKey))
             {
-                var dialog = Odin.Dialog(license, out var ui, out var view);
+                var dialog = Odin.Dialog(license, out var view);
                 var about = Assert.IsType<AboutViewModel>(dialog.ActiveItem);
                 Assert.Equal(4, dialog.Items.Count);
                 Assert.False(dialog.IsBackVisible);
@@ -64,29 +82,28 @@ namespace Cyvaza.Tests.Odin
                 ui.Pump();
                 Assert.Equal(1, view.Closed);
                 Assert.Same(confirm, dialog.ActiveItem);
-                ui.PumpUntil(() => about.IsLicenseLoaded);
             }
         }
 
         [Fact]
         public void BackGoesHomeAndDialogCloseClosesTheView()
         {
+            using (var ui = Odin.Ui())
             using (var license = new License(LicenseText, GenesisKey))
             {
-                var dialog = Odin.Dialog(license, out var ui, out var view);
+                var dialog = Odin.Dialog(license, out var view);
                 ((AboutViewModel)dialog.ActiveItem).NavigateToRenewal();
                 ui.Pump();
 
                 dialog.Back();
                 ui.Pump();
-                var about = Assert.IsType<AboutViewModel>(dialog.ActiveItem);
+                Assert.IsType<AboutViewModel>(dialog.ActiveItem);
                 Assert.Equal(4, dialog.Items.Count);
                 Assert.False(dialog.IsBackVisible);
 
                 dialog.DialogClose();
                 ui.Pump();
                 Assert.Equal(1, view.Closed);
-                ui.PumpUntil(() => about.IsLicenseLoaded);
             }
         }
     }

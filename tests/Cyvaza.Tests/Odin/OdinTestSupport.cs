@@ -37,32 +37,37 @@ namespace Cyvaza.Tests.Odin
         public void Close() => Closed++;
     }
 
-    /// <summary>Records what a screen publishes.</summary>
-    internal sealed class Recorder : IHandle<RenewalProgressMessage>, IHandle<EnterLicenseInfoMessage>
-    {
-        public object Last;
-        public System.Threading.Tasks.Task HandleAsync(RenewalProgressMessage message, CancellationToken token) { Last = message; return System.Threading.Tasks.Task.CompletedTask; }
-        public System.Threading.Tasks.Task HandleAsync(EnterLicenseInfoMessage message, CancellationToken token) { Last = message; return System.Threading.Tasks.Task.CompletedTask; }
-    }
-
     /// <summary>
     /// Stands in for the WPF UI thread: work posted to it runs when the test pumps it, on the
-    /// test's thread; other threads that Send wait until then.
+    /// test's thread; other threads that Send wait until then. Once disposed, work runs where it
+    /// is sent or posted, so nothing waits on a test that has ended.
     /// </summary>
-    internal sealed class UiThread : SynchronizationContext
+    internal sealed class UiThread : SynchronizationContext, IDisposable
     {
         private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         private readonly Thread _owner = Thread.CurrentThread;
+        private readonly SynchronizationContext _previous = Current;
+        private volatile bool _closed;
 
-        public override void Post(SendOrPostCallback d, object state) => _queue.Add(() => d(state));
+        public UiThread()
+        {
+            SetSynchronizationContext(this);
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            if (_closed) ThreadPool.QueueUserWorkItem(s => d(s), state);
+            else _queue.Add(() => d(state));
+        }
 
         public override void Send(SendOrPostCallback d, object state)
         {
-            if (Thread.CurrentThread == _owner) { d(state); return; }
+            if (Thread.CurrentThread == _owner || _closed) { d(state); return; }
             using (var done = new ManualResetEventSlim())
             {
-                Post(s => { try { d(s); } finally { done.Set(); } }, state);
-                done.Wait(TimeSpan.FromSeconds(30));
+                _queue.Add(() => { try { d(state); } finally { done.Set(); } });
+                while (!done.Wait(50))
+                    if (_closed) Pump();
             }
         }
 
@@ -82,6 +87,13 @@ namespace Cyvaza.Tests.Odin
         {
             while (_queue.TryTake(out var work)) work();
         }
+
+        public void Dispose()
+        {
+            _closed = true;
+            Pump();
+            if (Current == this) SetSynchronizationContext(_previous);
+        }
     }
 
     internal static class Odin
@@ -90,7 +102,6 @@ namespace Cyvaza.Tests.Odin
         public static UiThread Ui()
         {
             var ui = new UiThread();
-            SynchronizationContext.SetSynchronizationContext(ui);
             PlatformProvider.Current = new XamlPlatformProvider();
             return ui;
         }
@@ -98,9 +109,9 @@ namespace Cyvaza.Tests.Odin
         public static FileLicenseStorage EmptyStorage() =>
             new FileLicenseStorage(Path.Combine(Path.GetTempPath(), "odin-" + Guid.NewGuid() + ".lic"));
 
-        public static AboutDialogViewModel Dialog(ILicense license, out UiThread ui, out TestView view)
+        /// <summary>The dialog as a host shows it, on the current UI thread.</summary>
+        public static AboutDialogViewModel Dialog(ILicense license, out TestView view)
         {
-            ui = Ui();
             var dialog = new AboutDialogViewModel(EmptyStorage(), license, new TestDeployment());
             view = new TestView();
             ((IViewAware)dialog).AttachView(view, null);

@@ -219,12 +219,6 @@ namespace Cyvaza.Licensing
 
 			static string? DomainNameAccess(CancellationToken token)
 			{
-				// A null result means both DsGetDcName calls reported no such domain. The LDAP
-				// attempts are skipped and the caller uses the fallback.
-				if (DomainNativeMethods.GetComputerDnsDomain(null) == null) {
-					return null;
-				}
-
 				string? retval;
 				int count = 0;
 				// There are up to MaxAttempts (3) LDAP tries. Cancellation is checked before each
@@ -233,6 +227,12 @@ namespace Cyvaza.Licensing
 					token.ThrowIfCancellationRequested();
 
 					try {
+						// A null result means both DsGetDcName calls reported no such domain. The LDAP
+						// attempts are skipped and the caller uses the fallback; a failed call (no
+						// Netapi32 here) is handled like a failed LDAP try below.
+						if (DomainNativeMethods.GetComputerDnsDomain(null) == null) {
+							return null;
+						}
 						_logger.Debug("attempting to obtain the machine domain name");
 
 						var domain = Domain.GetComputerDomain();

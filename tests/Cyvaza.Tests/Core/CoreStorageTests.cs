@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using Cyvaza.Core.Storage;
+using Cyvaza.Core.Tasks;
+using Xunit;
+
+namespace Cyvaza.Tests.Core
+{
+    public class CoreStorageSettings : StorageServiceBaseClass
+    {
+        public static int Serializing, Deserialized;
+        public string Name { get; set; }
+        public int Count { get; set; }
+        [AddPrivateMember] private string Secret { get; set; }
+        [IgnoreDuringSerialization] public string Scratch { get; set; }
+
+        public string GetSecret() { return Secret; }
+        public void SetSecret(string secret) { Secret = secret; }
+
+        [OnProtoSerializing] private void beforeSave() { Serializing++; }
+        [OnProtoDeserialized] private void afterLoad() { Deserialized++; }
+    }
+
+    public class CoreStorageTests
+    {
+        private sealed class Reports : IObserver<TaskReport>
+        {
+            public readonly List<string> Seen = new List<string>();
+            public readonly ManualResetEventSlim Finished = new ManualResetEventSlim();
+            public void OnNext(TaskReport value)
+            {
+                lock (Seen) Seen.Add(value.Details == null ? "registered" : value.Details.State + " " + value.Details.OverallProgress);
+                if (value.Details != null && value.Details.State == TaskProgressState.CompletedSuccessfully) Finished.Set();
+            }
+            public void OnError(Exception error) { }
+            public void OnCompleted() { }
+        }
+
+        [Fact]
+        public void StorageService_SavesAndReloadsSettingsWithHooks()
+        {
+            // StorageService's own constructors model every loaded assembly, and under Mono the Odin
+            // assembly other tests load cannot list its WPF types: the shared store is built over
+            // this assembly and handed in, and the service then runs as it is.
+            var store = new IsolatedStorageSettings(true, new[] { typeof(CoreStorageSettings).Assembly });
+            typeof(StorageService).GetField("_appSettings", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, store);
+            var service = new StorageService();
+            var settings = new CoreStorageSettings { Name = "n", Count = 3, Scratch = "dropped" };
+            settings.SetSecret("s");
+            var serializing = CoreStorageSettings.Serializing;
+            var deserialized = CoreStorageSettings.Deserialized;
+
+            service.Set("key", settings);
+            // Reread (internal) loads the saved file back, as a new process would on start.
+            typeof(StorageService).GetMethod("Reread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+
+            var loaded = service.Get<CoreStorageSettings>("key");
+            Assert.NotSame(settings, loaded);
+            Assert.Equal(new object[] { "n", 3, "s", null }, new object[] { loaded.Name, loaded.Count, loaded.GetSecret(), loaded.Scratch });
+            Assert.Equal(serializing + 1, CoreStorageSettings.Serializing);
+            Assert.Equal(deserialized + 1, CoreStorageSettings.Deserialized);
+            Assert.True(service.Remove("key"));
+            Assert.Null(service.Get<CoreStorageSettings>("key"));
+        }
+
+        [Fact]
+        public void DefaultTaskManager_PublishesProgressAndCompletion()
+        {
+            var manager = new DefaultTaskManager();
+            var reports = new Reports();
+            manager.Subscribe(reports);
+
+            var task = manager.Run(report => report(new TaskProgressDetails(TaskProgressState.Running, 10, 0.5)));
+            task.Wait();
+            Assert.True(reports.Finished.Wait(5000));
+
+            Assert.Equal(new[] { "registered", "Running 0.5", "CompletedSuccessfully 0.5" }, reports.Seen);
+            Assert.Equal(TaskProgressState.CompletedSuccessfully, manager.DetailsFor(task).State);
+            Assert.False(manager.IsAnyTaskRunning);
+            Assert.Null(new NullTaskManager().Run(() => { }).ManagedTask);
+        }
+
+        [Fact]
+        public void TaskControl_CanceledReportsCompleteProgressAndCloses()
+        {
+            TaskProgressDetails last = null;
+            var control = new TaskControl(d => last = d, CancellationToken.None);
+            control.Canceled();
+
+            Assert.Equal(TaskProgressState.Cancelled, last.State);
+            Assert.Equal(TaskProgressDetails.ProgressCompleteValue, last.OverallProgress);
+            Assert.Equal(0d, last.OverallCount);
+            Assert.Throws<ObjectDisposedException>(() => control.Canceled());
+        }
+    }
+}
