@@ -48,6 +48,7 @@ namespace Cyvaza.Tests.Odin
 
                 var loaded = false; // the load ends by refreshing every property
                 about.PropertyChanged += (sender, e) => loaded |= e.PropertyName == string.Empty;
+                System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG subscribed " + DateTime.Now.ToString("HH:mm:ss.fff") + "\n");
                 ui.PumpUntil(() => loaded);
                 Assert.True(about.IsLicenseLoaded);
                 Assert.Equal("10.0.0", about.ProductVersion);

@@ -77,6 +77,7 @@ namespace Cyvaza.Tests.Odin
             var clock = Stopwatch.StartNew();
             while (!condition())
             {
+                if (clock.Elapsed >= TimeSpan.FromSeconds(30)) System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG TIMEOUT " + Environment.StackTrace + "\n");
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "timed out");
                 if (_queue.TryTake(out var work, 20)) work();
             }
