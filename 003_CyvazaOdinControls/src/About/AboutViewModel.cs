@@ -64,7 +64,6 @@ namespace Cyvaza.Odin.Controls.About
 				{
 					// The stored license replaces the injected one. Later actions, such as opening
 					// the activations page or refreshing, use this instance.
-					try { System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG cont start subs=" + (PropertyChangedSubs()) + " " + DateTime.Now.ToString("HH:mm:ss.fff") + "\n");
 					_license = _storage.Load( );
 					// Loading ends before validity is known, so IsActivated can still be false
 					// here for a license that turns out to be valid.
@@ -80,14 +79,10 @@ namespace Cyvaza.Odin.Controls.About
 
 					// Raises change notification for every property, so bindings pick up values
 					// set during the background work.
-					System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG before Refresh subs=" + PropertyChangedSubs() + " " + DateTime.Now.ToString("HH:mm:ss.fff") + "\n");
 					Refresh( );
-					System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG after Refresh\n");
-					} catch (Exception ex) { System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG EXC " + ex + "\n"); throw; }
 				} );
 		}
 
-		private string PropertyChangedSubs() { var f = typeof(PropertyChangedBase).GetField("PropertyChanged", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic); return f == null ? "?" : (f.GetValue(this) == null ? "none" : "some"); }
 		public bool IsLicenseLoading { get { return !IsLicenseLoaded; } }
 
 		public bool IsLicenseLoaded

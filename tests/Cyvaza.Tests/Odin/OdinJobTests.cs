@@ -36,7 +36,7 @@ namespace Cyvaza.Tests.Odin
         [Fact]
         public void AboutScreenLoadsStoredLicenceRefreshesAndDeactivates()
         {
-            var storage = Odin.EmptyStorage();
+            var storage = new HeldStorage();
             using (var ui = Odin.Ui())
             using (var license = new License(LicenseText, GenesisKey))
             {
@@ -48,7 +48,7 @@ namespace Cyvaza.Tests.Odin
 
                 var loaded = false; // the load ends by refreshing every property
                 about.PropertyChanged += (sender, e) => loaded |= e.PropertyName == string.Empty;
-                System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG subscribed " + DateTime.Now.ToString("HH:mm:ss.fff") + "\n");
+                storage.Released.Set(); // only now may the load end
                 ui.PumpUntil(() => loaded);
                 Assert.True(about.IsLicenseLoaded);
                 Assert.Equal("10.0.0", about.ProductVersion);

@@ -77,7 +77,6 @@ namespace Cyvaza.Tests.Odin
             var clock = Stopwatch.StartNew();
             while (!condition())
             {
-                if (clock.Elapsed >= TimeSpan.FromSeconds(30)) System.IO.File.AppendAllText("/tmp/flaky_log.txt", "FLAKYDBG TIMEOUT " + Environment.StackTrace + "\n");
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "timed out");
                 if (_queue.TryTake(out var work, 20)) work();
             }
@@ -94,6 +93,23 @@ namespace Cyvaza.Tests.Odin
             _closed = true;
             Pump();
             if (Current == this) SetSynchronizationContext(_previous);
+        }
+    }
+
+    /// <summary>
+    /// A licence file that is not read until the test releases it, so a test can listen to a
+    /// screen before the screen's background load may end.
+    /// </summary>
+    internal sealed class HeldStorage : FileLicenseStorage
+    {
+        public readonly ManualResetEventSlim Released = new ManualResetEventSlim();
+
+        public HeldStorage() : base(Path.Combine(Path.GetTempPath(), "odin-" + Guid.NewGuid() + ".lic")) { }
+
+        protected override byte[] LoadBytes()
+        {
+            Released.Wait();
+            return base.LoadBytes();
         }
     }
 
