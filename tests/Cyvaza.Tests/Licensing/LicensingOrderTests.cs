@@ -54,6 +54,20 @@ namespace Cyvaza.Tests.Licensing
         }
 
         [Fact]
+        public void OrderKeepsItsFeaturesThroughTheDataContractSerializer()
+        {
+            var order = NewOrder();
+            order.Features = new FeatureSet(new[] { new FeatureDescriptor(FeatureDomain.Universal, FeatureName.BilingualLabel) });
+            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(LicenseOrder));
+            using (var stream = new System.IO.MemoryStream())
+            {
+                serializer.WriteObject(stream, order);
+                stream.Position = 0;
+                Assert.Equal(order.Features, ((LicenseOrder)serializer.ReadObject(stream)).Features);
+            }
+        }
+
+        [Fact]
         public void PaymentProcessorsChargeTheOrder()
         {
             var order = NewOrder();

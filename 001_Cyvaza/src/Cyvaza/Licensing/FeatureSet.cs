@@ -43,6 +43,14 @@ namespace Cyvaza.Licensing
             return features.All(f => f.IsPresent(credentials));
         }
 
+        /// <summary>
+        /// Lets the DataContract serializer read the set back as a LicenseOrder member.
+        /// </summary>
+        internal void Add(FeatureDescriptor feature)
+        {
+            features.Add(feature);
+        }
+
         public IEnumerator<FeatureDescriptor> GetEnumerator() => features.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
