@@ -453,13 +453,7 @@ namespace Cyvaza.Core {
       // ReSharper disable LoopCanBeConvertedToQuery - this is more readable
       string exlxNamespace = ExlxNamespaces.Default.ToString();
       foreach(var kv in _strings) {
-        // Writes Value unqualified when the namespace has no prefix in scope, which includes when
-        // it is the default namespace or not declared at all.
-        if (string.IsNullOrEmpty(writer.LookupPrefix(exlxNamespace))) {
-          writer.WriteStartElement("Value");
-        } else {
-          writer.WriteStartElement("Value", exlxNamespace);
-        }
+        writer.WriteStartElement("Value", exlxNamespace);
         writer.WriteStartAttribute("xml", "lang", XNamespace.Xml.ToString());
         // CultureInfo.ToString gives the culture name, which ReadXml passes back to
         // GetCultureInfo.

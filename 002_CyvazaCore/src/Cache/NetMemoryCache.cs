@@ -59,14 +59,7 @@ namespace Cyvaza.Core.Cache
 
                 do
                 {
-                    // Entries never expire absolutely. The 365-day sliding expiration drops an
-                    // entry not accessed for a year.
-                    _memoryCache.Set(ci, new CacheItemPolicy()
-                    {
-                        AbsoluteExpiration = DateTimeOffset.MaxValue,
-                        Priority = System.Runtime.Caching.CacheItemPriority.Default,
-                        SlidingExpiration = TimeSpan.FromDays(365),
-                    });
+                    _memoryCache.Set(ci, initPolicy());
                 } while (!_memoryCache.Contains(keyStr));
 
                 PublishNext(new CacheChange<TKey, TValue>(CacheChangeType.Added, key, value));
@@ -98,8 +91,8 @@ namespace Cyvaza.Core.Cache
             object kobj = key;
             if (ReferenceEquals(kobj, null)) throw new ArgumentNullException("key");
 
-            // Remove returns null for an absent key, which yields default(TValue). No change is
-            // published here.
+            // Remove returns null for an absent key, which yields default(TValue). The Removed
+            // change is published by the entry's removal callback.
             object removed = _memoryCache.Remove(kobj.ToString());
 
             return removed == null ? default(TValue) : ((KeyValuePair<TKey, TValue>)removed).Value;
@@ -169,9 +162,18 @@ namespace Cyvaza.Core.Cache
 
         private CacheItemPolicy initPolicy()
         {
-            var p = new CacheItemPolicy();
+            // Entries never expire absolutely. The 365-day sliding expiration drops an entry not
+            // accessed for a year.
+            var p = new CacheItemPolicy()
+            {
+                AbsoluteExpiration = DateTimeOffset.MaxValue,
+                Priority = System.Runtime.Caching.CacheItemPriority.Default,
+                SlidingExpiration = TimeSpan.FromDays(365),
+            };
 
-            p.UpdateCallback += handleUpdated;
+            // MemoryCache calls an UpdateCallback only before an expiry, never for Remove; the
+            // RemovedCallback is called for every reason.
+            p.RemovedCallback += handleUpdated;
 
             return p;
         }
@@ -180,7 +182,7 @@ namespace Cyvaza.Core.Cache
         /// Maps removal reasons to change types. CacheSpecificEviction publishes nothing, and an
         /// unlisted reason throws.
         /// </summary>
-        private void handleUpdated(CacheEntryUpdateArguments arguments)
+        private void handleUpdated(CacheEntryRemovedArguments arguments)
         {
             CacheChangeType changeType = CacheChangeType.None;
 
@@ -206,9 +208,8 @@ namespace Cyvaza.Core.Cache
 
             if (changeType == CacheChangeType.None) return;
 
-            var cacheKey = arguments.Key;
-
-            var ci = _memoryCache.GetCacheItem(cacheKey);
+            // The entry is already gone from the cache; the arguments carry it.
+            var ci = arguments.CacheItem;
 
             var kvp = (KeyValuePair<TKey, TValue>) ci.Value;
 

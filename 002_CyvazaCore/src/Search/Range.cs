@@ -60,12 +60,19 @@ namespace Cyvaza.Core.Search {
                 return true;
             }
 
-            // GetHashCode is not overridden to match.
             if (this.LowerBound.Equals(other.LowerBound) && this.UpperBound.Equals(other.UpperBound) && this.IsInclusive == other.IsInclusive) {
                 return true;
             }
 
             return false;
+        }
+
+        public override bool Equals(object obj) {
+            return this.Equals(obj as Range<T>);
+        }
+
+        public override int GetHashCode() {
+            return this.LowerBound.GetHashCode() ^ (this.UpperBound.GetHashCode() * 397) ^ this.IsInclusive.GetHashCode();
         }
 
         public bool IsInclusive { get; private set; }

@@ -93,19 +93,25 @@ namespace Cyvaza.Core.Tasks
             // the action simply starts now.
             if (managedTask == null) return Run(actionWithCallback, token);
 
-            // The callback closes over this variable, so it must be assigned before the
-            // continuation body can report progress through it.
+            // The callback closes over this variable. The continuation body first takes the lock
+            // that is held until the continuation is assigned and registered, so even a first
+            // progress report finds it.
             Task continuation = null;
+            var registering = new object();
+            ITask ntaskRef;
 
             var callback = new Action<TaskProgressDetails>(
                 d => updateProgress(continuation, d));
 
-            // The token is stored for Wait only; it is not passed to ContinueWith, so it never
-            // cancels the continuation itself.
-            continuation = managedTask.ContinueWith(t => actionWithCallback(callback), continuationOptions);
+            lock (registering)
+            {
+                // The token is stored for Wait only; it is not passed to ContinueWith, so it never
+                // cancels the continuation itself.
+                continuation = managedTask.ContinueWith(t => { lock (registering) { } actionWithCallback(callback); }, continuationOptions);
 
-            var start = DateTimeOffset.Now;
-            var ntaskRef = addTaskInternal(continuation, token ?? default(CancellationToken), start);
+                var start = DateTimeOffset.Now;
+                ntaskRef = addTaskInternal(continuation, token ?? default(CancellationToken), start);
+            }
 
             return ntaskRef;
         }

@@ -30,7 +30,7 @@ namespace Cyvaza.Tests.Core
             Assert.Equal(-1, cache.GetValueOrDefault(key, -1));
             cache.Dispose();
 
-            Assert.Equal(new[] { "Added " + key + "=7", "Accessed " + key + "=7", "Accessed " + key + "=-1", "completed" }, recorder.Changes);
+            Assert.Equal(new[] { "Added " + key + "=7", "Accessed " + key + "=7", "Removed " + key + "=7", "Accessed " + key + "=-1", "completed" }, recorder.Changes);
         }
 
         [Fact]

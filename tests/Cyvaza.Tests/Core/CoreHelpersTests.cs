@@ -210,6 +210,8 @@ namespace Cyvaza.Tests.Core
             Assert.True(open.Contains(3));
             Assert.False(closed.Equals(open));
             Assert.True(closed.Equals(new Range<int>(1, 5)));
+            Assert.True(closed.Equals((object)new Range<int>(1, 5)));
+            Assert.Equal(2, new HashSet<Range<int>> { closed, new Range<int>(1, 5), open }.Count);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Cyvaza.Core.Storage;
 using Cyvaza.Core.Tasks;
 using Xunit;
@@ -80,6 +81,36 @@ namespace Cyvaza.Tests.Core
             Assert.Equal(TaskProgressState.CompletedSuccessfully, manager.DetailsFor(task).State);
             Assert.False(manager.IsAnyTaskRunning);
             Assert.Null(new NullTaskManager().Run(() => { }).ManagedTask);
+        }
+
+        [Fact]
+        public void DefaultTaskManager_RunAfterFinishedTask_ReportsProgress()
+        {
+            var manager = new DefaultTaskManager();
+            var firstReports = new Reports();
+            ITask first;
+            Task antecedent;
+            using (manager.Subscribe(firstReports))
+            {
+                first = manager.Run(() => { });
+                antecedent = first.ManagedTask;
+                Assert.True(firstReports.Finished.Wait(5000));
+            }
+
+            // On a finished task the continuation starts at once, so its first report could come
+            // before the continuation was registered: the race gets many chances.
+            for (var i = 0; i < 2000; i++)
+            {
+                var reports = new Reports();
+                using (manager.Subscribe(reports))
+                {
+                    var next = manager.RunAfter(first, report => report(new TaskProgressDetails(TaskProgressState.Running, 10, 0.5)));
+                    next.Wait();
+                    Assert.True(reports.Finished.Wait(5000));
+                    Assert.Equal(new[] { "registered", "Running 0.5", "CompletedSuccessfully 0.5" }, reports.Seen);
+                }
+            }
+            GC.KeepAlive(antecedent);
         }
 
         [Fact]

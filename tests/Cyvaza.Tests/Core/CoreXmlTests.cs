@@ -10,6 +10,11 @@ namespace Cyvaza.Tests.Core
 {
     public class CoreXmlTests
     {
+        public class GlobalStringHolder
+        {
+            public GlobalString Label { get; set; }
+        }
+
         private static T RoundTrip<T>(T value, string expectedFragment)
         {
             var serializer = new XmlSerializer(typeof(T));
@@ -39,6 +44,7 @@ namespace Cyvaza.Tests.Core
             var read = RoundTrip(greeting, "<Value xml:lang=\"fr-FR\">Bonjour</Value>");
             Assert.True(read.Equals(greeting));
             Assert.Equal("Bonjour", read[new CultureInfo("fr-FR")]);
+            Assert.True(RoundTrip(new GlobalStringHolder { Label = greeting }, "Bonjour</").Label.Equals(greeting));
 
             Assert.True(GlobalStringComparer.IgnoreCase.Equals(GlobalString.FromTranslations("en-US", "hello"), GlobalString.FromTranslations("en-US", "HELLO")));
             Assert.False(GlobalStringComparer.Default.Equals(GlobalString.FromTranslations("en-US", "hello"), GlobalString.FromTranslations("en-US", "HELLO")));
