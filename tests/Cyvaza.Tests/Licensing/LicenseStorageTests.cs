@@ -28,7 +28,7 @@ namespace Cyvaza.Tests.Licensing
         }
 
         [Fact]
-        public void StreamStorageKeepsOnlyTheLastSave()
+        public void StreamStorageKeepsOnlyTheLastSaveAndRemoves()
         {
             var storage = new StreamLicenseStorage();
             using (var first = new License(LicenseText, GenesisKey))
@@ -37,6 +37,8 @@ namespace Cyvaza.Tests.Licensing
                 storage.Save(second);
 
             Assert.Equal(LicenseText + "AB", storage.Load().LicenseText);
+            Assert.True(storage.Remove());
+            Assert.Null(storage.Load());
         }
 
         [Fact]

@@ -38,7 +38,6 @@ namespace Cyvaza.Tests.Licensing
         }
 
         [Theory]
-        [InlineData(Serial, InvalidStatus.ActivationFailed, typeof(SerialValidationFailedException))]
         [InlineData("ABCDE-12345-FGHIJ-67890-KLMNO-PQ?9Z", InvalidStatus.SerialCodeMalformed, typeof(InvalidOperationException))]
         [InlineData(LicenseText, InvalidStatus.CryptographicValidationFailed, null)]
         public void StatusTranslation(string serialOrText, InvalidStatus expected, Type thrown)

@@ -18,8 +18,8 @@ namespace Cyvaza.Tests.Licensing
                 Assert.Null(await license.GetActivationsTotalAsync());
                 Assert.Null(await license.GetPrioritySupportExpirationDateAsync());
                 Assert.Null(await license.GetIsSubscriptionAutoRenewAsync());
-                await Assert.ThrowsAsync<InvalidOperationException>(() => license.IsSerialValidForCustomerAsync("12345"));
-                Assert.Throws<InvalidOperationException>(() => license.LicenseWebActivationsUrl);
+                AssertRefusedByVerifyCaller(await Record.ExceptionAsync(() => license.IsSerialValidForCustomerAsync("12345")));
+                AssertRefusedByVerifyCaller(Record.Exception(() => license.LicenseWebActivationsUrl));
             }
         }
 

@@ -26,19 +26,21 @@ namespace Cyvaza.Tests.Licensing
         {
             bool? answer = null;
             string label = null;
+            var images = false;
             OnUiThread(() =>
             {
                 using (var dialog = (Form)LicensingInternals.New("AntiDebugging.LicenseDialog"))
                 {
                     dialog.GetType().GetProperty("LicenseKey").SetValue(dialog, "Genesis");
                     var timer = new System.Windows.Forms.Timer { Interval = 300 };
-                    timer.Tick += (s, e) => { timer.Stop(); label = dialog.Controls["label1"].Text; ((Button)dialog.Controls[button]).PerformClick(); };
+                    timer.Tick += (s, e) => { timer.Stop(); label = dialog.Controls["label1"].Text; images = ((Button)dialog.Controls["btnYes"]).Image != null && ((Button)dialog.Controls["btnNo"]).Image != null; ((Button)dialog.Controls[button]).PerformClick(); };
                     dialog.Shown += (s, e) => timer.Start();
                     answer = (bool)LicensingInternals.Call(dialog, "ConfirmDialog", (IWin32Window)null);
                 }
             });
             Assert.Equal(expected, answer);
             Assert.Equal("Genesis souscription?", label);
+            Assert.True(images);
         }
 
         [Theory]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Cyvaza.Licensing;
 using Xunit;
@@ -34,8 +35,8 @@ namespace Cyvaza.Tests.Licensing
             using (var license = new License(Serial, GenesisKey))
             {
                 var pricing = new LicenseWebPricingService(license);
-                await Assert.ThrowsAsync<InvalidOperationException>(() => pricing.PriceNewAsync(LicenseTypes.Online, LicensedProducts.Genesis, new FeatureSet(), userCount: 2));
-                await Assert.ThrowsAsync<InvalidOperationException>(() => pricing.YearlySubscriptionPriceAsync(LicensedProducts.Genesis, new FeatureSet(), DateTime.Today));
+                AssertRefusedByVerifyCaller(await Record.ExceptionAsync(() => pricing.PriceNewAsync(LicenseTypes.Online, LicensedProducts.Genesis, new FeatureSet(), userCount: 2)));
+                AssertRefusedByVerifyCaller(await Record.ExceptionAsync(() => pricing.YearlySubscriptionPriceAsync(LicensedProducts.Genesis, new FeatureSet(), DateTime.Today)));
             }
         }
 
@@ -103,6 +104,16 @@ namespace Cyvaza.Tests.Licensing
             var card = new BankCard { CardNumber = number };
             Assert.Equal(type, card.Type);
             Assert.Equal(number.Replace(" ", "").Replace("-", ""), card.CardNumber);
+        }
+
+        [Fact]
+        public void ThumbnailIsTheEmbeddedImageOfTheCardType()
+        {
+            var visa = new MemoryStream();
+            using (var stream = typeof(BankCard).Assembly.GetManifestResourceStream("Cyvaza.Licensing.BankCardImages.Visa.png"))
+                stream.CopyTo(visa);
+            Assert.Equal(visa.ToArray(), new BankCard { CardNumber = "4111111111111111" }.Thumbnail);
+            Assert.Null(new BankCard { CardNumber = "502000000005" }.Thumbnail);
         }
 
         [Theory]

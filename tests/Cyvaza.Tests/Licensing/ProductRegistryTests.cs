@@ -38,6 +38,9 @@ namespace Cyvaza.Tests.Licensing
         {
             Assert.Equal(LicensedProducts.FoodProcessor, ProductRegistry.GetProductFromName(" genesisfoodprocessor "));
             Assert.Null(ProductRegistry.GetProductFromName("NoSuchProduct"));
+            Assert.Equal(LicensedProducts.Genesis, ProductRegistry.GetProductFromProjectFile(@"C:\src\GenesisDietetics\GenesisDietetics.ProductKeys.csproj"));
+            Assert.Equal(LicensedProducts.FoodProcessor, ProductRegistry.GetProductFromProjectFile("/src/GENESISFOODPROCESSOR.productkeys.CSPROJ"));
+            Assert.Throws<ArgumentException>(() => ProductRegistry.GetProductFromProjectFile(@"C:\src\Other.csproj"));
             Assert.Equal(@"GenesisDietetics\settings\DemoServerSettings.cs",
                 ProductRegistry.GetServerSettingsFileForProduct(LicensedProducts.Genesis, LicenseProfiles.Demo, new Version(10, 0)));
             Assert.Equal(new Version(11, ushort.MaxValue, 0, 0), ProductRegistry.GetHighestMajorVersionForProduct(LicensedProducts.Genesis));

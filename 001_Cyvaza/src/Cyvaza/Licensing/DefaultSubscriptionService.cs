@@ -26,8 +26,9 @@ namespace Cyvaza.Licensing
         }
 
         /// <summary>
-        /// Prices the renewal, charges it through the payment processor (none: no charge) and has
-        /// the portal renew the licence; the renewed licence text is loaded into the licence.
+        /// Prices the renewal, charges it through the payment processor if one is given and has
+        /// the portal renew the licence; with none, no charge is sent and the portal decides. The
+        /// renewed licence text is loaded into the licence.
         /// </summary>
         public async Task<LicenseOrder> RenewAsync(ILicense license, IPaymentProcessor paymentProcessor = null, CancellationToken? cancellation = null)
         {
@@ -36,7 +37,7 @@ namespace Cyvaza.Licensing
 
             var token = cancellation ?? CancellationToken.None;
             var order = await new LicenseWebPricingService(credentialSource).CreateRenewalOrderAsync(license, null, token).ConfigureAwait(false);
-            var charge = (paymentProcessor ?? NullPaymentProcessor.Instance).Charge(order);
+            var charge = paymentProcessor?.Charge(order);
             var response = await new LicenseWebClient(credentialSource).RenewSubscriptionAsync(license, charge, token).ConfigureAwait(false);
 
             if (response?.Order == null)

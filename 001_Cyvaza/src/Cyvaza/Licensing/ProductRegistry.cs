@@ -341,9 +341,9 @@ namespace Cyvaza.Licensing
         {
             if (string.IsNullOrWhiteSpace(projectFilePath)) { throw new ArgumentException("Value cannot be null or whitespace.", nameof(projectFilePath)); }
 
-            // GetFileName drops the directory part. A path ending in a separator gives an empty
-            // name, which is rejected below.
-            var projectFileOnly = Path.GetFileName(projectFilePath);
+            // GetFileName drops the directory part; a backslash is a Windows separator on any
+            // platform. A path ending in a separator gives an empty name, which is rejected below.
+            var projectFileOnly = Path.GetFileName(projectFilePath.Replace('\\', '/'));
             if (string.IsNullOrEmpty(projectFileOnly))
             {
                 throw new InvalidOperationException($"Could not parse {projectFilePath} as a file.");
@@ -352,8 +352,9 @@ namespace Cyvaza.Licensing
             // lower it to make a case-insensitive comparison later
             projectFileOnly = projectFileOnly.ToLowerInvariant();
 
-            // SingleOrDefault throws InvalidOperationException if more than one entry matches.
-            var pair = _productLookup.SingleOrDefault(kvp => string.Equals(kvp.Value.ProjectFile, projectFileOnly, StringComparison.OrdinalIgnoreCase));
+            // The stored paths use Windows separators. The Normal and Demo entries of a product
+            // share one project file, so the first match gives the product.
+            var pair = _productLookup.FirstOrDefault(kvp => string.Equals(Path.GetFileName(kvp.Value.ProjectFile.Replace('\\', '/')), projectFileOnly, StringComparison.OrdinalIgnoreCase));
             // A miss gives the default pair, whose value is null. A real entry can never equal it,
             // because ProductInfo rejects null arguments.
             if (default(KeyValuePair<ProductLookupKey, ProductInfo>).Equals(pair))

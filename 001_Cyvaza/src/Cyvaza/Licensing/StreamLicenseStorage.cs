@@ -30,7 +30,9 @@ namespace Cyvaza.Licensing {
         protected override string StorageTypeName => "Stream Storage";
 
         protected override byte[] LoadBytes() {
-            return StoredData;
+            // An empty stream holds no licence: null tells Load that nothing is stored.
+            var data = StoredData;
+            return data.Length == 0 ? null : data;
         }
 
         protected override void StoreBytes(byte[] data) {
