@@ -57,7 +57,8 @@ namespace OdinHost
     {
       get { return DeploymentInfoHelper.RetrieveLinkerTimestamp(Assembly.GetExecutingAssembly().Location); }
     }
-    public Version ProductVersion { get { return Assembly.GetExecutingAssembly().GetName().Version; } }
+    // A version the product's key ranges hold, as the licence check looks the key up by it.
+    public Version ProductVersion { get { return ProductRegistry.GetHighestMajorVersionForProduct(Product); } }
     public Version SchemaVersion { get { return new Version(1, 0, 0); } }
     public Version ContentVersion { get { return new Version(1, 0, 0); } }
     public DateTimeOffset DataPublishDate { get { return DateTimeOffset.Now; } }

@@ -30,9 +30,10 @@ namespace Caliburn.Micro
 
     /// <summary>
     /// Attached property that binds the model it is set to onto the element's named children:
-    /// a button named after a method calls it (enabled by Can[Name]), a content control named
-    /// after a property shows that view model's view, a text box or text block shows the property,
-    /// a Boolean property sets any other element's visibility, anything else its DataContext.
+    /// a button named after a method calls it (enabled by Can[Name]), a text box or text block
+    /// shows the property, a Boolean property sets any other element's visibility (a content
+    /// control's too), a content control named after another property shows that view model's
+    /// view, anything else gets it as DataContext.
     /// </summary>
     public static class Bind
     {
@@ -112,13 +113,13 @@ namespace Caliburn.Micro
             }
             else if (element is TextBlock)
                 element.SetBinding(TextBlock.TextProperty, binding);
-            else if (element is ContentControl && !(element is ButtonBase))
-                element.SetBinding(ModelProperty, binding);
             else if (property.PropertyType == typeof(bool))
             {
                 binding.Converter = new BooleanToVisibilityConverter();
                 element.SetBinding(UIElement.VisibilityProperty, binding);
             }
+            else if (element is ContentControl && !(element is ButtonBase))
+                element.SetBinding(ModelProperty, binding);
             else
                 element.SetBinding(FrameworkElement.DataContextProperty, binding);
         }

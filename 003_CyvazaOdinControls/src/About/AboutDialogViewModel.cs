@@ -95,7 +95,8 @@ namespace Cyvaza.Odin.Controls.About
     }
     async Task IHandle<RenewalProgressMessage>.HandleAsync(RenewalProgressMessage message, CancellationToken cancellationToken)
     {
-      // Moves one screen forward or back; stepping past the last screen closes the dialog.
+      // Moves one screen forward or back; stepping past the last screen closes the dialog, and
+      // stepping back to the first is home again.
       int offset = message.IsForward ? 1 : -1;
       int newIndex = Items.IndexOf(ActiveItem) + offset;
 
@@ -104,6 +105,12 @@ namespace Cyvaza.Odin.Controls.About
 
       if (newIndex >= 0 && newIndex < Items.Count)
         ActiveItem = Items[newIndex];
+
+      if (newIndex == 0)
+      {
+        _isHome = true;
+        NotifyOfPropertyChange(() => IsBackVisible);
+      }
     }
 
     Task IHandle<EnterLicenseInfoMessage>.HandleAsync(EnterLicenseInfoMessage message, CancellationToken cancellationToken)

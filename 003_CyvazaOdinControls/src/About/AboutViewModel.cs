@@ -62,9 +62,9 @@ namespace Cyvaza.Odin.Controls.About
 			// continuation runs even if that read throws.
 			Task.Factory.StartNew( () => setInfoFromProductDeployment( productDeploymentInfo ) ).ContinueWith( async t =>
 				{
-					// The stored license replaces the injected one. Later actions, such as opening
-					// the activations page or refreshing, use this instance.
-					_license = _storage.Load( );
+					// The stored license, if there is one, replaces the injected one. Later actions,
+					// such as opening the activations page or refreshing, use this instance.
+					_license = _storage.Load( ) ?? _license;
 					// Loading ends before validity is known, so IsActivated can still be false
 					// here for a license that turns out to be valid.
 					IsLicenseLoaded = true;

@@ -66,6 +66,28 @@ namespace Cyvaza.Tests.Odin
             }
         }
 
+        [Fact]
+        public void AboutScreenWithAnEmptyStoreKeepsTheLicenceHandedIn()
+        {
+            var storage = new HeldStorage(); // nothing stored, as after Deactivate
+            using (var ui = Odin.Ui())
+            using (var license = new License(LicenseText, GenesisKey))
+            {
+                var about = new AboutViewModel(new EventAggregator(), license, storage, new TestDeployment());
+                var loaded = false;
+                about.PropertyChanged += (sender, e) => loaded |= e.PropertyName == string.Empty;
+                storage.Released.Set();
+                ui.PumpUntil(() => loaded);
+                Assert.True(about.IsLicenseLoaded);
+                Assert.False(about.IsActivated);
+                Assert.Equal(LicenseText, about.LicenseText);
+
+                Assert.NotNull(about.RefreshActivations()); // works on the licence handed in
+                ui.PumpUntil(() => !about.IsRefreshing);
+                Assert.Equal("1 computer", about.ActivationCountDescription);
+            }
+        }
+
         [Theory]
         [InlineData(2024, 1, -8)]
         [InlineData(2024, 7, -7)]

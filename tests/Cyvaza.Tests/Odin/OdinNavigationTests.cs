@@ -69,6 +69,7 @@ namespace Cyvaza.Tests.Odin
                 renew.Previous();
                 ui.Pump();
                 Assert.Same(about, dialog.ActiveItem);
+                Assert.False(dialog.IsBackVisible);
                 about.NavigateToRenewal();
                 renew.Next();
                 ui.Pump();
