@@ -28,7 +28,7 @@ namespace Cyvaza.Odin.Controls
             // Any other type throws, so a binding to a non-Boolean source fails loudly instead of
             // quietly falling back to Default.
             if (propertyType != typeof(bool?) && propertyType != typeof(bool))
-                throw new ArgumentException("Type {0} not supported; only Boolean and Nullable<Boolean>.".ToFormat(targetType));
+                throw new ArgumentException("Type {0} not supported; only Boolean and Nullable<Boolean>.".ToFormat(propertyType));
 
             // A boxed bool? that has a value boxes as a plain bool, so this cast works for both
             // accepted types and Value is always present here.

@@ -84,7 +84,7 @@ namespace Cyvaza.Odin.Controls.About
       bool success = SetWindowText(thisControl._dialogWindow, title);
       if(!success)
       {
-        var error = new Win32Exception();
+        throw new Win32Exception();
       }
     }
   }

@@ -293,7 +293,7 @@ namespace Cyvaza.Odin.Controls.About
             BlockCollection blocks = doc.Blocks;
 
             // Removing the engagement policy paragraph block...
-            if (blocks.Any(b => b.Name == ManualRenewalParagraphKey || b.Name == AutoRenewalParagraphKey))
+            if (blocks.Any(b => b.Name == ManualRenewalParagraphKey || b.Name == AutoRenewalParagraphKey || b.Name == PermanentParagraphKey))
             {
                 // This removes the last block rather than the named one. It relies on the
                 // engagement paragraph being last, because it is always appended with Add.
