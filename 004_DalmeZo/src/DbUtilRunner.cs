@@ -20,8 +20,7 @@ namespace DalmeZo
       {
          IActionExecContext context
             = new DictionaryActionExecContext(session.CustomActionData, session.Log);
-         doBackup(context);
-         return ActionResult.Success;
+         return doBackup(context);
       }
 
       /// <summary>
@@ -40,8 +39,7 @@ namespace DalmeZo
 
          IActionExecContext context
             = new DictionaryActionExecContext(session.CustomActionData, session.Log);
-         doUpdate(context);
-         return ActionResult.Success;
+         return doUpdate(context);
       }
 
       /// <summary>
@@ -53,11 +51,10 @@ namespace DalmeZo
       {
          IActionExecContext context
             = new DictionaryActionExecContext(session.CustomActionData, session.Log);
-         doAttach(context);
-         return ActionResult.Success;
+         return doAttach(context);
       }
 
-      private static void doBackup(IActionExecContext context)
+      private static ActionResult doBackup(IActionExecContext context)
       {
          var dbutil = context["DBUTIL_EXEC"];
          var dbBackupFile = context["DBBACKUPFILE"];
@@ -91,9 +88,10 @@ namespace DalmeZo
          }
 
          context.Log("dbutil /backup exited with code: {0}", exitCode);
+         return exitCode == 0 ? ActionResult.Success : ActionResult.Failure;
       }
 
-      private static void doUpdate(IActionExecContext context)
+      private static ActionResult doUpdate(IActionExecContext context)
       {
          // Settings from installer
          var dbutil = context["DBUTIL_EXEC"];
@@ -130,9 +128,10 @@ namespace DalmeZo
          }
 
          context.Log("dbutil /updateStructure exited with code: {0}", exitCode);
+         return exitCode == 0 ? ActionResult.Success : ActionResult.Failure;
       }
 
-      private static void doAttach(IActionExecContext context)
+      private static ActionResult doAttach(IActionExecContext context)
       {
          // Settings from installer
          var dbutil = context["DBUTIL_EXEC"];
@@ -157,6 +156,7 @@ namespace DalmeZo
          }
 
          context.Log("dbutil /attach exited with code: {0}", exitCode);
+         return exitCode == 0 ? ActionResult.Success : ActionResult.Failure;
       }
 
       private static string quoteArgument(string value)

@@ -37,7 +37,7 @@ namespace DalmeZo
                 var dependencyKeys = new List<string>();
 
                 int is64BitInstaller;
-                if (!int.TryParse(session["IS_X64"] ?? "0", out is64BitInstaller))
+                if (!int.TryParse(string.IsNullOrEmpty(session["IS_X64"]) ? "0" : session["IS_X64"], out is64BitInstaller))
                 {
                     session.Log("Cannot determine value of {0} property", "IS_X64");
                     return ActionResult.Failure;
@@ -256,7 +256,7 @@ namespace DalmeZo
             var key = "SQLNCLI";
 
             int is2012;
-            if (!int.TryParse(session["IS_SERVER_LOCALDB"] ?? "0", out is2012))
+            if (!int.TryParse(string.IsNullOrEmpty(session["IS_SERVER_LOCALDB"]) ? "0" : session["IS_SERVER_LOCALDB"], out is2012))
             {
                 session.Log(
                     "ERROR: Cannot determine value of {0} property. Failed to add Sql native client key",
@@ -402,10 +402,21 @@ namespace DalmeZo
                                                       message);
 
                 var wait = new ManualResetEventSlim(false);
+                var failed = false;
 
                 client.DownloadFileCompleted += (sender, args) =>
                     {
-                        log(string.Format("Download of {0} complete; continuing dependency install.", dependency.Uri));
+                        if (args.Error != null || args.Cancelled)
+                        {
+                            failed = true;
+                            log(string.Format("Download of {0} failed! {1}", dependency.Uri,
+                                              args.Error != null ? args.Error.Message : "The download was cancelled."));
+                        }
+                        else
+                        {
+                            log(string.Format("Download of {0} complete; continuing dependency install.", dependency.Uri));
+                        }
+
                         wait.Set();
                     };
 
@@ -445,6 +456,12 @@ namespace DalmeZo
                 while (!wait.Wait(2 * 1000) && client.IsBusy)
                 {
                     log("Waiting for download...");
+                }
+
+                if (failed)
+                {
+                    File.Delete(localFilePath);
+                    return;
                 }
 
                 if (dependency.IsHashPresent)

@@ -10,12 +10,13 @@ namespace DalmeZo
         {
             // Only a running service is stopped; Stop asks the service to stop and does not wait
             // for it to reach Stopped.
-            var svc = new ServiceController("SQLWriter");
-
-            var status = svc.Status;
-            if (status == ServiceControllerStatus.Running)
+            using (var svc = new ServiceController("SQLWriter"))
             {
-                svc.Stop();
+                var status = svc.Status;
+                if (status == ServiceControllerStatus.Running)
+                {
+                    svc.Stop();
+                }
             }
 
             return ActionResult.Success;

@@ -32,6 +32,20 @@ namespace Cyvaza.Tests.Installer
         }
 
         [Theory]
+        [InlineData("Backup")]
+        [InlineData("Update")]
+        [InlineData("Attach")]
+        public void DbUtilFailureFailsTheAction(string action)
+        {
+            var session = Deferred("DBUTIL_EXEC=/bin/false;DATABASENAME=Odin");
+            var run = (Func<Session, ActionResult>) Delegate.CreateDelegate(typeof(Func<Session, ActionResult>),
+                typeof(DbUtilRunner).GetMethod(action));
+
+            Assert.Equal(ActionResult.Failure, run(session));
+            Assert.Contains(session.LogLines, l => l.EndsWith("exited with code: 1"));
+        }
+
+        [Theory]
         [InlineData(@"C:\Backups\", @"/backup ""C:\Backups\\""")]
         [InlineData(@"C:\My ""old"" db.bak", @"/backup ""C:\My \""old\"" db.bak""")]
         [InlineData(@"a\\""b", @"/backup ""a\\\\\""b""")]

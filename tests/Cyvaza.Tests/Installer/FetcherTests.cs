@@ -83,6 +83,18 @@ namespace Cyvaza.Tests.Installer
             Assert.Contains(session.LogLines, l => l.Contains("skipping download"));
         }
 
+        [Fact]
+        public void FailedDownloadIsNotKept()
+        {
+            var target = TempDirectory();
+            var session = serverSession(target, "SMO_X86_URL=http://127.0.0.1:1/smo.msi", "SMO_X86_EXEC=smo.msi");
+
+            Fetcher.FetchDependencies(session);
+
+            Assert.False(File.Exists(Path.Combine(target, "smo.msi")));
+            Assert.Contains(session.LogLines, l => l.StartsWith("Download of http://127.0.0.1:1/smo.msi failed!"));
+        }
+
         [Theory]
         [InlineData(typeof(ArgumentException), "SMO_X86_URL=http://127.0.0.1:1/smo.msi", "SMO_X86_HASH=abc")]
         [InlineData(typeof(InvalidOperationException), "IS_SERVER_SQL2008=0")]
@@ -99,6 +111,19 @@ namespace Cyvaza.Tests.Installer
         public void NonNumericIsX64FailsTheAction()
         {
             Assert.Equal(ActionResult.Failure, Fetcher.FetchDependencies(Immediate("IS_X64=yes")));
+        }
+
+        [Fact]
+        public void UnsetIsX64AndLocalDbMean32BitAndSqlNativeClient10()
+        {
+            var target = TempDirectory();
+            var session = Immediate("CyvazaPrerequisites=" + target, "SQLNCLI10_X86_EXEC=sqlncli.msi");
+            session.Features.Add("Server", InstallState.Absent);
+            session.Features.Add("Client", InstallState.Absent);
+            session.Database.AddBinary("SQLNCLI10_X86", new byte[] { 1, 2, 3 });
+
+            Assert.Equal(ActionResult.Success, Fetcher.FetchDependencies(session));
+            Assert.True(File.Exists(Path.Combine(target, "sqlncli.msi")));
         }
     }
 }
