@@ -58,11 +58,12 @@ namespace AntiDebugging
 
         public override void Write(byte[] buffer, int offset, int count)
         {
+            var inverted = new byte[count];
             for (int i = 0; i < count; i++)
             {
-                buffer[offset + i] = (byte)~buffer[offset + i];
+                inverted[i] = (byte)~buffer[offset + i];
             }
-            innerStream.Write(buffer, offset, count);
+            innerStream.Write(inverted, 0, count);
         }
     }
 }

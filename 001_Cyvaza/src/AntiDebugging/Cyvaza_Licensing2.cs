@@ -83,9 +83,9 @@ namespace AntiDebugging
 
             try
             {
-                userNamePointer = Marshal.AllocCoTaskMem(CRED_MAX_CREDENTIAL_BLOB_SIZE);
-                passwordPointer = Marshal.AllocCoTaskMem(CRED_MAX_CREDENTIAL_BLOB_SIZE);
-                domainPointer = Marshal.AllocCoTaskMem(CRED_MAX_CREDENTIAL_BLOB_SIZE);
+                userNamePointer = Marshal.AllocCoTaskMem(CRED_MAX_CREDENTIAL_BLOB_SIZE * sizeof(char));
+                passwordPointer = Marshal.AllocCoTaskMem(CRED_MAX_CREDENTIAL_BLOB_SIZE * sizeof(char));
+                domainPointer = Marshal.AllocCoTaskMem(CRED_MAX_CREDENTIAL_BLOB_SIZE * sizeof(char));
 
                 // The buffers are allocated before this check, so the finally block always has
                 // pointers to release, including on the early null return.
@@ -118,6 +118,8 @@ namespace AntiDebugging
                     // turning into -1.
                     var userNameString = new string(userName, 0, Math.Max(0, userNameLength - 1));
                     var passwordString = new SecureString(password, Math.Max(0, passwordLength - 1));
+                    // The unpacked password is in clear too, so it is zeroed before the buffer is freed.
+                    Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory((byte*)password, CRED_MAX_CREDENTIAL_BLOB_SIZE * sizeof(char));
                     var domainString = new string(domain, 0, Math.Max(0, domainLength - 1));
                     // An empty domain falls back to the target name as the credential's domain.
                     credential = new NetworkCredential(userNameString, passwordString,
@@ -238,6 +240,10 @@ namespace AntiDebugging
             var result = CredWrite(ref credentials, 0);
             // Captured before the result check, so no later call can change the error code.
             var lastError = Marshal.GetLastWin32Error();
+            // The native copies are released on both outcomes; the password copy is zeroed first.
+            Marshal.FreeCoTaskMem(credentials.TargetName);
+            Marshal.FreeCoTaskMem(credentials.UserName);
+            Marshal.ZeroFreeCoTaskMemUnicode(credentials.CredentialBlob);
 
             if (result)
             {

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 
 namespace AntiDebugging {
@@ -32,8 +33,14 @@ namespace AntiDebugging {
                             logger.Warn("Could not validate certificate: {0}. ssl errors: {1}", subject, sslPolicyErrors);
                         }
 
+                        // The vendor's certificate is let past a host-name mismatch only on the
+                        // licensing hosts this program is set to reach, never on other hosts.
+                        var config = Cyvaza.Licensing.Config.LicensingConfig.Current();
+                        var host = (sender as WebRequest)?.RequestUri.Host;
                         bool ok = sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch &&
-                            (null != subject && (subject == "CN=*.licensing-vendor.example" || subject.StartsWith("CN=Example Vendor")));
+                            (null != subject && (subject == "CN=*.licensing-vendor.example" || subject.StartsWith("CN=Example Vendor"))) &&
+                            new[] { config.LicenseServiceUrl, config.LicenseWebUrl, config.IdServerOAuth2TokenEndpoint }
+                                .Any(url => url != null && string.Equals(url.Host, host, System.StringComparison.OrdinalIgnoreCase));
                         if (!ok) {
                             if (logger.IsErrorEnabled) {
                                 logger.Error("Since certificate subject is {0}, closing connection", subject);

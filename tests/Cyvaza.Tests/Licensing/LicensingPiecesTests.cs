@@ -71,16 +71,17 @@ namespace Cyvaza.Tests.Licensing
         }
 
         [Theory]
-        [InlineData(null, SslPolicyErrors.None, true)]
-        [InlineData(VendorCertificate, SslPolicyErrors.RemoteCertificateNameMismatch, true)]
-        [InlineData(OtherCertificate, SslPolicyErrors.RemoteCertificateNameMismatch, false)]
-        [InlineData(VendorCertificate, SslPolicyErrors.RemoteCertificateChainErrors, false)]
-        public void TlsSetupAcceptsOnlyValidOrVendorCertificates(string certificate, SslPolicyErrors errors, bool accepted)
+        [InlineData(null, SslPolicyErrors.None, "https://other.example/", true)]
+        [InlineData(VendorCertificate, SslPolicyErrors.RemoteCertificateNameMismatch, "https://localhost:5380/LicenseService/", true)]
+        [InlineData(VendorCertificate, SslPolicyErrors.RemoteCertificateNameMismatch, "https://other.example/", false)]
+        [InlineData(OtherCertificate, SslPolicyErrors.RemoteCertificateNameMismatch, "https://localhost:5380/LicenseService/", false)]
+        [InlineData(VendorCertificate, SslPolicyErrors.RemoteCertificateChainErrors, "https://localhost:5380/LicenseService/", false)]
+        public void TlsSetupAcceptsOnlyValidOrVendorCertificates(string certificate, SslPolicyErrors errors, string url, bool accepted)
         {
             LicensingInternals.Static("AntiDebugging.TlsSetup", "Initialize");
             Assert.True((ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls12) != 0);
             var cert = certificate == null ? null : new X509Certificate(Convert.FromBase64String(certificate));
-            Assert.Equal(accepted, ServicePointManager.ServerCertificateValidationCallback(this, cert, null, errors));
+            Assert.Equal(accepted, ServicePointManager.ServerCertificateValidationCallback(WebRequest.Create(url), cert, null, errors));
         }
 
         [Fact]
@@ -116,8 +117,10 @@ namespace Cyvaza.Tests.Licensing
         public void ComplementStreamRoundTripsAndAShortReadLeavesTheRestOfTheBuffer()
         {
             var inner = new MemoryStream();
-            ((Stream)LicensingInternals.New("AntiDebugging.ComplementStream", inner)).Write(new byte[] { 1, 2, 3 }, 0, 3);
+            var written = new byte[] { 1, 2, 3 };
+            ((Stream)LicensingInternals.New("AntiDebugging.ComplementStream", inner)).Write(written, 0, 3);
             Assert.Equal(new byte[] { 254, 253, 252 }, inner.ToArray());
+            Assert.Equal(new byte[] { 1, 2, 3 }, written); // the caller's buffer is left as it was
 
             inner.Position = 0;
             var buffer = new byte[] { 9, 9, 9, 9, 9 };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -9,15 +10,16 @@ namespace Cyvaza.Licensing
     public static class EnumRegistry
     {
         /// <summary>
-        /// These caches are read without a lock and written only under a lock on the same
-        /// dictionary, and each inner map is fully built before it is stored.
+        /// These caches are read without a lock, which a ConcurrentDictionary allows, and written
+        /// only under a lock on the same dictionary, and each inner map is fully built before it
+        /// is stored.
         /// </summary>
-        private static readonly Dictionary<Type, Dictionary<object, string>> _valueToName =
-            new Dictionary<Type, Dictionary<object, string>>();
-        private static readonly Dictionary<Type, Dictionary<object, string>> _valueToDescription =
-            new Dictionary<Type, Dictionary<object, string>>();
-        private static readonly Dictionary<Type, Dictionary<string, object>> _nameToValue =
-            new Dictionary<Type, Dictionary<string, object>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<object, string>> _valueToName =
+            new ConcurrentDictionary<Type, Dictionary<object, string>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<object, string>> _valueToDescription =
+            new ConcurrentDictionary<Type, Dictionary<object, string>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<string, object>> _nameToValue =
+            new ConcurrentDictionary<Type, Dictionary<string, object>>();
 
         /// <summary>
         /// Get a list of all values for a given type. Sorted by value, ascending.
@@ -213,7 +215,7 @@ namespace Cyvaza.Licensing
             return GetValueToMap(t, _valueToName, value => Enum.GetName(t, value));
         }
 
-        private static Dictionary<object, string> GetValueToMap(Type t, Dictionary<Type, Dictionary<object, string>> cache, Func<object, string> nameLookup)
+        private static Dictionary<object, string> GetValueToMap(Type t, ConcurrentDictionary<Type, Dictionary<object, string>> cache, Func<object, string> nameLookup)
         {
             Dictionary<object, string> valuesToNames;
             //first try without locking
