@@ -125,9 +125,9 @@ namespace Cyvaza.Core.Collections {
                 return Enumerable.Empty<T>();
             }
             
-            // The copy of the current members uses the default comparer, not the one given to the
-            // constructor.
-            var unretainedSet = new HashSet<T>(this);
+            // The copy of the current members uses this set's comparer, so items of other equal
+            // under it are retained.
+            var unretainedSet = new HashSet<T>(this, Comparer);
             unretainedSet.ExceptWith(other);
             var removeItems = new List<T>();
             foreach (var item in unretainedSet) {
@@ -165,7 +165,7 @@ namespace Cyvaza.Core.Collections {
             var removeItems = new List<T>();
             // Only current members that are also in other are tried, so items of other that were
             // never present are not returned as failures.
-            var removeSet = new HashSet<T>(this);
+            var removeSet = new HashSet<T>(this, Comparer);
             removeSet.IntersectWith(other);
             foreach (var item in removeSet) {
                 object removedItem;
@@ -193,15 +193,17 @@ namespace Cyvaza.Core.Collections {
                 throw new ArgumentNullException("other");
             }
 
-            // Input that is not a set is copied once into a HashSet, which drops its duplicates and
-            // lets it be enumerated twice below.
-            var otherCollection = other as ISet<T> ?? new HashSet<T>(other);
+            // Input that is not a set is copied once into a HashSet with this set's comparer, which
+            // drops its duplicates and lets it be enumerated twice below.
+            var otherCollection = other as ISet<T> ?? new HashSet<T>(other, Comparer);
             if ( otherCollection.Count == 0 ) {
                 return Enumerable.Empty<T>();
             }
 
             var removeItems = new List<T>();
-            ISet<T> removeSet = EnumerableExtensions.Intersect(this, otherCollection);
+            // The members found in other, under this set's comparer.
+            ISet<T> removeSet = new HashSet<T>(this, Comparer);
+            removeSet.IntersectWith(otherCollection);
             foreach (var item in removeSet) {
                 object removedItem;
                 if ( !_internalSet.TryRemove(item, out removedItem) ) {
@@ -227,9 +229,8 @@ namespace Cyvaza.Core.Collections {
             if (other == null) {
                 throw new ArgumentNullException("other");
             }
-            // A non-set input is copied into a HashSet with the default comparer, not this set's
-            // comparer.
-            var resultSet = other as ISet<T> ?? new HashSet<T>(other);
+            // A non-set input is copied into a HashSet with this set's comparer.
+            var resultSet = other as ISet<T> ?? new HashSet<T>(other, Comparer);
             return resultSet.IsSupersetOf(_internalSet.Keys);
         }
 
@@ -279,7 +280,7 @@ namespace Cyvaza.Core.Collections {
             if (other == null) {
                 throw new ArgumentNullException("other");
             }
-            var resultSet = other as ISet<T> ?? new HashSet<T>(other);
+            var resultSet = other as ISet<T> ?? new HashSet<T>(other, Comparer);
             return resultSet.IsProperSupersetOf(_internalSet.Keys);
         }
 

@@ -62,12 +62,11 @@ namespace Cyvaza.Core.Collections
         }
 
         /// <summary>
-        /// Returns false even when c is empty, though an empty set does contain every element of an
-        /// empty collection.
+        /// True only when c is empty, as an empty set contains every element of an empty collection.
         /// </summary>
         public bool ContainsAll(System.Collections.ICollection c)
         {
-            return false;
+            return c.Count == 0;
         }
 
         public bool Add(object o)
@@ -160,12 +159,12 @@ namespace Cyvaza.Core.Collections
         }
 
         /// <summary>
-        /// Returns false for any c, including an empty one.
+        /// True only when c is empty.
         /// </summary>
         public bool ContainsAll(
                 System.Collections.Generic.ICollection<T> c)
         {
-            return false;
+            return c.Count == 0;
         }
 
         void System.Collections.Generic.ICollection<T>.Add(T item)
@@ -236,14 +235,13 @@ namespace Cyvaza.Core.Collections
         }
 
         /// <summary>
-        /// Returns false even when other is empty, although an empty set is a superset of another
-        /// empty set.
+        /// True only when other is empty, as an empty set is a superset of another empty set.
         /// </summary>
         public bool IsSupersetOf(IEnumerable<T> other)
         {
             if (other == null)
                 throw new ArgumentNullException("other");
-            return false;
+            return !other.Any();
         }
 
         public bool IsProperSupersetOf(IEnumerable<T> other)
@@ -254,14 +252,14 @@ namespace Cyvaza.Core.Collections
         }
 
         /// <summary>
-        /// Returns true even when other is empty; strictly, an empty set is not a proper subset of
-        /// another empty set.
+        /// True only when other has an element; an empty set is not a proper subset of another
+        /// empty set.
         /// </summary>
         public bool IsProperSubsetOf(IEnumerable<T> other)
         {
             if (other == null)
                 throw new ArgumentNullException("other");
-            return true;
+            return other.Any();
         }
 
         public bool Overlaps(IEnumerable<T> other)

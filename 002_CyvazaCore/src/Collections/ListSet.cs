@@ -130,9 +130,9 @@ namespace Cyvaza.Core.Collections
             else
             {
                 // The where clause is evaluated lazily per item against the growing list, so
-                // duplicates inside other are also skipped.
+                // duplicates inside other are also skipped; Contains uses the equality comparer.
                 foreach (var i in from i in other
-                                  where !this._list.Contains(i)
+                                  where !this.Contains(i)
                                   select i)
                 {
                     this._list.Add(i);
@@ -155,13 +155,13 @@ namespace Cyvaza.Core.Collections
                 // only the common items are added
                 if (IsSortable)
                 {
-                    var index = tmpVector.BinarySearch(i);
+                    var index = tmpVector.BinarySearch(i, this._comparer);
                     if (index < 0)
                     {
                         tmpVector.Insert(~index, i);
                     }
                 }
-                else if (!tmpVector.Contains(i))
+                else if (!tmpVector.Contains(i, this._equalityComparer))
                 {
                     tmpVector.Add(i);
                 }
@@ -178,9 +178,9 @@ namespace Cyvaza.Core.Collections
 			}
             foreach (var i in other)
             {
-                // List.Remove drops only the first match per item of other. Uniqueness means there
-                // is at most one match.
-                this._list.Remove(i);
+                // Remove matches with the equality comparer. Uniqueness means there is at most one
+                // match.
+                this.Remove(i);
             }
         }
 
@@ -195,7 +195,7 @@ namespace Cyvaza.Core.Collections
             {
                 if (this.Contains(i))
                 {
-                    this._list.Remove(i);
+                    this.Remove(i);
                 }
                 else
                 {
@@ -222,7 +222,7 @@ namespace Cyvaza.Core.Collections
             var tmpVector = this._list.ToList();
             foreach (var i in other)
             {
-                tmpVector.Remove(i);
+                tmpVector.RemoveAll(c => this._equalityComparer.Equals(i, c));
                 if (tmpVector.Count == 0)
                 {
                     return true;
@@ -270,7 +270,7 @@ namespace Cyvaza.Core.Collections
 			{
 				throw new ArgumentNullException("other");
 			}
-			return other.Any(i => this._list.Contains(i));
+			return other.Any(i => this.Contains(i));
         }
 
         public bool SetEquals(IEnumerable<T> other)
@@ -354,7 +354,7 @@ namespace Cyvaza.Core.Collections
             }
             else
             {
-                return System.Math.Max(-1, this._list.BinarySearch(item));
+                return System.Math.Max(-1, this._list.BinarySearch(item, this._comparer));
             }
         }
 
@@ -440,7 +440,7 @@ namespace Cyvaza.Core.Collections
         {
             // A negative result is the bitwise complement of the insertion point, so ~index keeps
             // the list sorted. A found item is left alone, which keeps it unique.
-            var index = this._list.BinarySearch(item);
+            var index = this._list.BinarySearch(item, this._comparer);
             if (index < 0)
             {
                 index = ~index;

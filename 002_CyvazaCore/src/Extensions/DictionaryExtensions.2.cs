@@ -74,9 +74,11 @@ namespace Cyvaza.Core.Extensions
 					return false;
 				}
                 
-				// This indexes right with its own comparer; if that comparer disagrees with
-				// keyEquality, this can throw KeyNotFoundException.
-				TValue rightValue = right[leftKey];
+				// Right's own comparer may disagree with keyEquality; then the key is found among
+				// right's pairs with keyEquality.
+				TValue rightValue = right.ContainsKey(leftKey)
+						? right[leftKey]
+						: right.First(p => keyEquality.Equals(p.Key, leftKey)).Value;
 				if (!valueEquality.Equals(
 						leftValue, rightValue))
 				{

@@ -153,9 +153,18 @@ namespace Cyvaza.Core.Extensions
         
         public static IList<T> QuickSort<T>(this IList<T> list, IComparer<T> comparer = null)
         {
-            // The generic list is sorted through the non-generic interface, so it must also
-            // implement IList, and the comparer must also implement IComparer.
-            return (IList<T>)QuickSort((IList)list, (IComparer)comparer);
+            if (list == null) throw new ArgumentNullException("list");
+
+            // The generic list is sorted through the non-generic interface: a list that is not an
+            // IList is sorted as a copy and written back, and a comparer that is not an IComparer
+            // is wrapped.
+            var items = list as IList ?? new List<T>(list);
+            QuickSort(items, comparer == null ? null : comparer as IComparer ?? Comparer<T>.Create(comparer.Compare));
+            for (var i = 0; !ReferenceEquals(items, list) && i < items.Count; i++)
+            {
+                list[i] = (T)items[i];
+            }
+            return list;
         }
 
         public static void Sort<T>(this IList<T> list, IComparer<T> comparer = null)

@@ -179,9 +179,11 @@ namespace Cyvaza.Core.Extensions
       var isGenericSeq = type.IsGenericType;
       if (!isGenericSeq) return false;
 
-      // A generic type that is enumerable only through non-generic IEnumerable gives null here,
-      // and the next line then throws NullReferenceException.
-      var enumerableType = type.GetInterface("IEnumerable`1");
+      // GetInterface leaves out the type itself, so IEnumerable<T> passed directly is taken as it
+      // is. A generic type that is enumerable only through non-generic IEnumerable gives null.
+      var enumerableType = type.IsInterface && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
+        ? type : type.GetInterface("IEnumerable`1");
+      if (enumerableType == null) return false;
       var genericArgs = enumerableType.GetGenericArguments();
       var elementType = genericArgs[0];
       var result = IsA(elementType, target);
@@ -308,7 +310,8 @@ namespace Cyvaza.Core.Extensions
             : ctorParams[i].ParameterType);
       }
 
-      var ctorExpr = Expression.New(ctor, paramExprs);
+      // A value type is boxed, as the delegate returns object.
+      var ctorExpr = Expression.Convert(Expression.New(ctor, paramExprs), typeof(object));
       var lambda = Expression.Lambda<Func<object[], object>>(ctorExpr, applied);
 
       return lambda.Compile();

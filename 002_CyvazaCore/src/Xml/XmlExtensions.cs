@@ -11,8 +11,8 @@ namespace Cyvaza.Core.Xml {
 		private const String XmlNamespace = "http://ns.cyvaza.com/2013/exlx";
 
 		/// <summary>
-		/// Throws unless the reader's current name and namespace match exactly. The reader is not
-		/// moved.
+		/// Throws unless the reader's current local name and namespace match exactly. The reader is
+		/// not moved.
 		/// </summary>
 		public static void CheckState(this XmlReader reader, String expectedName, String expectedNamespace, Type type) {
 			if (reader == null) {
@@ -25,7 +25,7 @@ namespace Cyvaza.Core.Xml {
 				throw new ArgumentNullException("type");
 			}
 
-			if (reader.Name == expectedName && reader.NamespaceURI == expectedNamespace) {
+			if (reader.LocalName == expectedName && reader.NamespaceURI == expectedNamespace) {
 				return;
 			}
 			else {

@@ -229,7 +229,7 @@ namespace Cyvaza.Core.Xml
 
         public bool ContainsListCollection
         {
-            get { return true; }
+            get { return false; }
         }
 
         #endregion

@@ -89,6 +89,51 @@ namespace Cyvaza.Tests.Core
         }
 
         [Fact]
+        public void ConcurrentSet_WithAComparer_MatchesItemsEqualUnderIt()
+        {
+            Func<ConcurrentSet<string>> make = () =>
+            {
+                var set = new ConcurrentSet<string>(StringComparer.OrdinalIgnoreCase);
+                set.TryAdd("a");
+                set.TryAdd("b");
+                return set;
+            };
+
+            var intersected = make();
+            Assert.Empty(intersected.TryIntersectWith(new List<string> { "A" }));
+            Assert.Equal(new[] { "a" }, intersected);
+            var excepted = make();
+            Assert.Empty(excepted.TryExceptWith(new List<string> { "A" }));
+            Assert.Equal(new[] { "b" }, excepted);
+            var symmetric = make();
+            Assert.Empty(symmetric.TrySymmetricExceptWith(new List<string> { "A", "c", "C" }));
+            Assert.Equal(new[] { "b", "c" }, symmetric.OrderBy(s => s));
+            Assert.True(make().IsSubsetOf(new List<string> { "A", "B" }));
+            Assert.True(make().IsProperSubsetOf(new List<string> { "A", "B", "c" }));
+        }
+
+        [Fact]
+        public void ListSet_WithAnEqualityComparer_MatchesItemsEqualUnderIt()
+        {
+            var unsorted = new ListSet<Tuple<int, string>>(10, new SelectedValueEqualityComparer<Tuple<int, string>, int>(t => t.Item1));
+            unsorted.UnionWith(new[] { Tuple.Create(1, "a"), Tuple.Create(1, "b"), Tuple.Create(2, "c") });
+            Assert.Equal("a,c", string.Join(",", unsorted.Select(t => t.Item2)));
+            Assert.True(unsorted.Overlaps(new[] { Tuple.Create(2, "x") }));
+            Assert.True(unsorted.IsSubsetOf(new[] { Tuple.Create(1, "x"), Tuple.Create(2, "y") }));
+            unsorted.ExceptWith(new[] { Tuple.Create(1, "x") });
+            Assert.Equal("c", unsorted.Single().Item2);
+
+            var sorted = new ListSet<string>(10, StringComparer.OrdinalIgnoreCase);
+            sorted.UnionWith(new[] { "b", "a", "B" });
+            Assert.Equal(new[] { "a", "b" }, sorted);
+            Assert.Equal(1, sorted.IndexOf("B"));
+            sorted.SymmetricExceptWith(new[] { "A" });
+            Assert.Equal(new[] { "b" }, sorted);
+            sorted.IntersectWith(new[] { "B", "b" });
+            Assert.Single(sorted);
+        }
+
+        [Fact]
         public void XmlSerializable_SetsAndDictionaryInsideAClass_ReadBack()
         {
             var holder = new SetHolder { Map = new XmlSerializableDictionary<string, int> { { "one", 1 }, { "two", 2 } }, After = "end" };
@@ -130,6 +175,7 @@ namespace Cyvaza.Tests.Core
             map.RemoveAll(new[] { "zzz", "absent" });
             Assert.True(map.AreContentsEqualWith(new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { { "YY", 2 } }, StringComparer.OrdinalIgnoreCase));
             Assert.False(map.AreContentsEqualWith(new Dictionary<string, int> { { "yy", 3 } }));
+            Assert.True(map.AreContentsEqualWith(new Dictionary<string, int> { { "YY", 2 } }, StringComparer.OrdinalIgnoreCase));
 
             IDictionary<string, int> empty = EmptyDictionary<string, int>.Value;
             int value;

@@ -70,7 +70,9 @@ namespace Cyvaza.Tests.Core
                 typeof(ArgumentException).GetTypeHierarchy(TypeHierarchyOrdering.BaseToDerived));
             Assert.Equal(typeof(int), typeof(List<int>).GetItemType());
             Assert.True(typeof(List<string>).IsSequenceOf<object>());
+            Assert.True(typeof(IEnumerable<string>).IsSequenceOf<object>());
             Assert.Equal(new Version(1, 2), typeof(Version).CreateInstance(new object[] { 1, 2 }));
+            Assert.Equal(new TimeSpan(1, 2, 3), typeof(TimeSpan).CreateInstance(new object[] { 1, 2, 3 }));
             Assert.Throws<InvalidCastException>(() => typeof(Version).CreateInstance<IList<string>>());
         }
 

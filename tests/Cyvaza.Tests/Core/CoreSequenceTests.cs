@@ -9,6 +9,14 @@ namespace Cyvaza.Tests.Core
 {
     public class CoreSequenceTests
     {
+        private sealed class Descending : IComparer<int>
+        {
+            public int Compare(int x, int y)
+            {
+                return y.CompareTo(x);
+            }
+        }
+
         [Fact]
         public void EnumerableExtensions_SortSetsPartitionShuffleZipAndPrint()
         {
@@ -96,6 +104,13 @@ namespace Cyvaza.Tests.Core
                 ListExtensions.QuickSort(items, new DelegateComparer<int>((x, y) => y.CompareTo(x)));
                 Assert.Equal(expected, items);
             }
+
+            IList<int> generic = new List<int> { 2, 1, 3 };
+            ListExtensions.QuickSort(generic, new Descending());
+            Assert.Equal(new[] { 3, 2, 1 }, generic);
+            var array = new[] { 9, 3, 5, 1, 7 };
+            ListExtensions.QuickSort(new ArraySegment<int>(array, 1, 3));
+            Assert.Equal(new[] { 9, 1, 3, 5, 7 }, array);
         }
     }
 }
