@@ -34,12 +34,13 @@ namespace Cyvaza.Core.Storage
         {
             _container = IsolatedStorageFile.GetUserStoreForAssembly();
 
-            // Any stored file is deleted, so this instance starts empty and the old settings are
-            // gone even if Save is never called.
-            if (_container.FileExists(LocalSettings))
+            // With startFresh any stored file is deleted, so this instance starts empty and the old
+            // settings are gone even if Save is never called; otherwise the stored file is loaded.
+            if (startFresh && _container.FileExists(LocalSettings))
                 _container.DeleteFile(LocalSettings);
 
             ProtoBufModelBuilder.GenerateModel(assemblies);
+            if (!startFresh && _container.FileExists(LocalSettings)) ReadFromIsolatedStorage();
         }
 
         internal void ReadFromIsolatedStorage()

@@ -142,7 +142,9 @@ namespace Cyvaza.Core.Storage
         private static void addType(Type type)
         {
             var meta = _model.Add(type, false);
-            setCallbacks(type, meta);
+            // Callbacks already set are kept: once a serializer has been generated for the type,
+            // setting them again throws, as on a second GenerateModel.
+            if (!meta.HasCallbacks) setCallbacks(type, meta);
             addFields(meta, type);
         }
 
@@ -180,9 +182,11 @@ namespace Cyvaza.Core.Storage
             var privateProps = getDecoratedPrivateProperties(type);
             properties = properties.Concat(privateProps);
 
-            // The sorted copy is discarded, so fields keep reflection order. Their numbers
-            // therefore depend on that order and can change the wire format.
-            Array.Sort(properties.ToArray(), (x, y) => String.Compare(x.Name, y.Name, StringComparison.Ordinal));
+            // Sorted by name, so field numbers do not depend on reflection order and the wire
+            // format stays the same across runtimes and builds.
+            var sortedProperties = properties.ToArray();
+            Array.Sort(sortedProperties, (x, y) => String.Compare(x.Name, y.Name, StringComparison.Ordinal));
+            properties = sortedProperties;
 
             foreach (var prop in properties.Where(x => x.CanWrite))
             {
@@ -192,9 +196,9 @@ namespace Cyvaza.Core.Storage
                     // gap.
                     var seqNumber = 1 + meta.GetSubtypes().Count() + meta.GetFields().Count(); 
                     var valueMem = meta.AddField(seqNumber, prop.Name);
-                    // This checks Default even when _model is a separate model built by
+                    // This checks the model being built, which is a separate one under
                     // GenerateModel(Type).
-                    if (RuntimeTypeModel.Default.IsDefined(prop.PropertyType)) { continue; }
+                    if (_model.IsDefined(prop.PropertyType)) { continue; }
                     generateModelForIncludedTypes(prop.PropertyType, valueMem);
                 }
                 catch (Exception)

@@ -20,7 +20,7 @@ namespace Cyvaza.Core.Tasks
         {
             // Only references whose task has not been collected are listed; a completed but still
             // referenced task stays in the list until cleanup removes it.
-            get { return _tasks.Where(t => t.IsAlive).ToList().AsReadOnly(); }
+            get { lock (_tasks) return _tasks.Where(t => t.IsAlive).ToList().AsReadOnly(); }
         }
 
         public bool IsAnyTaskRunning
@@ -36,7 +36,7 @@ namespace Cyvaza.Core.Tasks
 
         private bool IsAnyTaskRunningInternal
         {
-            get { return _tasks.Count(t => !t.IsCompleted) > 0; }
+            get { lock (_tasks) return _tasks.Count(t => !t.IsCompleted) > 0; }
         }
 
         public TaskProgressDetails DetailsFor(ITask task)
@@ -146,7 +146,7 @@ namespace Cyvaza.Core.Tasks
 
         protected override void OnDispose(bool isDisposing)
         {
-            _tasks.Iter(t => t.Dispose());
+            lock (_tasks) _tasks.Iter(t => t.Dispose());
 
             base.OnDispose(isDisposing);
         }
@@ -238,6 +238,21 @@ namespace Cyvaza.Core.Tasks
             updateProgress(task, progress);
         }
 
+        /// <summary>
+        /// Stores the Cancelled state, keeping the last count, progress and subtask name, so a
+        /// cancelled task is finished like a failed or successful one.
+        /// </summary>
+        private void handleTaskCancelled(Task task)
+        {
+            var last = findTaskRef(task).LastDetails;
+
+            updateProgress(task, new TaskProgressDetails(
+                TaskProgressState.Cancelled,
+                last.OverallCount,
+                last.OverallProgress,
+                last.SubtaskName));
+        }
+
         private void updateProgress(Task task, TaskProgressDetails taskProgress)
         {
             var taskRef = findTaskRef(task);
@@ -269,14 +284,16 @@ namespace Cyvaza.Core.Tasks
 
         private ManagedTaskReference findTaskRef(Task task)
         {
-            return _tasks.FirstOrDefault(t => t.ManagedTask == task);
+            // The list is shared with the status handlers and progress callbacks on pool threads,
+            // so every use of it takes its lock.
+            lock (_tasks) return _tasks.FirstOrDefault(t => t.ManagedTask == task);
         }
 
         private ITask addTaskInternal(Task task, CancellationToken token, DateTimeOffset start)
         {
             var taskRef = new ManagedTaskReference(task, token, start);
             // Must be added before publishReport, which looks the reference up by task.
-            _tasks.AddLast(taskRef);
+            lock (_tasks) _tasks.AddLast(taskRef);
             
             publishReport(task);
 
@@ -288,6 +305,7 @@ namespace Cyvaza.Core.Tasks
 
             task.ContinueWith(handleTaskFailure, TaskContinuationOptions.OnlyOnFaulted | options);
             task.ContinueWith(handleTaskSuccess, TaskContinuationOptions.OnlyOnRanToCompletion | options);
+            task.ContinueWith(handleTaskCancelled, TaskContinuationOptions.OnlyOnCanceled | options);
 
             return taskRef;
         }
@@ -307,30 +325,33 @@ namespace Cyvaza.Core.Tasks
 
         private void cleanupTasks()
         {
-            if (_tasks.Count == 0) return;
-
-            var link = _tasks.First;
-            LinkedListNode<ManagedTaskReference> next;
-            do
+            lock (_tasks)
             {
-                // Next is read before the current node may be removed, so the walk survives
-                // removal.
-                next = link.Next;
-                var taskRef = link.Value;
-                var isalive = updateTask(taskRef);
+                if (_tasks.Count == 0) return;
 
-                // Running tasks stay listed.
-                if (isalive && !taskRef.IsCompleted) continue;
+                var link = _tasks.First;
+                LinkedListNode<ManagedTaskReference> next;
+                do
+                {
+                    // Next is read before the current node may be removed, so the walk survives
+                    // removal.
+                    next = link.Next;
+                    var taskRef = link.Value;
+                    var isalive = updateTask(taskRef);
 
-                // Finished tasks also stay until their success, failure or cancel details are
-                // stored, so DetailsFor still answers while the status handlers run.
-                if (!taskRef.IsFinalProgressPublished) continue;
+                    // Running tasks stay listed.
+                    if (isalive && !taskRef.IsCompleted) continue;
 
-                _tasks.Remove(link);
-                // A collected reference was already disposed in updateTask.
-                if (isalive) link.Value.Dispose();
+                    // Finished tasks also stay until their success, failure or cancel details are
+                    // stored, so DetailsFor still answers while the status handlers run.
+                    if (!taskRef.IsFinalProgressPublished) continue;
+
+                    _tasks.Remove(link);
+                    // A collected reference was already disposed in updateTask.
+                    if (isalive) link.Value.Dispose();
+                }
+                while ((link = next) != null);
             }
-            while ((link = next) != null);
 
             // Fires on every pass that finds nothing running, including repeat passes, so handlers
             // may run more than once.

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Cyvaza.Core.Storage;
 using Cyvaza.Core.Tasks;
+using ProtoBuf.Meta;
 using Xunit;
 
 namespace Cyvaza.Tests.Core
@@ -23,6 +25,9 @@ namespace Cyvaza.Tests.Core
         [OnProtoSerializing] private void beforeSave() { Serializing++; }
         [OnProtoDeserialized] private void afterLoad() { Deserialized++; }
     }
+
+    public class CoreStorageAddress { public string Street { get; set; } }
+    public class CoreStorageProfile : StorageServiceBaseClass { public CoreStorageAddress Home { get; set; } }
 
     public class CoreStorageTests
     {
@@ -62,8 +67,23 @@ namespace Cyvaza.Tests.Core
             Assert.Equal(new object[] { "n", 3, "s", null }, new object[] { loaded.Name, loaded.Count, loaded.GetSecret(), loaded.Scratch });
             Assert.Equal(serializing + 1, CoreStorageSettings.Serializing);
             Assert.Equal(deserialized + 1, CoreStorageSettings.Deserialized);
+            // A store opened without startFresh loads what was saved.
+            Assert.True(new IsolatedStorageSettings(false, new[] { typeof(CoreStorageSettings).Assembly }).Contains("key"));
             Assert.True(service.Remove("key"));
             Assert.Null(service.Get<CoreStorageSettings>("key"));
+        }
+
+        [Fact]
+        public void ProtoBufModelBuilder_GenerateModelForType_NumbersFieldsByNameAndAddsNestedTypes()
+        {
+            // Building the store over this assembly puts the nested type into the default model.
+            new IsolatedStorageSettings(true, new[] { typeof(CoreStorageSettings).Assembly });
+
+            var model = (RuntimeTypeModel)ProtoBufModelBuilder.GenerateModel(typeof(CoreStorageProfile));
+            Assert.True(model.IsDefined(typeof(CoreStorageAddress)));
+
+            model = (RuntimeTypeModel)ProtoBufModelBuilder.GenerateModel(typeof(CoreStorageSettings));
+            Assert.Equal(new[] { "Count", "Name", "Secret" }, model[typeof(CoreStorageSettings)].GetFields().OrderBy(f => f.FieldNumber).Select(f => f.Name));
         }
 
         [Fact]
@@ -111,6 +131,23 @@ namespace Cyvaza.Tests.Core
                 }
             }
             GC.KeepAlive(antecedent);
+        }
+
+        [Fact]
+        public void DefaultTaskManager_CancelledContinuation_IsReportedAndLeavesTheList()
+        {
+            var manager = new DefaultTaskManager();
+            var reports = new Reports();
+            manager.Subscribe(reports);
+            var first = manager.Run(() => { });
+            first.Wait();
+
+            // OnlyOnFaulted after a task that succeeded: the continuation ends cancelled.
+            var skipped = manager.RunAfter(first, () => { }, continuationOptions: TaskContinuationOptions.OnlyOnFaulted);
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (reports.Seen) return reports.Seen.Contains("Cancelled "); }, 5000));
+            Assert.False(manager.IsAnyTaskRunning);
+            Assert.DoesNotContain(skipped, manager.RunningTasks);
         }
 
         [Fact]
