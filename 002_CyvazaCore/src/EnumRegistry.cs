@@ -1,6 +1,7 @@
 namespace Cyvaza.Core
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Linq;
@@ -17,11 +18,11 @@ namespace Cyvaza.Core
     {
         /// <summary>
         /// Each cache is filled once per enum type under a lock on the dictionary itself; reads
-        /// before the lock are unsynchronized.
+        /// before the lock need no lock, since the caches are concurrent dictionaries.
         /// </summary>
-        private static readonly Dictionary<Type, Dictionary<object, string>> _descriptionMap = new Dictionary<Type, Dictionary<object, string>>();
-        private static readonly Dictionary<Type, Dictionary<object, string>> _nameMap = new Dictionary<Type, Dictionary<object, string>>();
-        private static readonly Dictionary<Type, Dictionary<string, object>> _valueMap = new Dictionary<Type, Dictionary<string, object>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<object, string>> _descriptionMap = new ConcurrentDictionary<Type, Dictionary<object, string>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<object, string>> _nameMap = new ConcurrentDictionary<Type, Dictionary<object, string>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<string, object>> _valueMap = new ConcurrentDictionary<Type, Dictionary<string, object>>();
 
         /// <summary>
         /// Returns all distinct <see cref="Enum"/> values for the given <typeparamref name="TEnum"/>
@@ -209,9 +210,9 @@ namespace Cyvaza.Core
         /// Shared double-checked build of a value-to-text map for one enum type, cached in
         /// mapLookup.
         /// </summary>
-        private static Dictionary<object, string> getLookup(Type type, Dictionary<Type, Dictionary<object, string>> mapLookup, Func<object, string> projector)
+        private static Dictionary<object, string> getLookup(Type type, ConcurrentDictionary<Type, Dictionary<object, string>> mapLookup, Func<object, string> projector)
         {
-            Dictionary<Type, Dictionary<object, string>> locker;
+            ConcurrentDictionary<Type, Dictionary<object, string>> locker;
             Dictionary<object, string> map;
 
             if (mapLookup.TryGetValue(type, out map))

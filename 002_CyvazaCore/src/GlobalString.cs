@@ -485,13 +485,14 @@ namespace Cyvaza.Core {
         if (y == null) {
           throw new ArgumentNullException("y");
         }
-        // Walks only x's cultures; a culture in y but missing in x is never seen, so Compare(x, y)
-        // can be 0 while Compare(y, x) is 1.
+        // Walks x's cultures, then looks for a text in y that x lacks, so Compare(x, y) and
+        // Compare(y, x) agree on 0.
         foreach (var value in x.GetValues()) {
           CultureInfo culture = value.Culture;
           string match = y[culture];
-          // A translation missing from y ranks x after y.
-          if (match == null) {
+          // A translation missing from y ranks x after y; where both lack the text, the culture
+          // compares equal below.
+          if (match == null && value.String != null) {
             return 1;
           }
           var count = culture.CompareInfo.Compare(value.String, match, _compareOptions);
@@ -499,7 +500,8 @@ namespace Cyvaza.Core {
             return count;
           }
         }
-        return 0;
+        // A translation missing from x ranks x before y.
+        return y.GetValues().Any(t => t.String != null && x[t.Culture] == null) ? -1 : 0;
       }
 
       public override int GetHashCode(GlobalString obj) {
@@ -546,8 +548,8 @@ namespace Cyvaza.Core {
         }
         CultureInfo ci = CultureInfo.CurrentCulture;
         var xs = obj[ci];
-        // GetSortKey is passed the current-culture text even when it is null.
-        var hash = 17 ^ ci.CompareInfo.GetSortKey(xs, _compareOptions).GetHashCode();
+        // A missing current-culture text hashes as 0, as Compare finds two missing texts equal.
+        var hash = 17 ^ (ReferenceEquals(xs, null) ? 0 : ci.CompareInfo.GetSortKey(xs, _compareOptions).GetHashCode());
         return hash;
       }
     }
@@ -644,8 +646,7 @@ namespace Cyvaza.Core {
       if (y == null) {
         throw new ArgumentNullException("y");
       }
-      // Equality is defined as Compare returning 0, so it inherits the asymmetry of the full
-      // comparer.
+      // Equality is defined as Compare returning 0.
       return Compare(x, y) == 0;
     }
   }

@@ -40,7 +40,11 @@ namespace Cyvaza.Core {
       if(type == null) { return NewGuidComb(); }
       Uri uri = Namespaces.FromType(type);
       byte[] b = Encoding.UTF8.GetBytes(uri.ToString());
-      byte[] h = _hash.ComputeHash(b);
+      byte[] h;
+      // One shared hash instance is not safe for concurrent use, so callers take turns.
+      lock (_hash) {
+        h = _hash.ComputeHash(b);
+      }
       byte[] bytes = Guid.NewGuid().ToByteArray();
       // Overwrites the first eight hash bytes with random bytes, so only the last eight depend on
       // the type.

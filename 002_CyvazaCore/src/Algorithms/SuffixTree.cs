@@ -19,6 +19,7 @@ namespace Cyvaza.Core.Algorithms
     /// </summary>
     public partial class SuffixTree : IVertexAndEdgeListGraph<SuffixTree.Node, IEdge<SuffixTree.Node>>, IEnumerable<IEdge<SuffixTree.Node>>
     {
+        private static readonly ICollection<Edge> NoEdges = new Edge[0];
         private readonly byte[] _data;
         private readonly IndexedEdgeGraph<int> _graph = new IndexedEdgeGraph<int>();
         private int _nextNodeId;
@@ -165,6 +166,14 @@ namespace Cyvaza.Core.Algorithms
             if( value == null ) throw new System.ArgumentNullException( "value" );
             if( valueOffset < 0 ) throw new System.ArgumentOutOfRangeException( "valueOffset", valueOffset, "Parameter must be zero or greater." );
 
+            // Only matches that start at indexOffset or later count: the search runs on a tree of the
+            // data from there on, and the index found is moved on by indexOffset.
+            if( indexOffset > 0 )
+            {
+                var tail = new SuffixTree( _data.Skip( indexOffset ).ToArray() ).SearchAt( 0, value, valueOffset );
+                return tail.IsMatch ? SuffixSearchResult.Match( tail.MatchStart + indexOffset, tail.Length ) : tail;
+            }
+
             // An empty value matches trivially at index zero; without this return the loop below
             // would read value[valueOffset] past the end.
             if( value.Length == 0 )
@@ -290,27 +299,27 @@ namespace Cyvaza.Core.Algorithms
 
         bool IImplicitGraph<Node, IEdge<Node>>.IsOutEdgesEmpty( Node v )
         {
-            // GetEdges returns null for leaves, so Any throws ArgumentNullException here and in
-            // the other out edge members for a leaf.
-            return !GetEdges( v ).Any();
+            // GetEdges returns null for leaves, which have no entry in the index; here and in the
+            // other out edge members a leaf gets the empty set instead.
+            return !( GetEdges( v ) ?? NoEdges ).Any();
         }
 
         int IImplicitGraph<Node, IEdge<Node>>.OutDegree( Node v )
         {
-            var edges = GetEdges( v );
+            var edges = GetEdges( v ) ?? NoEdges;
             return edges.Count;
         }
 
         IEnumerable<IEdge<Node>> IImplicitGraph<Node, IEdge<Node>>.OutEdges( Node v )
         {
-            var edges = GetEdges( v );
+            var edges = GetEdges( v ) ?? NoEdges;
             return edges;
         }
 
         bool IImplicitGraph<Node, IEdge<Node>>.TryGetOutEdges( Node v, out IEnumerable<IEdge<Node>> edges )
         {
-            edges = GetEdges( v );
-            // False only for leaves, which have no entry in the index.
+            edges = GetEdges( v ) ?? ( _graph.ContainsVertex( v ) ? NoEdges : null );
+            // False only for a node that is not in this tree.
             return edges != null;
         }
 
@@ -319,7 +328,7 @@ namespace Cyvaza.Core.Algorithms
             if( v == null ) throw new System.ArgumentNullException( "v" );
             if( index < 0 ) throw new System.ArgumentOutOfRangeException( "index", index, "Must be zero or greater." );
 
-            var edges = GetEdges( v );
+            var edges = GetEdges( v ) ?? NoEdges;
             // The order of out edges follows dictionary order, so an index is not tied to byte
             // value.
             return edges.ElementAt( index );
@@ -327,13 +336,13 @@ namespace Cyvaza.Core.Algorithms
 
         bool IIncidenceGraph<Node, IEdge<Node>>.ContainsEdge( Node source, Node target )
         {
-            var edges = GetEdges( source );
+            var edges = GetEdges( source ) ?? NoEdges;
             return edges.Any( e => e.Target == target );
         }
 
         bool IIncidenceGraph<Node, IEdge<Node>>.TryGetEdges( Node source, Node target, out IEnumerable<IEdge<Node>> edges )
         {
-            edges = GetEdges( source ).Where( e => e.Target == target );
+            edges = ( GetEdges( source ) ?? NoEdges ).Where( e => e.Target == target );
 
             if( !edges.Any() )
             {
@@ -640,9 +649,9 @@ namespace Cyvaza.Core.Algorithms
             {
                 get
                 {
-                    // Counts only nodes with out edge dictionaries, so leaves are not included,
-                    // unlike the Nodes enumeration.
-                    return _index.Count;
+                    // Counts the Nodes enumeration, so leaves, which have no out edge dictionary,
+                    // are included.
+                    return Nodes.Count();
                 }
             }
 
@@ -729,7 +738,8 @@ namespace Cyvaza.Core.Algorithms
 
             public bool ContainsVertex( Node node )
             {
-                return _index.ContainsKey( node );
+                // Leaves have no entry in the index, so they are looked for among the Nodes.
+                return _index.ContainsKey( node ) || Nodes.Contains( node );
             }
 
             public bool ContainsEdge( Edge edge )

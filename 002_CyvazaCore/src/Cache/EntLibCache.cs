@@ -142,14 +142,15 @@ namespace Cyvaza.Core.Cache
             if (!_cache.Contains(keyStr)) return default(TValue);
 
             // Values are stored wrapped with their original key, so notifications can report the
-            // typed key rather than its string.
-            var kvp = (KeyValuePair<TKey, TValue>)_cache.GetData(keyStr);
+            // typed key rather than its string. GetData gives null for an item that expired or was
+            // scavenged since the Contains check, which yields default(TValue).
+            var data = _cache.GetData(keyStr);
 
             // Any notification for this removal comes through the refresh action, not from this
             // method.
             _cache.Remove(keyStr);
 
-            return kvp.Value;
+            return data == null ? default(TValue) : ((KeyValuePair<TKey, TValue>)data).Value;
         }
 
         public TValue GetValueOrDefault(TKey key, TValue defaultValue = default(TValue))
@@ -159,8 +160,11 @@ namespace Cyvaza.Core.Cache
 
             var keyStr = kObj.ToString();
 
-            TValue valueOrDefault = _cache.Contains(keyStr)
-                ? ((KeyValuePair<TKey, TValue>) _cache.GetData(keyStr)).Value
+            // GetData gives null for an item that expired or was scavenged since the Contains
+            // check, which yields the default value.
+            var data = _cache.Contains(keyStr) ? _cache.GetData(keyStr) : null;
+            TValue valueOrDefault = data != null
+                ? ((KeyValuePair<TKey, TValue>) data).Value
                 : defaultValue;
 
             // Accessed is published even on a miss, and then it carries the default value.
@@ -200,7 +204,7 @@ namespace Cyvaza.Core.Cache
             var keyStr = kObj.ToString();
 
             // Checked before the add so the published change can tell a new key (Added) from a
-            // replaced one (Updated). The return value is true only for a new key.
+            // replaced one (Modified). The return value is true only for a new key.
             bool added = !_cache.Contains(keyStr);
             
             _cache.Add(keyStr, new KeyValuePair<TKey, TValue>(key, value), cp, _refreshAction, expirations);

@@ -57,12 +57,14 @@ namespace Cyvaza.Core.Cache
 
                 var ci = new CacheItem(keyStr, kvp);
 
+                // Add stores the entry only while the key is still absent, so of two threads adding
+                // one key only the first reports the add.
                 do
                 {
-                    _memoryCache.Set(ci, initPolicy());
+                    added = _memoryCache.Add(ci, initPolicy());
                 } while (!_memoryCache.Contains(keyStr));
 
-                PublishNext(new CacheChange<TKey, TValue>(CacheChangeType.Added, key, value));
+                if (added) PublishNext(new CacheChange<TKey, TValue>(CacheChangeType.Added, key, value));
             }
 
             return added;

@@ -337,8 +337,9 @@ namespace Cyvaza.Core.Container
                                ISubDependencyResolver contextHandlerResolver, ComponentModel model,
                                DependencyModel dependency)
          {
-            // A null from the child counts as unresolved and falls through to the parent.
-            var result = _childResolver.Resolve(context, null, model, dependency)
+            // As in CanResolve, the child is asked only for what it can resolve, since it throws for
+            // a required dependency it cannot satisfy; otherwise, or on a null, the parent answers.
+            var result = (_childResolver.CanResolve(context, null, model, dependency) ? _childResolver.Resolve(context, null, model, dependency) : null)
                          ?? _parentHandler.Resolve(context, contextHandlerResolver, model, dependency);
             return result;
          }

@@ -53,6 +53,17 @@ namespace Cyvaza.Core.Money
         }
 
         /// <summary>
+        /// Stores the fields under the keys the deserializing constructor reads.
+        /// </summary>
+        public override void GetObjectData(SerializationInfo info, global::System.Runtime.Serialization.StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("_amountToDistribute", _amountToDistribute);
+            info.AddValue("_distributionTotal", _distributionTotal);
+            info.AddValue("_distribution", _distribution);
+        }
+
+        /// <summary>
         /// Returns the stored array itself, not a copy, so changes made by a caller show through.
         /// </summary>
         public decimal[] Distribution

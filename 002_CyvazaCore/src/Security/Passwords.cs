@@ -85,16 +85,16 @@ namespace Cyvaza.Core.Security
             // of them, whether the comparison returns or throws.
             try
             {
-                secretPtr = Marshal.SecureStringToCoTaskMemAnsi(secret);
-                candidatePtr = Marshal.SecureStringToCoTaskMemAnsi(candidate);
-                // The ANSI copies hold one byte per character, so the character count is also the
-                // byte count.
-                return isMatch((byte*)secretPtr.ToPointer(), (byte*)candidatePtr.ToPointer(), secret.Length);
+                secretPtr = Marshal.SecureStringToCoTaskMemUnicode(secret);
+                candidatePtr = Marshal.SecureStringToCoTaskMemUnicode(candidate);
+                // The Unicode copies hold every character as it is, two bytes each, so a 5-character
+                // secret compares 10 bytes.
+                return isMatch((byte*)secretPtr.ToPointer(), (byte*)candidatePtr.ToPointer(), secret.Length * 2);
             }
             finally
             {
-                Marshal.ZeroFreeCoTaskMemAnsi(secretPtr);
-                Marshal.ZeroFreeCoTaskMemAnsi(candidatePtr);
+                Marshal.ZeroFreeCoTaskMemUnicode(secretPtr);
+                Marshal.ZeroFreeCoTaskMemUnicode(candidatePtr);
             }
         }
 

@@ -1,8 +1,12 @@
+using System.Linq;
+using System.Security;
 using System.Text;
 using Cyvaza.Core;
 using Cyvaza.Core.Algorithms;
 using Cyvaza.Core.Cryptography;
 using Cyvaza.Core.Extensions;
+using Cyvaza.Core.Security;
+using QuikGraph;
 using Xunit;
 
 namespace Cyvaza.Tests.Core
@@ -37,6 +41,39 @@ namespace Cyvaza.Tests.Core
             Assert.True(result.IsMatch);
             Assert.Equal(2, result.MatchStart);
             Assert.Equal(3, result.Length);
+        }
+
+        [Theory]
+        [InlineData(2, "ana", 3, 3)]
+        [InlineData(4, "ana", 5, 1)]
+        [InlineData(1, "ban", -1, 0)]
+        public void SuffixTree_SearchAt_FindsMatchesFromIndexOffsetOn(int indexOffset, string value, int start, int length)
+        {
+            var result = Tree("banana").SearchAt(indexOffset, Encoding.UTF8.GetBytes(value));
+
+            Assert.Equal(length > 0, result.IsMatch);
+            Assert.Equal(start, result.MatchStart);
+            Assert.Equal(length, result.Length);
+        }
+
+        [Fact]
+        public void SuffixTree_AsGraph_CountsLeavesAndGivesThemNoOutEdges()
+        {
+            // banana: the root and the three leaves banana, anana, nana.
+            var graph = (IVertexAndEdgeListGraph<SuffixTree.Node, IEdge<SuffixTree.Node>>)Tree("banana");
+            var leaves = graph.Vertices.Where(v => v.Id != 0).ToList();
+
+            Assert.Equal(4, graph.VertexCount);
+            Assert.Equal(3, leaves.Count);
+            Assert.All(leaves, leaf =>
+            {
+                Assert.True(graph.ContainsVertex(leaf));
+                Assert.Equal(0, graph.OutDegree(leaf));
+                Assert.True(graph.IsOutEdgesEmpty(leaf));
+                Assert.Empty(graph.OutEdges(leaf));
+                IEdge<SuffixTree.Node> edge;
+                Assert.False(graph.TryGetEdge(leaf, leaf, out edge));
+            });
         }
 
         [Fact]
@@ -74,6 +111,22 @@ namespace Cyvaza.Tests.Core
             Assert.Equal(Sha1.Compute(Encoding.ASCII.GetBytes("abc")), Sha1.Compute(new System.IO.MemoryStream(Encoding.ASCII.GetBytes("abc"))));
             Assert.True(new byte[] { 1, 2, 3 }.HashEquals(new byte[] { 1, 2, 3 }));
             Assert.False(new byte[] { 1, 2, 3 }.HashEquals(new byte[] { 1, 2, 4 }));
+        }
+
+        [Theory]
+        [InlineData("a\u0100", "a\u0200")]
+        [InlineData("a", "\u0161")]
+        public void Passwords_IsMatch_TellsApartSecretsDifferingBeyondAscii(string secret, string candidate)
+        {
+            Assert.False(Passwords.IsMatch(Secure(secret), Secure(candidate)));
+            Assert.True(Passwords.IsMatch(Secure(secret), Secure(secret)));
+        }
+
+        private static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text) secure.AppendChar(c);
+            return secure;
         }
     }
 }

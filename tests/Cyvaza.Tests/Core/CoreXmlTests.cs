@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Xml.Serialization;
@@ -49,6 +50,12 @@ namespace Cyvaza.Tests.Core
             Assert.True(GlobalStringComparer.IgnoreCase.Equals(GlobalString.FromTranslations("en-US", "hello"), GlobalString.FromTranslations("en-US", "HELLO")));
             Assert.False(GlobalStringComparer.Default.Equals(GlobalString.FromTranslations("en-US", "hello"), GlobalString.FromTranslations("en-US", "HELLO")));
             Assert.Equal(1, GlobalStringComparer.Default.Compare(greeting, GlobalString.FromTranslations("en-US", "Hello")));
+            Assert.Equal(-1, GlobalStringComparer.Default.Compare(GlobalString.FromTranslations("en-US", "Hello"), greeting));
+            Assert.False(GlobalStringComparer.Default.Equals(GlobalString.FromTranslations("en-US", "Hello"), greeting));
+
+            var untranslated = new GlobalString(new GlobalString.Translation(new CultureInfo("de-DE"), null));
+            Assert.True(GlobalStringComparer.Default.Equals(untranslated, untranslated));
+            Assert.Single(new HashSet<GlobalString>(new[] { new GlobalString(), new GlobalString() }, GlobalStringComparer.CurrentCultureOnly));
         }
 
         [Fact]
