@@ -1,7 +1,7 @@
 /*
  * Stand-in for the two INI functions of Windows' kernel32 that DalmeZo's IniFile imports
  * (GetPrivateProfileStringA / WritePrivateProfileStringA). kernel32 does not exist here; Mono maps
- * "kernel32" to this library for DalmeZo (004_DalmeZo/DalmeZo.dll.config), and DalmeZo.csproj
+ * "kernel32" to this library for DalmeZo (DalmeZo/DalmeZo.dll.config), and DalmeZo.csproj
  * builds it with cc. Sections and keys match without regard to case, values are trimmed, and a
  * missing file, section or key gives the default.
  */
