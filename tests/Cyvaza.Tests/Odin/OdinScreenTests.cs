@@ -9,7 +9,7 @@ using static Cyvaza.Tests.Licensing.LicensingTestData;
 namespace Cyvaza.Tests.Odin
 {
     [Collection("Odin")]
-    public class OdinJobTests
+    public class OdinScreenTests
     {
         [Fact]
         public void DialogWithoutLicenceLeadsToSerialEntryAndBack()
