@@ -14,7 +14,7 @@ namespace Cyvaza.Odin.Controls.About
 				throw new ArgumentNullException("peFile");
 			}
 
-			var startOfEpoc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			var startOfEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 			if (!File.Exists(peFile))
 			{
@@ -23,15 +23,15 @@ namespace Cyvaza.Odin.Controls.About
 
 			const int peHeaderOffset = 60;
 			const int linkerTimestampOffset = 8;
-			using (var s = File.OpenRead(peFile))
+			using (var stream = File.OpenRead(peFile))
 			{
-				var b = new byte[4096];
-				s.Read(b, 0, b.Length);
+				var buffer = new byte[4096];
+				stream.Read(buffer, 0, buffer.Length);
 				// Offset 60 holds the PE header's file position; the timestamp sits 8 bytes past
 				// it.
-				var dt = BitConverter.ToInt32(b, peHeaderOffset);
-				var secondsSince = BitConverter.ToInt32(b, dt + linkerTimestampOffset);
-				DateTimeOffset utcTime = startOfEpoc.AddSeconds(secondsSince);
+				var peHeaderPosition = BitConverter.ToInt32(buffer, peHeaderOffset);
+				var secondsSince = BitConverter.ToInt32(buffer, peHeaderPosition + linkerTimestampOffset);
+				DateTimeOffset utcTime = startOfEpoch.AddSeconds(secondsSince);
 
 				// Default deployment time to Pacific Standard Time (Windows id, or the IANA id elsewhere)
 				TimeZoneInfo tzi = TimeZoneInfo.GetSystemTimeZones().First(z => z.Id == "Pacific Standard Time" || z.Id == "America/Los_Angeles");
