@@ -32,8 +32,8 @@ namespace Cyvaza.Odin.Controls
 
             // A boxed bool? that has a value boxes as a plain bool, so this cast works for both
             // accepted types and Value is always present here.
-            var element = (bool?)value;
-            return element.Value ? this.True : this.False;
+            var booleanValue = (bool?)value;
+            return booleanValue.Value ? this.True : this.False;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -460,7 +460,7 @@ namespace Cyvaza.Odin.Controls.About
 			
 			IsRefreshing = true;
 
-			var task = Task.Factory.StartNew( async ( ) =>
+			return Task.Factory.StartNew( async ( ) =>
 				{
 					try
 					{
@@ -473,8 +473,6 @@ namespace Cyvaza.Odin.Controls.About
 						IsRefreshing = false;
 					}
 				} );
-
-			return task;
 		}
 
 		public void Deactivate( )
