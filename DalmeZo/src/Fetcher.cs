@@ -221,25 +221,25 @@ namespace DalmeZo
         {
             session.Log("Begin addPowershellKey");
             var key = "POWERSHELL";
-            int clrVersion;
-            int psVersion;
+            int versionNt;
+            int servicePack;
             bool is64bit;
 
             Properties.GetInstallVersionInfo(
                 s => session[s],
                 s => session.Log(s),
-                out clrVersion,
-                out psVersion,
+                out versionNt,
+                out servicePack,
                 out is64bit);
 
-            if (clrVersion > 600)
+            if (versionNt > 600)
             {
-                session.Log("Skipping Powershell dependency, since version is: {0}", clrVersion);
+                session.Log("Skipping Powershell dependency, since version is: {0}", versionNt);
                 return;
             }
 
-            key = key + "_" + clrVersion;
-            if (clrVersion > 501)
+            key = key + "_" + versionNt;
+            if (versionNt > 501)
             {
                 key += is64bit ? "_X64" : "_X86";
             }
@@ -493,9 +493,9 @@ namespace DalmeZo
                 var downloadedDependencyHashBuilder = new StringBuilder(hashValueAsArray.Length * 2);
 
                 // ReSharper disable LoopCanBeConvertedToQuery
-                foreach (var t in hashValueAsArray)
+                foreach (var hashByte in hashValueAsArray)
                 {
-                    downloadedDependencyHashBuilder.AppendFormat("{0:X2}", t);
+                    downloadedDependencyHashBuilder.AppendFormat("{0:X2}", hashByte);
                 }
 
                 // ReSharper restore LoopCanBeConvertedToQuery
