@@ -277,17 +277,17 @@ namespace DalmeZo
             throw new InvalidOperationException(message);
          }
 
-         int major;
-         int minor;
+         int versionNt;
+         int servicePack;
          bool is64BitOs;
          Properties.GetInstallVersionInfo(
             key => context[key],
             context.Log,
-            out major,
-            out minor,
+            out versionNt,
+            out servicePack,
             out is64BitOs);
 
-         if (major >= 601 || major == 600 && minor >= 2)
+         if (versionNt >= 601 || versionNt == 600 && servicePack >= 2)
          {
             context["IS_SERVER_LOCALDB"] = "1";
             context["IS_SERVER_SQL2008"] = "0";
@@ -315,7 +315,7 @@ namespace DalmeZo
             {
                continue;
             }
-            yield return Tuple.Create(p.ProductName, (Version) p.ProductVersion, productCode);
+            yield return Tuple.Create(p.ProductName, p.ProductVersion, productCode);
          }
       }
    }

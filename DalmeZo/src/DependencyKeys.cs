@@ -33,11 +33,11 @@ namespace DalmeZo
       public static IEnumerable<string> ConstructKeys(string keyBase, Func<string, string> propertyLookup,
          Action<string> log)
       {
-         int major;
-         int minor;
+         int versionNt;
+         int servicePack;
          bool is64BitOs;
 
-         Properties.GetInstallVersionInfo(propertyLookup, log, out major, out minor, out is64BitOs);
+         Properties.GetInstallVersionInfo(propertyLookup, log, out versionNt, out servicePack, out is64BitOs);
 
          // Check a 64-bit version only if we are on 64-bit OS.
          var architectures = new List<string> {"_X86"};
@@ -45,11 +45,11 @@ namespace DalmeZo
             architectures.Insert(0, "_X64");
 
          yield return keyBase;
-         yield return keyBase + "_" + major;
+         yield return keyBase + "_" + versionNt;
          foreach (var architecture in architectures)
          {
             yield return keyBase + architecture;
-            yield return keyBase + "_" + major + architecture;
+            yield return keyBase + "_" + versionNt + architecture;
          }
       }
    }
