@@ -191,7 +191,7 @@ namespace DalmeZo
         {
             session.Log("Executing ExitOnFatalError");
 
-            var exitStatusFileFullPath = System.IO.Path.Combine(Path.GetTempPath(), "CYVAZA_Installer_ExitStatus_C2E82D3893234E34A2FA3223A45F8146.txt");
+            var exitStatusFileFullPath = Path.Combine(Path.GetTempPath(), "CYVAZA_Installer_ExitStatus_C2E82D3893234E34A2FA3223A45F8146.txt");
 
             using (var writer = new BinaryWriter(File.Create(exitStatusFileFullPath)))
             {
@@ -275,21 +275,21 @@ namespace DalmeZo
         {
             // Set to true only when the launcher's event already exists; OpenExisting throws
             // otherwise and the value stays null.
-            bool? iex = null;
+            bool? isLauncherRunning = null;
             try
             {
                 // The handle is opened just to test existence and disposed straight away.
                 using (EventWaitHandle.OpenExisting(LaunchControlProcess.ProcessList.MsiInstallCompleteEventName))
                 {
                 }
-                iex = true;
+                isLauncherRunning = true;
             }
             catch (Exception)
             {
                 // ignored
             }
 
-            if (iex == true)
+            if (isLauncherRunning == true)
             {
                 context.Log("Post-install Launcher determined to be already running.");
                 // no need to start a new listener, already running
