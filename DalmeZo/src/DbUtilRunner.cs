@@ -74,8 +74,7 @@ namespace DalmeZo
          var exitCode = 0;
          try
          {
-            var process = Process.Start(dbutil, backupArgs);
-            using (process)
+            using (var process = Process.Start(dbutil, backupArgs))
             {
                process.WaitForExit();
                exitCode = process.ExitCode;
@@ -114,8 +113,7 @@ namespace DalmeZo
          var exitCode = 0;
          try
          {
-            var process = Process.Start(dbutil, updateArgs);
-            using (process)
+            using (var process = Process.Start(dbutil, updateArgs))
             {
                process.WaitForExit();
                exitCode = process.ExitCode;

@@ -38,10 +38,7 @@ namespace DalmeZo
 
                 foreach (var processData in processStartData)
                 {
-                    var filename = processData.FileName;
-                    var arguments = processData.Arguments;
-
-                    log(string.Format("Process to run: {0} {1}", filename, arguments));
+                    log(string.Format("Process to run: {0} {1}", processData.FileName, processData.Arguments));
                 }
 
                 if (startClient != null)

@@ -12,8 +12,7 @@ namespace DalmeZo
             // for it to reach Stopped.
             using (var svc = new ServiceController("SQLWriter"))
             {
-                var status = svc.Status;
-                if (status == ServiceControllerStatus.Running)
+                if (svc.Status == ServiceControllerStatus.Running)
                 {
                     svc.Stop();
                 }
