@@ -523,7 +523,7 @@ namespace DalmeZo
 
                 var lastSegment =
                 // ReSharper disable once ImplicitlyCapturedClosure
-                    uri.Segments.Select(Path.GetFileName).FirstOrDefault(se => !string.IsNullOrEmpty(se));
+                    uri.Segments.Select(Path.GetFileName).FirstOrDefault(segment => !string.IsNullOrEmpty(segment));
 
                 if (string.IsNullOrWhiteSpace(lastSegment))
                 {
