@@ -57,9 +57,9 @@ namespace Cyvaza.Core.Extensions
 			// targetSelector(i); vertices are only those that appear as an end of some edge.
 			IEnumerable<Edge<TVertex>> edges =
 				from i in sequence
-				select new { i, source = sourceSelector(i) } into a
-				select new { a, target = targetSelector(a.i) } into a
-				select new Edge<TVertex>(a.a.source, a.target);
+				let source = sourceSelector(i)
+				let target = targetSelector(i)
+				select new Edge<TVertex>(source, target);
 
 			// The false argument builds the graph without parallel edges, so duplicate
 			// source/target pairs collapse into a single edge.
@@ -326,9 +326,7 @@ namespace Cyvaza.Core.Extensions
 				throw new ArgumentNullException("dictionary");
 			}
 
-			// The cast selects the constructor overload that takes a pair sequence.
-			var result = new XmlSerializableDictionary<TKey, TValue>((IEnumerable<KeyValuePair<TKey, TValue>>)dictionary);
-			return result;
+			return new XmlSerializableDictionary<TKey, TValue>(dictionary);
 		}
 
 		/// <summary>
@@ -681,8 +679,7 @@ namespace Cyvaza.Core.Extensions
 			{
 				throw new ArgumentNullException("items");
 			}
-			var result = items.Distinct(new DelegateEqualityComparer<T>(equals, getHashCode));
-			return result;
+			return items.Distinct(new DelegateEqualityComparer<T>(equals, getHashCode));
 		}
 
 		/// <summary>
@@ -1111,8 +1108,7 @@ namespace Cyvaza.Core.Extensions
 			// returned sequence is lazy and keeps the first item per key.
 			var fsKeySelector = FSharpFunc<T, TKey>.FromConverter(keySelector);
 
-			var result = SeqModule.DistinctBy(fsKeySelector, sequence);
-			return result;
+			return SeqModule.DistinctBy(fsKeySelector, sequence);
 		}
 
 		/// <summary>
@@ -1129,8 +1125,7 @@ namespace Cyvaza.Core.Extensions
 				throw new ArgumentNullException("sequence");
 			}
 
-			var sortedCollection = sequence.OrderBy(i => i, comparer ?? Comparer<T>.Default);
-			return sortedCollection;
+			return sequence.OrderBy(i => i, comparer ?? Comparer<T>.Default);
 		}
 
 		/// <summary>
@@ -1161,8 +1156,7 @@ namespace Cyvaza.Core.Extensions
 			// bytes.
 			count = count < 0 ? bytes.Length - start : count;
 			// The segment shares the array, so later writes to bytes are seen through the result.
-			var seg = new ArraySegment<byte>(bytes, start, count);
-			return seg;
+			return new ArraySegment<byte>(bytes, start, count);
 		}
 
 		/// <summary>
@@ -1273,8 +1267,7 @@ namespace Cyvaza.Core.Extensions
 				{
 					while (each.MoveNext())
 					{
-						var current = each.Current;
-						yield return current;
+						yield return each.Current;
 					}
 				}
 			}
@@ -1414,8 +1407,7 @@ namespace Cyvaza.Core.Extensions
 		{
 			// The F# pairwise is lazy and yields n−1 tuples for n items, and none for fewer than
 			// two.
-			var result = SeqModule.Pairwise(items);
-			return result;
+			return SeqModule.Pairwise(items);
 		}
 
 		/// <summary>
@@ -1515,8 +1507,7 @@ namespace Cyvaza.Core.Extensions
 				throw new ArgumentNullException("sequence");
 			}
 
-			var result = new ReadOnlyCollection<T>(sequence.ToList());
-			return result;
+			return new ReadOnlyCollection<T>(sequence.ToList());
 		}
 
 		/// <summary>
@@ -1645,8 +1636,7 @@ namespace Cyvaza.Core.Extensions
 					movenexts = movenext1 || movenext2;
 					if (movenexts)
 					{
-						var result = zipper(movenext1 ? e1.Current : t1Default, movenext2 ? e2.Current : t2Default);
-						yield return result;
+						yield return zipper(movenext1 ? e1.Current : t1Default, movenext2 ? e2.Current : t2Default);
 					}
 				}
 			}
@@ -1664,8 +1654,7 @@ namespace Cyvaza.Core.Extensions
 		/// <returns>Three sequences zipped into a single 3-tuple.</returns>
 		public static IEnumerable<Tuple<T1, T2, T3>> Zip3<T1, T2, T3>(this IEnumerable<T1> sequence1, IEnumerable<T2> sequence2, IEnumerable<T3> sequence3)
 		{
-			var result = SeqModule.Zip3(sequence1, sequence2, sequence3);
-			return result;
+			return SeqModule.Zip3(sequence1, sequence2, sequence3);
 		}
 
 		/// <summary>
