@@ -42,8 +42,7 @@ namespace Cyvaza.Core.Extensions
             if (list == null) throw new ArgumentNullException("list");
             if (list.Count == 0) throw new InvalidOperationException("List is empty; cannot peek on an element.");
 
-            T value = list.Last.Value;
-            return value;
+            return list.Last.Value;
         }
 
         public static void AddRange<T>(this IList<T> list, IEnumerable<T> items)
@@ -318,15 +317,15 @@ namespace Cyvaza.Core.Extensions
             var bits = (int)System.Math.Ceiling(System.Math.Log10(count) / Log2);
             // Adding one keeps the register seed non-zero.
             var seed = nextUInt32((uint)firstIndex, (uint)lastIndex) + 1;
-            var lsfr = new MaximalLinearFeedbackShiftRegister(bits, seed);
-            indexes[0] = generateIndex(firstIndex, lastIndex, lsfr);
-            indexes[1] = generateIndex(firstIndex, lastIndex, lsfr);
-            indexes[2] = generateIndex(firstIndex, lastIndex, lsfr);
+            var lfsr = new MaximalLinearFeedbackShiftRegister(bits, seed);
+            indexes[0] = generateIndex(firstIndex, lastIndex, lfsr);
+            indexes[1] = generateIndex(firstIndex, lastIndex, lfsr);
+            indexes[2] = generateIndex(firstIndex, lastIndex, lfsr);
         }
 
-        private static int generateIndex(int firstIndex, int lastIndex, MaximalLinearFeedbackShiftRegister lsfr)
+        private static int generateIndex(int firstIndex, int lastIndex, MaximalLinearFeedbackShiftRegister lfsr)
         {
-            var value = lsfr.Next();
+            var value = lfsr.Next();
             // The modulo keeps the result in firstIndex to lastIndex - 1, so lastIndex itself is
             // never sampled here.
             var result = value % (lastIndex - firstIndex) + firstIndex;

@@ -52,7 +52,7 @@ namespace Cyvaza.Core.Extensions
             // The sign bit shifted down to bit 1 gives 0 or 2, hence 1 or -1. Negative zero gives
             // -1.
             int sign = 1 - (int)((v.uu >> 62) & 2);
-            long man = (long)(v.uu & 4503599627370495);
+            long man = (long)(v.uu & 0xFFFFFFFFFFFFF);
             int exp = (int)(v.uu >> 52 & 2047);
             bool norm = false;
 
@@ -72,7 +72,7 @@ namespace Cyvaza.Core.Extensions
             else
             {
                 norm = true;
-                man |= 4503599627370496;
+                man |= 0x10000000000000;
                 // 1075 is the bias 1023 plus 52 fraction bits, so the value is man * 2^exp. For
                 // 1.0, man is 2^52 and exp is -52.
                 exp -= 1075;

@@ -59,8 +59,7 @@ namespace Cyvaza.Core.Extensions
     public static object CreateInstance(this Type type, bool nonPublic = false)
     {
       if (type == null) throw new ArgumentNullException("type");
-      var instance = CreateInstance(type, null, nonPublic);
-      return instance;
+      return CreateInstance(type, null, nonPublic);
     }
 
     public static object CreateInstance(this Type type, IEnumerable<object> args, bool nonPublic = false)
@@ -68,8 +67,7 @@ namespace Cyvaza.Core.Extensions
       if (type == null) throw new ArgumentNullException("type");
       var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.CreateInstance;
       flags = nonPublic ? flags | BindingFlags.NonPublic : flags;
-      var instance = instantiate(type, args, flags);
-      return instance;
+      return instantiate(type, args, flags);
     }
 
     public static T CreateInstance<T>(this Type type, bool nonPublic = false)
@@ -78,16 +76,14 @@ namespace Cyvaza.Core.Extensions
       // Checked before construction, so a type that is not assignable to T never gets a
       // constructor run.
       ensureIsAssignable<T>(type);
-      var instance = (T)CreateInstance(type, nonPublic);
-      return instance;
+      return (T)CreateInstance(type, nonPublic);
     }
 
     public static T CreateInstance<T>(this Type type, object[] args, bool nonPublic = false)
     {
       if (type == null) throw new ArgumentNullException("type");
       ensureIsAssignable<T>(type);
-      var instance = (T)CreateInstance(type, args, nonPublic);
-      return instance;
+      return (T)CreateInstance(type, args, nonPublic);
     }
 
     public static bool HasCustomAttribute<TAttribute>(
@@ -152,8 +148,7 @@ namespace Cyvaza.Core.Extensions
       var enumerable = enumerableInterfaces.FirstOrDefault();
       if (enumerable != null)
       {
-        var param = enumerable.GetGenericArguments()[0];
-        return param;
+        return enumerable.GetGenericArguments()[0];
       }
 
       throw new ArgumentException("Unknown element type in: {0}".ToFormat(type));
@@ -186,8 +181,7 @@ namespace Cyvaza.Core.Extensions
       if (enumerableType == null) return false;
       var genericArgs = enumerableType.GetGenericArguments();
       var elementType = genericArgs[0];
-      var result = IsA(elementType, target);
-      return result;
+      return IsA(elementType, target);
     }
     
     public static bool IsA<T>(this Type type)

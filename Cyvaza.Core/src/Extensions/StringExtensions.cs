@@ -21,8 +21,7 @@ namespace Cyvaza.Core.Extensions
     /// <returns>the enum constant</returns>
     public static TEnum ToEnum<TEnum>(this string name)
     {
-      var value = EnumRegistry.GetValue<TEnum>(name);
-      return value;
+      return EnumRegistry.GetValue<TEnum>(name);
     }
 
     public static bool OrdinalEquals(this string s, string other, bool ignoreCase = false)
@@ -75,7 +74,7 @@ namespace Cyvaza.Core.Extensions
       // larger values.
       for (int i = 0; i < key.Length; i++)
       {
-        var divisor = BigInteger.Pow((BigInteger)256, i);
+        var divisor = BigInteger.Pow(256, i);
         var remainder = new BigInteger(256 - key[i]);
         val += new BigRational(remainder, divisor);
       }
