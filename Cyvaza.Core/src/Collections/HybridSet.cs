@@ -82,11 +82,11 @@ namespace Cyvaza.Core.Collections
 
             // Count here counts input items, duplicates included, so ten copies of one value still
             // pick the list backing.
-            var elementsIsCollection = elements as ICollection<T>;
-            if (elementsIsCollection != null)
+            var collection = elements as ICollection<T>;
+            if (collection != null)
             {
-                this.init(elementsIsCollection.Count, equalityComparer);
-                this.UnionWith(elementsIsCollection);
+                this.init(collection.Count, equalityComparer);
+                this.UnionWith(collection);
                 return;
             }
             this.init(1, equalityComparer);

@@ -149,25 +149,25 @@ namespace Cyvaza.Core.Collections
             // Only items of other that are already in this set are collected, each once. The list
             // is then replaced in one step. For a sortable T, the collected items are kept in
             // sorted position.
-            var tmpVector = new List<T>();
+            var commonItems = new List<T>();
             foreach (var i in other.Where(i => Contains(i)))
             {
                 // only the common items are added
                 if (IsSortable)
                 {
-                    var index = tmpVector.BinarySearch(i, this._comparer);
+                    var index = commonItems.BinarySearch(i, this._comparer);
                     if (index < 0)
                     {
-                        tmpVector.Insert(~index, i);
+                        commonItems.Insert(~index, i);
                     }
                 }
-                else if (!tmpVector.Contains(i, this._equalityComparer))
+                else if (!commonItems.Contains(i, this._equalityComparer))
                 {
-                    tmpVector.Add(i);
+                    commonItems.Add(i);
                 }
             }
             this._list.Clear();
-            this._list.AddRange(tmpVector);
+            this._list.AddRange(commonItems);
         }
 
         public void ExceptWith(IEnumerable<T> other)
@@ -219,16 +219,16 @@ namespace Cyvaza.Core.Collections
 
             // Works on a copy and removes each item of other from it. This set is a subset once
             // the copy empties. An empty set is a subset of anything, including an empty other.
-            var tmpVector = this._list.ToList();
+            var remaining = this._list.ToList();
             foreach (var i in other)
             {
-                tmpVector.RemoveAll(c => this._equalityComparer.Equals(i, c));
-                if (tmpVector.Count == 0)
+                remaining.RemoveAll(c => this._equalityComparer.Equals(i, c));
+                if (remaining.Count == 0)
                 {
                     return true;
                 }
             }
-            return !tmpVector.Any();
+            return !remaining.Any();
         }
 
         public bool IsSupersetOf(IEnumerable<T> other)
