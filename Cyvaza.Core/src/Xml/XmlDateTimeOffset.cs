@@ -228,9 +228,9 @@ namespace Cyvaza.Core.Xml
             }
             // Two empty wrappers are equal. Values compare as instants, so the same moment at
             // different offsets is equal.
-            DateTimeOffset? o = other._value;
-            DateTimeOffset? t = _value;
-            return o.HasValue == t.HasValue && (!o.HasValue || o.Value == t.Value);
+            DateTimeOffset? otherValue = other._value;
+            DateTimeOffset? thisValue = _value;
+            return otherValue.HasValue == thisValue.HasValue && (!otherValue.HasValue || otherValue.Value == thisValue.Value);
         }
 
         #endregion

@@ -48,11 +48,9 @@ namespace Cyvaza.Core.Xml {
 				throw new ArgumentNullException("reader");
 			}
 
-			var s = String.Format("Unexpected state in XML reader when parsing a '{0}'. Expected: {1}/{2}; found: {3}/{4}",
+			return String.Format("Unexpected state in XML reader when parsing a '{0}'. Expected: {1}/{2}; found: {3}/{4}",
 				type, expectedNamespace, expectedName,
 				reader.NamespaceURI, reader.Name);
-
-			return s;
 		}
 	}
 }

@@ -289,14 +289,12 @@ namespace Cyvaza.Core.Xml
 
     private TKey readKey(XmlReader reader, ref XmlDeserializationEvents events)
     {
-      var key = (TKey)_keySerializer.Deserialize(reader, events);
-      return key;
+      return (TKey)_keySerializer.Deserialize(reader, events);
     }
 
     private TValue readValue(XmlReader reader, ref XmlDeserializationEvents events)
     {
-      var value = (TValue)_valueSerializer.Deserialize(reader, events);
-      return value;
+      return (TValue)_valueSerializer.Deserialize(reader, events);
     }
 
     private void throwSchemaException(object sender, UnreferencedObjectEventArgs args)
