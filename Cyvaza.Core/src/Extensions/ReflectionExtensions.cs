@@ -87,7 +87,7 @@ namespace Cyvaza.Core.Extensions
     }
 
     public static bool HasCustomAttribute<TAttribute>(
-      this MemberInfo @memberInfo,
+      this MemberInfo memberInfo,
       bool inherit = false,
       Func<TAttribute, bool> withPredicate = null)
       where TAttribute : Attribute
