@@ -1457,8 +1457,7 @@ namespace Cyvaza.Core.Extensions
 			// The whole list is shuffled and then a window is taken, so start picks positions in
 			// the shuffled order, not in the source.
 			var shuffled = list.Shuffle();
-			var result = shuffled.GetRange(start, takecount);
-			return result;
+			return shuffled.GetRange(start, takecount);
 		}
 
 		/// <summary>

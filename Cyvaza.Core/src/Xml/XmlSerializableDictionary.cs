@@ -197,7 +197,7 @@ namespace Cyvaza.Core.Xml
 
     private static XmlSchemaElement createKeySchema(string keyName)
     {
-      var element = new XmlSchemaElement
+      return new XmlSchemaElement
         {
           Name = KeyName,
           MinOccurs = 1,
@@ -205,12 +205,11 @@ namespace Cyvaza.Core.Xml
           IsNillable = false,
           SchemaTypeName = new XmlQualifiedName(keyName, _keyMapping.XsdTypeNamespace)
         };
-      return element;
     }
 
     private static XmlSchemaElement createValueSchema(string valueName)
     {
-      var element = new XmlSchemaElement
+      return new XmlSchemaElement
         {
           Name = ValueName,
           MinOccurs = 1,
@@ -218,7 +217,6 @@ namespace Cyvaza.Core.Xml
           IsNillable = true,
           SchemaTypeName = new XmlQualifiedName(valueName, _valueMapping.XsdTypeNamespace)
         };
-      return element;
     }
 
     private static void handleValidation(object sender, ValidationEventArgs e)
