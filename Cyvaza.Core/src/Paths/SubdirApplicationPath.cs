@@ -1,29 +1,29 @@
+using System;
+using System.IO;
+
 namespace Cyvaza.Core.Paths
 {
-    using System;
-    using System.IO;
+	public sealed class SubdirApplicationPath : ApplicationPathBase
+	{
+		private readonly IApplicationPath _basePath;
+		private readonly string _subDir;
 
-    /// <summary>
-    /// Reifies an IApplicationPath that is a subdirectory of the parent IApplicationPath.
-    /// </summary>
-    public sealed class SubdirApplicationPath : ApplicationPathBase
-    {
-        private readonly string _absolutePath;
-        private readonly IApplicationPath _parent;
+		/// <summary>
+		/// The path is recomputed from basePath on every read, so it follows later changes to the
+		/// base.
+		/// </summary>
+		public SubdirApplicationPath(IApplicationPath basePath, string subDir)
+		{
+			if (basePath == null) throw new ArgumentNullException("basePath");
+			if (subDir == null) throw new ArgumentNullException("subDir");
+			_basePath = basePath;
+			_subDir = subDir;
+			SetAsDataDirectoryIfNoneSet();
+		}
 
-        public SubdirApplicationPath(IApplicationPath parent, string path)
-        {
-            if (parent == null) { throw new ArgumentNullException("parent"); }
-            if (String.IsNullOrWhiteSpace(path)) { throw new ArgumentNullException("path"); }
-
-            _parent = parent;
-            // Combination is delegated to the parent; the result is fixed at construction.
-            _absolutePath = _parent.CombineWith(path);
-        }
-
-        public override string Path
-        {
-            get { return _absolutePath; }
-        }
-    }
+		public override string Path
+		{
+			get { return System.IO.Path.Combine(_basePath.Path, _subDir); }
+		}
+	}
 }

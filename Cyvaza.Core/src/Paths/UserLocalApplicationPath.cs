@@ -1,17 +1,24 @@
+using System;
+using Cyvaza.Core.Extensions;
+
 namespace Cyvaza.Core.Paths
 {
-    using System;
+	public sealed class UserLocalApplicationPath : ApplicationPathBase
+	{
+		private readonly string _appDataPath;
 
-    public sealed class UserLocalApplicationPath : ApplicationPathBase
-    {
-        public override string Path
-        {
-            get 
-            {
-                // Null when LOCALAPPDATA is undefined, and Exists is then false.
-                var appData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-                return appData;
-            }
-        }
-    }
+		public UserLocalApplicationPath()
+		{
+			// The value is read once when the object is constructed. It can be an empty string if
+			// the folder is not available.
+			var appDataPath = Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData);
+			
+			_appDataPath = appDataPath;
+		}
+
+		public override string Path
+		{
+			get { return _appDataPath; }
+		}
+	}
 }

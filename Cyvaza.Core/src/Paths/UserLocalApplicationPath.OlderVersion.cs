@@ -1,0 +1,17 @@
+namespace Cyvaza.Core.Paths
+{
+    using System;
+
+    public sealed class UserLocalApplicationPath : ApplicationPathBase
+    {
+        public override string Path
+        {
+            get 
+            {
+                // Null when LOCALAPPDATA is undefined, and Exists is then false.
+                var appData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+                return appData;
+            }
+        }
+    }
+}
