@@ -43,9 +43,9 @@ namespace Cyvaza.Core.Cache
 
         public bool Add(TKey key, TValue value)
         {
-            object kobj = key;
-            if (ReferenceEquals(kobj, null)) throw new ArgumentNullException("key");
-            string keyStr = kobj.ToString();
+            object keyObject = key;
+            if (ReferenceEquals(keyObject, null)) throw new ArgumentNullException("key");
+            string keyStr = keyObject.ToString();
 
             // An existing key is left as it is and false is returned. No Updated change is
             // published.
@@ -90,12 +90,12 @@ namespace Cyvaza.Core.Cache
 
         public TValue Remove(TKey key)
         {
-            object kobj = key;
-            if (ReferenceEquals(kobj, null)) throw new ArgumentNullException("key");
+            object keyObject = key;
+            if (ReferenceEquals(keyObject, null)) throw new ArgumentNullException("key");
 
             // Remove returns null for an absent key, which yields default(TValue). The Removed
             // change is published by the entry's removal callback.
-            object removed = _memoryCache.Remove(kobj.ToString());
+            object removed = _memoryCache.Remove(keyObject.ToString());
 
             return removed == null ? default(TValue) : ((KeyValuePair<TKey, TValue>)removed).Value;
         }
@@ -137,9 +137,9 @@ namespace Cyvaza.Core.Cache
 
         public TValue GetValueOrDefault(TKey key, TValue defaultValue = default(TValue))
         {
-            object kobj = key;
-            if (ReferenceEquals(kobj, null)) throw new ArgumentNullException("key");
-            string keyStr = kobj.ToString();
+            object keyObject = key;
+            if (ReferenceEquals(keyObject, null)) throw new ArgumentNullException("key");
+            string keyStr = keyObject.ToString();
 
             TValue valueOrDefault = _memoryCache.Contains(keyStr)
                 ? ((KeyValuePair<TKey, TValue>) _memoryCache.Get(keyStr)).Value
@@ -175,7 +175,7 @@ namespace Cyvaza.Core.Cache
 
             // MemoryCache calls an UpdateCallback only before an expiry, never for Remove; the
             // RemovedCallback is called for every reason.
-            p.RemovedCallback += handleUpdated;
+            p.RemovedCallback += handleRemoved;
 
             return p;
         }
@@ -184,7 +184,7 @@ namespace Cyvaza.Core.Cache
         /// Maps removal reasons to change types. CacheSpecificEviction publishes nothing, and an
         /// unlisted reason throws.
         /// </summary>
-        private void handleUpdated(CacheEntryRemovedArguments arguments)
+        private void handleRemoved(CacheEntryRemovedArguments arguments)
         {
             CacheChangeType changeType = CacheChangeType.None;
 
@@ -211,13 +211,9 @@ namespace Cyvaza.Core.Cache
             if (changeType == CacheChangeType.None) return;
 
             // The entry is already gone from the cache; the arguments carry it.
-            var ci = arguments.CacheItem;
+            var kvp = (KeyValuePair<TKey, TValue>) arguments.CacheItem.Value;
 
-            var kvp = (KeyValuePair<TKey, TValue>) ci.Value;
-
-            var change = new CacheChange<TKey, TValue>(changeType, kvp.Key, kvp.Value);
-
-            PublishNext(change);
+            PublishNext(new CacheChange<TKey, TValue>(changeType, kvp.Key, kvp.Value));
         }
     }
 }
