@@ -84,20 +84,20 @@ namespace Cyvaza.Core.Container
       {
          var handlers = NamingSubSystem.GetHandlers(service).ToList();
 
-         var complist = handlers.Select((h, i) => new
+         var components = handlers.Select((h, i) => new
             {
                component = h.ComponentModel,
                index = i
             })
             .ToList();
 
-         var lastChildOverride = complist.LastOrDefault(c => c.component.AreSiblingsOverridden());
+         var lastChildOverride = components.LastOrDefault(c => c.component.AreSiblingsOverridden());
 
          if (lastChildOverride != null)
          {
-            var res = handlers[lastChildOverride.index];
+            var overridingHandler = handlers[lastChildOverride.index];
             handlers.Clear();
-            handlers.Add(res);
+            handlers.Add(overridingHandler);
          }
 
          if (Parent != null)
@@ -109,7 +109,7 @@ namespace Cyvaza.Core.Container
             // example, take local [A, B, C] where B and C override siblings and A is
             // parent-overriding with the implementation of parent Y. A parent list of [X, Y] then
             // yields [C, X].
-            var parentOverrides = complist.Select(c => c.component).Where(c => c.IsParentOverridden()).ToList();
+            var parentOverrides = components.Select(c => c.component).Where(c => c.IsParentOverridden()).ToList();
             // index++ runs once per parent handler, because ToSet enumerates the query a single
             // time, so i matches the position in parentHandlers.
             var parentHandlerIndexesToOverride = parentHandlers.Select(h => new
@@ -124,13 +124,13 @@ namespace Cyvaza.Core.Container
                   }).Where(
                      a => parentOverrides.Any(o => o.Implementation == a.impl)).Select(a => a.a.i).ToSet();
 
-            var parentOverridenHandlers = parentHandlers.Select((h, i) => new
+            var parentHandlersNotOverridden = parentHandlers.Select((h, i) => new
                {
                   h,
                   i
                })
                .Where(t => !parentHandlerIndexesToOverride.Contains(t.i)).Select(t => t.h);
-            handlers.AddRange(parentOverridenHandlers);
+            handlers.AddRange(parentHandlersNotOverridden);
          }
          return handlers.ToArray();
       }
@@ -339,9 +339,8 @@ namespace Cyvaza.Core.Container
          {
             // As in CanResolve, the child is asked only for what it can resolve, since it throws for
             // a required dependency it cannot satisfy; otherwise, or on a null, the parent answers.
-            var result = (_childResolver.CanResolve(context, null, model, dependency) ? _childResolver.Resolve(context, null, model, dependency) : null)
+            return (_childResolver.CanResolve(context, null, model, dependency) ? _childResolver.Resolve(context, null, model, dependency) : null)
                          ?? _parentHandler.Resolve(context, contextHandlerResolver, model, dependency);
-            return result;
          }
 
          /// <summary>

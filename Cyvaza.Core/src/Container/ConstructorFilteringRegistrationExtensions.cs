@@ -28,20 +28,16 @@ namespace Cyvaza.Core.Container
 			
 			// The descriptor rejects a null filter, so a missing predicate fails here, at
 			// registration.
-			var descr = new ConstructorFilterDescriptor(filter);
+			var descriptor = new ConstructorFilterDescriptor(filter);
 
-			var ret = registration.AddDescriptor(descr);
-
-			return ret;
+			return registration.AddDescriptor(descriptor);
 		}
 
 		public static ConstructorFilterModel GetConstructorFilterModel(this ComponentModel componentModel)
 		{
 			// Throws if the model was never initialised; callers check HasConstructorFilterModel
 			// first.
-			var model = (ConstructorFilterModel)componentModel.ExtendedProperties[RegistrationKeys.ConstructorFilters];
-
-			return model;
+			return (ConstructorFilterModel)componentModel.ExtendedProperties[RegistrationKeys.ConstructorFilters];
 		}
 
 		public static bool HasConstructorFilterModel(this ComponentModel componentModel)
@@ -51,9 +47,9 @@ namespace Cyvaza.Core.Container
 
 		public static void InitConstructorFilterModel(this ComponentModel componentModel)
 		{
-			var ret = new ConstructorFilterModel(componentModel);
+			var model = new ConstructorFilterModel(componentModel);
 
-			componentModel.ExtendedProperties[RegistrationKeys.ConstructorFilters] = ret;
+			componentModel.ExtendedProperties[RegistrationKeys.ConstructorFilters] = model;
 		}
 
 		/// <summary>
@@ -105,7 +101,7 @@ namespace Cyvaza.Core.Container
 				// Filters are intersected, so a constructor survives only if every filter keeps
 				// it. With constructors {A,B,C}, filters keeping {A,B} and {B,C} leave {B}; with
 				// no filters all stay.
-				var res = Filters
+				var keptConstructors = Filters
 					.Aggregate(initSet, (set, f) =>
 					{
 						set.IntersectWith(f(_model, OriginalConstructors));
@@ -113,12 +109,12 @@ namespace Cyvaza.Core.Container
 					}
 					).ToList();
 
-				var cont = (Castle.Core.Internal.IMutableCollection<ConstructorCandidate>)_model.Constructors;
+				var constructors = (Castle.Core.Internal.IMutableCollection<ConstructorCandidate>)_model.Constructors;
 				// Removal walks the snapshot, not the live collection, so the collection is never
 				// changed while it is being enumerated.
-				foreach (var c in OriginalConstructors.Where(c => !res.Contains(c)))
+				foreach (var c in OriginalConstructors.Where(c => !keptConstructors.Contains(c)))
 				{
-					cont.Remove(c);
+					constructors.Remove(c);
 				}
 			}
 
@@ -165,9 +161,9 @@ namespace Cyvaza.Core.Container
 					model.InitConstructorFilterModel();
 				}
 
-				ConstructorFilterModel mdl = model.GetConstructorFilterModel();
+				ConstructorFilterModel filterModel = model.GetConstructorFilterModel();
 
-				mdl.AddFilter(StandardConstructorFilters.IgnoreSelected(_filter));
+				filterModel.AddFilter(StandardConstructorFilters.IgnoreSelected(_filter));
 			}
 
 			public void ConfigureComponentModel(IKernel kernel, ComponentModel model)
@@ -178,9 +174,9 @@ namespace Cyvaza.Core.Container
 					return;
 				}
 
-				ConstructorFilterModel mdl = model.GetConstructorFilterModel();
+				ConstructorFilterModel filterModel = model.GetConstructorFilterModel();
 
-				mdl.FilterModel();
+				filterModel.FilterModel();
 			}
 		}
 

@@ -43,17 +43,17 @@ namespace Cyvaza.Core.Container
 			return isOverridden(componentModel, OverrideType.Siblings);
 		}
 
-		private static bool isOverridden(ComponentModel componentModel, OverrideType isType)
+		private static bool isOverridden(ComponentModel componentModel, OverrideType overrideType)
 		{
 			// A component with no override mark is treated as overriding nothing.
 			if (!componentModel.ExtendedProperties.Contains(RegistrationKeys.OverrideKey))
 			{
 				return false;
 			}
-			var ret = (OverrideType)componentModel.ExtendedProperties[RegistrationKeys.OverrideKey];
+			var storedType = (OverrideType)componentModel.ExtendedProperties[RegistrationKeys.OverrideKey];
 
-			// HasFlag needs every bit of isType, so a stored All answers true for both queries.
-			return ret.HasFlag(isType);
+			// HasFlag needs every bit of overrideType, so a stored All answers true for both queries.
+			return storedType.HasFlag(overrideType);
 		}
 
 		public class OverrideRegistration<TService> where TService : class

@@ -32,13 +32,13 @@ namespace Cyvaza.Core.Container
 				return new DebuggerViewItem[0];
 			}
 
-			var ret = new DebuggerViewItem(
+			var item = new DebuggerViewItem(
 				Name,
 				"Count = " + instances.Count,
 				instances.ToArray()
 				);
 
-			return new[] { ret };
+			return new[] { item };
 		}
 
 		public override void Init(IKernel kernel, IDiagnosticsHost diagnosticsHost)
@@ -61,8 +61,8 @@ namespace Cyvaza.Core.Container
 
 		static SingletonInstantiatedObjectsDiagnostic()
 		{
-			var clazz = typeof(DefaultHandler);
-			var lifestyleProperty = clazz.GetProperty(
+			var type = typeof(DefaultHandler);
+			var lifestyleProperty = type.GetProperty(
 				"LifestyleManager", 
 				System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
 			var method = lifestyleProperty.GetGetMethod(true);
@@ -70,8 +70,8 @@ namespace Cyvaza.Core.Container
 			// initialisation if the property is missing.
 			_getManager = (Func<DefaultHandler, ILifestyleManager>)Delegate.CreateDelegate(typeof(Func<DefaultHandler, ILifestyleManager>), method);
 
-			clazz = typeof(SingletonLifestyleManager);
-			var burdenField = clazz.GetField(
+			type = typeof(SingletonLifestyleManager);
+			var burdenField = type.GetField(
 				"cachedBurden",
 				System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
 			_getBurden=m=>(Burden)burdenField.GetValue(m);
@@ -99,8 +99,7 @@ namespace Cyvaza.Core.Container
 							select instance.Instance;
 
 			// Materialised so the debugger shows a fixed snapshot.
-			var ret = instances.ToList();
-			return ret;
+			return instances.ToList();
 		}
 	}
 }
