@@ -15,7 +15,7 @@ namespace Cyvaza.Core.Storage
         private static RuntimeTypeModel _model;
         static readonly List<string> TypesToIgnore = new List<string> { typeof(Object).FullName, typeof(Guid).FullName, typeof(String).FullName, typeof(Int32).FullName, typeof(Boolean).FullName, typeof(Byte).FullName, typeof(Double).FullName, "AddWhateverYouLikeIfYourAnnoyedByErrorMessages" };
 
-        private static List<Type> AllReleventTypes { get; set; }
+        private static List<Type> AllRelevantTypes { get; set; }
 
         internal static void GenerateModel(params Assembly[] knownAssemblies)
         {
@@ -26,17 +26,17 @@ namespace Cyvaza.Core.Storage
                 RuntimeTypeModel.Create();
             }
             _model = RuntimeTypeModel.Default;
-            AllReleventTypes = new List<Type> { typeof(StorageServiceBaseClass) };
+            AllRelevantTypes = new List<Type> { typeof(StorageServiceBaseClass) };
             foreach (var assembly in knownAssemblies)
             {
                 // Only direct and indirect subclasses are collected. Types that are merely
                 // referenced from properties are added later, through
                 // generateModelForIncludedTypes.
-                AllReleventTypes.AddRange(from x in assembly.GetTypes()
+                AllRelevantTypes.AddRange(from x in assembly.GetTypes()
                                           where x.IsSubclassOf(typeof (StorageServiceBaseClass))
                                           select x);
             }
-            generateModel(AllReleventTypes.ToArray());
+            generateModel(AllRelevantTypes.ToArray());
             
             // The result is discarded, so this only forces schema generation, which fails early if
             // the model is inconsistent.
@@ -52,8 +52,8 @@ namespace Cyvaza.Core.Storage
         {
            
             _model = RuntimeTypeModel.Create();
-            AllReleventTypes = new List<Type> { type };
-            generateModel(AllReleventTypes.ToArray());
+            AllRelevantTypes = new List<Type> { type };
+            generateModel(AllRelevantTypes.ToArray());
             GetSchema();
             return _model;
         }
@@ -97,14 +97,14 @@ namespace Cyvaza.Core.Storage
             // Combines the subclasses from the scanned assemblies with types the model already
             // holds, for example types added through properties. The same type can appear twice,
             // which checkForDuplicates then filters out.
-            var subtypes = from t in AllReleventTypes where t.BaseType == type select t;
-            var previouslyUnknownSubtypes = getdirectDescendentsOfPreviouslyUnknownTypes(type);
-            var enumerable = subtypes as Type[] ?? subtypes.ToArray();
-            subtypes = enumerable.Any() ? enumerable.Concat(previouslyUnknownSubtypes) : previouslyUnknownSubtypes;
+            var subtypes = from t in AllRelevantTypes where t.BaseType == type select t;
+            var previouslyUnknownSubtypes = getDirectDescendentsOfPreviouslyUnknownTypes(type);
+            var scannedSubtypes = subtypes as Type[] ?? subtypes.ToArray();
+            subtypes = scannedSubtypes.Any() ? scannedSubtypes.Concat(previouslyUnknownSubtypes) : previouslyUnknownSubtypes;
             return subtypes;
         }
 
-        private static IEnumerable<Type> getdirectDescendentsOfPreviouslyUnknownTypes(Type type)
+        private static IEnumerable<Type> getDirectDescendentsOfPreviouslyUnknownTypes(Type type)
         {
             return _model.GetTypes().Cast<MetaType>().Where(x => x.Type.BaseType == type).Select(x=>x.Type);
         }
@@ -116,10 +116,9 @@ namespace Cyvaza.Core.Storage
         private static int getNextTypeNumber(Type type)
         {
             var metaType = _model[type];
-            var lastValueMemnber = metaType.GetFields().Count();
-            var lastSubType = metaType.GetSubtypes().Count();
-            var num = lastValueMemnber + lastSubType + 1;
-            return num;
+            var fieldCount = metaType.GetFields().Count();
+            var subtypeCount = metaType.GetSubtypes().Count();
+            return fieldCount + subtypeCount + 1;
         }
 
         private static MetaType addSubType(Type childType, Type type)
@@ -129,8 +128,7 @@ namespace Cyvaza.Core.Storage
             metaType.AddSubType(typeNum, childType);
             // Returns the MetaType that the model created for the child type, so its fields can be
             // filled in next.
-            var encapsulatedType = metaType.GetSubtypes().First(x => x.FieldNumber == typeNum).DerivedType;
-            return encapsulatedType;
+            return metaType.GetSubtypes().First(x => x.FieldNumber == typeNum).DerivedType;
         }
 
         private static bool checkForDuplicates(Type type, Type subType)
@@ -195,11 +193,11 @@ namespace Cyvaza.Core.Storage
                     // The number is recomputed on each pass, so a failed AddField does not leave a
                     // gap.
                     var seqNumber = 1 + meta.GetSubtypes().Count() + meta.GetFields().Count(); 
-                    var valueMem = meta.AddField(seqNumber, prop.Name);
+                    var valueMember = meta.AddField(seqNumber, prop.Name);
                     // This checks the model being built, which is a separate one under
                     // GenerateModel(Type).
                     if (_model.IsDefined(prop.PropertyType)) { continue; }
-                    generateModelForIncludedTypes(prop.PropertyType, valueMem);
+                    generateModelForIncludedTypes(prop.PropertyType, valueMember);
                 }
                 catch (Exception)
                 {
