@@ -54,8 +54,7 @@ namespace Cyvaza.Core.Tasks
             if (task == null) throw new ArgumentNullException("task");
 
             var start = DateTimeOffset.Now;
-            var managedTask = task;
-            var taskRef = addTaskInternal(managedTask, token ?? default(CancellationToken), start);
+            var taskRef = addTaskInternal(task, token ?? default(CancellationToken), start);
             return taskRef;
         }
 
@@ -98,7 +97,7 @@ namespace Cyvaza.Core.Tasks
             // progress report finds it.
             Task continuation = null;
             var registering = new object();
-            ITask ntaskRef;
+            ITask continuationRef;
 
             var callback = new Action<TaskProgressDetails>(
                 d => updateProgress(continuation, d));
@@ -110,10 +109,10 @@ namespace Cyvaza.Core.Tasks
                 continuation = managedTask.ContinueWith(t => { lock (registering) { } actionWithCallback(callback); }, continuationOptions);
 
                 var start = DateTimeOffset.Now;
-                ntaskRef = addTaskInternal(continuation, token ?? default(CancellationToken), start);
+                continuationRef = addTaskInternal(continuation, token ?? default(CancellationToken), start);
             }
 
-            return ntaskRef;
+            return continuationRef;
         }
 
         public ITask RunAfter(
@@ -134,9 +133,9 @@ namespace Cyvaza.Core.Tasks
             var continuation = managedTask.ContinueWith(t => action(), continuationOptions);
 
             var start = DateTimeOffset.Now;
-            var ntaskRef = addTaskInternal(continuation, token ?? default(CancellationToken), start);
+            var continuationRef = addTaskInternal(continuation, token ?? default(CancellationToken), start);
 
-            return ntaskRef;
+            return continuationRef;
         }
 
         internal void Cleanup()
@@ -155,8 +154,7 @@ namespace Cyvaza.Core.Tasks
         {
             start = DateTimeOffset.Now;
             token = token ?? default(CancellationToken);
-            var managedTask = _taskFactory.StartNew(action, token.Value);
-            return managedTask;
+            return _taskFactory.StartNew(action, token.Value);
         }
 
         private Task createTask(Action<Action<TaskProgressDetails>> actionWithCallback, ref CancellationToken? token, out DateTimeOffset start)
@@ -337,10 +335,10 @@ namespace Cyvaza.Core.Tasks
                     // removal.
                     next = link.Next;
                     var taskRef = link.Value;
-                    var isalive = updateTask(taskRef);
+                    var isAlive = updateTask(taskRef);
 
                     // Running tasks stay listed.
-                    if (isalive && !taskRef.IsCompleted) continue;
+                    if (isAlive && !taskRef.IsCompleted) continue;
 
                     // Finished tasks also stay until their success, failure or cancel details are
                     // stored, so DetailsFor still answers while the status handlers run.
@@ -348,7 +346,7 @@ namespace Cyvaza.Core.Tasks
 
                     _tasks.Remove(link);
                     // A collected reference was already disposed in updateTask.
-                    if (isalive) link.Value.Dispose();
+                    if (isAlive) link.Value.Dispose();
                 }
                 while ((link = next) != null);
             }
