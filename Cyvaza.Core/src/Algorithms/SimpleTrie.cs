@@ -122,22 +122,20 @@ namespace Cyvaza.Core.Algorithms
                            where ni.Item2 == 0
                            select ni.Item1;
 
-            var childNode = results.Last();
+            var lastResult = results.Last();
 
             // Zero bytes in the walked path are treated as required positions, and other bytes as
             // trailing positions.
-            if (childNode.Item1.Children.Count >= 1 && trailing.All(n => n.Children.Count == 1))
+            if (lastResult.Item1.Children.Count >= 1 && trailing.All(n => n.Children.Count == 1))
             {
-                var node = trailing.Concat(required).Select(a => a.Value).FirstOrDefault(a => a != null);
-                if (node != null)
-                    return node;
+                var value = trailing.Concat(required).Select(a => a.Value).FirstOrDefault(a => a != null);
+                if (value != null)
+                    return value;
 
-                return childNode.Item1.Value;
+                return lastResult.Item1.Value;
             }
 
-            var wasRequiredChildKey = results.Last().Item1.Value;
-
-            return wasRequiredChildKey;
+            return results.Last().Item1.Value;
         }
 
         public void Insert(byte[] key, TValue value = default(TValue))
