@@ -312,8 +312,7 @@ namespace Cyvaza.Core.Algorithms
 
         IEnumerable<IEdge<Node>> IImplicitGraph<Node, IEdge<Node>>.OutEdges( Node v )
         {
-            var edges = GetEdges( v ) ?? NoEdges;
-            return edges;
+            return GetEdges( v ) ?? NoEdges;
         }
 
         bool IImplicitGraph<Node, IEdge<Node>>.TryGetOutEdges( Node v, out IEnumerable<IEdge<Node>> edges )
@@ -604,8 +603,7 @@ namespace Cyvaza.Core.Algorithms
 
                     if( Start <= Stop && edge != null )
                     {
-                        var nextEdge = edge.Target.GetEdge( _data[Start] );
-                        edge = nextEdge;
+                        edge = edge.Target.GetEdge( _data[Start] );
                         edgeLength = edge == null ? 0 : edge.Length - 1;
                     }
                 }
@@ -632,8 +630,8 @@ namespace Cyvaza.Core.Algorithms
                         if( kvp.Value == null )
                             continue;
 
-                        var leaves = from kvp2 in kvp.Value
-                                     let target = kvp2.Value.Target
+                        var leaves = from outEdge in kvp.Value
+                                     let target = outEdge.Value.Target
                                      where !_index.ContainsKey( target )
                                      select target;
 
@@ -660,11 +658,9 @@ namespace Cyvaza.Core.Algorithms
             {
                 get
                 {
-                    var edges = from d in _index.Values
-                                from v in d.Values
-                                select v;
-                    
-                    return edges;
+                    return from d in _index.Values
+                           from v in d.Values
+                           select v;
                 }
             }
 
@@ -715,9 +711,7 @@ namespace Cyvaza.Core.Algorithms
 
                 // Takes the key from the edge as it is now, so this must run before FirstPosition
                 // or the first byte changes, as SplitEdge does.
-                var removed = _index.TryGetValue( edge.Source, out dict ) && dict.Remove( indexer( edge ) );
-
-                return removed;
+                return _index.TryGetValue( edge.Source, out dict ) && dict.Remove( indexer( edge ) );
             }
 
             public void AddVertex( Node node )
@@ -892,9 +886,7 @@ namespace Cyvaza.Core.Algorithms
                 // if stopped at end of search value, we are within the edge
                 // if previous loop terminated without stopping early, i.e. search value is longer than edge length,
                 // we are past the edge
-                var result = pos == searchLength ? new MatchResult( MatchResultKind.WithinEdge, pos ) : new MatchResult( MatchResultKind.PastEdge, pos );
-
-                return result;
+                return pos == searchLength ? new MatchResult( MatchResultKind.WithinEdge, pos ) : new MatchResult( MatchResultKind.PastEdge, pos );
             }
 
             internal Node SplitEdge( ActivePoint active )
@@ -1015,8 +1007,7 @@ namespace Cyvaza.Core.Algorithms
 
             internal Edge GetEdge( int startValue )
             {
-                var edge = _tree.GetEdge( this, startValue );
-                return edge;
+                return _tree.GetEdge( this, startValue );
             }
         }
 
