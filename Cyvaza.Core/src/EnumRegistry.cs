@@ -193,17 +193,15 @@ namespace Cyvaza.Core
 
         private static Dictionary<object, string> getNameMap(Type type)
         {
-            var mapLookup = _nameMap;
             // Enum.GetName returns one of the names for aliased values, so aliases share a single
             // name here.
-            return getLookup(type, mapLookup, v => Enum.GetName(type, v));
+            return getLookup(type, _nameMap, v => Enum.GetName(type, v));
         }
 
         private static Dictionary<object, string> getDescriptionMap(Type type)
         {
-            var mapLookup = _descriptionMap;
             // Falls back to the constant name when the member has no DescriptionAttribute.
-            return getLookup(type, mapLookup, v => getDescription(type, (Enum)v) ?? Enum.GetName(type, v));
+            return getLookup(type, _descriptionMap, v => getDescription(type, (Enum)v) ?? Enum.GetName(type, v));
         }
 
         /// <summary>
@@ -212,7 +210,6 @@ namespace Cyvaza.Core
         /// </summary>
         private static Dictionary<object, string> getLookup(Type type, ConcurrentDictionary<Type, Dictionary<object, string>> mapLookup, Func<object, string> projector)
         {
-            ConcurrentDictionary<Type, Dictionary<object, string>> locker;
             Dictionary<object, string> map;
 
             if (mapLookup.TryGetValue(type, out map))
@@ -221,7 +218,7 @@ namespace Cyvaza.Core
             }
             else
             {
-                lock (locker = mapLookup)
+                lock (mapLookup)
                 {
                     if (mapLookup.TryGetValue(type, out map))
                     {
@@ -274,11 +271,10 @@ namespace Cyvaza.Core
         {
             // For an aliased value ToString gives one of the names, and GetMember finds that
             // member's attributes.
-            var memInfo = type.GetMember(value.ToString());
-            if (memInfo.Length == 0) { return null; }
+            var members = type.GetMember(value.ToString());
+            if (members.Length == 0) { return null; }
 
-            var memInfo0 = memInfo[0];
-            var attributes = memInfo0.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            var attributes = members[0].GetCustomAttributes(typeof(DescriptionAttribute), false);
 
             if (attributes.Length == 0)
             {

@@ -495,9 +495,9 @@ namespace Cyvaza.Core {
           if (match == null && value.String != null) {
             return 1;
           }
-          var count = culture.CompareInfo.Compare(value.String, match, _compareOptions);
-          if (count != 0) {
-            return count;
+          var comparison = culture.CompareInfo.Compare(value.String, match, _compareOptions);
+          if (comparison != 0) {
+            return comparison;
           }
         }
         // A translation missing from x ranks x before y.
@@ -538,8 +538,7 @@ namespace Cyvaza.Core {
         if (ReferenceEquals(ys, null)) {
           return 1;
         }
-        var c = ci.CompareInfo.Compare(xs, ys, _compareOptions);
-        return c;
+        return ci.CompareInfo.Compare(xs, ys, _compareOptions);
       }
 
       public override int GetHashCode(GlobalString obj) {
@@ -555,7 +554,7 @@ namespace Cyvaza.Core {
     }
 
     private static readonly GlobalStringComparer _default = new FullGlobalStringComparer(System.Globalization.CompareOptions.None);
-    private static readonly GlobalStringComparer _insensitive = new FullGlobalStringComparer(System.Globalization.CompareOptions.IgnoreCase);
+    private static readonly GlobalStringComparer _ignoreCase = new FullGlobalStringComparer(System.Globalization.CompareOptions.IgnoreCase);
     private static readonly GlobalStringComparer _currentCultureOnly = new CurrentCultureOnlyGlobalStringComparer(System.Globalization.CompareOptions.None);
     private static readonly GlobalStringComparer _currentCultureOnlyIgnoreCase = new CurrentCultureOnlyGlobalStringComparer(System.Globalization.CompareOptions.IgnoreCase);
 
@@ -572,7 +571,7 @@ namespace Cyvaza.Core {
 
     public static GlobalStringComparer IgnoreCase {
       get {
-        return _insensitive;
+        return _ignoreCase;
       }
     }
 

@@ -33,24 +33,22 @@ namespace Cyvaza.Core {
       return new Guid(guidArray);
     }
     public static Guid NewGuidComb<T>() {
-      Type t = typeof(T);
-      return NewGuidComb(t);
+      return NewGuidComb(typeof(T));
     }
     public static Guid NewGuidComb(Type type) {
       if(type == null) { return NewGuidComb(); }
       Uri uri = Namespaces.FromType(type);
-      byte[] b = Encoding.UTF8.GetBytes(uri.ToString());
-      byte[] h;
+      byte[] uriBytes = Encoding.UTF8.GetBytes(uri.ToString());
+      byte[] hash;
       // One shared hash instance is not safe for concurrent use, so callers take turns.
       lock (_hash) {
-        h = _hash.ComputeHash(b);
+        hash = _hash.ComputeHash(uriBytes);
       }
-      byte[] bytes = Guid.NewGuid().ToByteArray();
+      byte[] randomBytes = Guid.NewGuid().ToByteArray();
       // Overwrites the first eight hash bytes with random bytes, so only the last eight depend on
       // the type.
-      Buffer.BlockCopy(bytes, 0, h, 0, 8);
-      Guid g = new Guid(h);
-      return g;
+      Buffer.BlockCopy(randomBytes, 0, hash, 0, 8);
+      return new Guid(hash);
     }
 
     private static readonly HashAlgorithm _hash = HashAlgorithm.Create("MD5");

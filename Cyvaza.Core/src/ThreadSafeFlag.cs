@@ -14,8 +14,7 @@ namespace Cyvaza.Core
         {
             get
             {
-                var temp = Thread.VolatileRead(ref _value);
-                return (temp != 0);
+                return Thread.VolatileRead(ref _value) != 0;
             }
         }
 

@@ -44,11 +44,11 @@ namespace Cyvaza.Core.Math
         {
             // Galois form: the low bit shifted out decides whether the tap mask is XORed into the
             // register after the shift.
-            long t1 = _register & 0x1;
+            long lowBit = _register & 0x1;
 
             _register = _register >> 1;
 
-            if (t1 == 1)
+            if (lowBit == 1)
             {
                 _register = _register ^ _characteristicPolynomial;
             }

@@ -56,17 +56,17 @@ namespace Cyvaza.Core.Security
             var passwordValue = new SecureString();
 
             // One 4-byte buffer is reused for every character.
-            var randomNumber = new byte[4];
+            var randomBytes = new byte[4];
             for (int i = 0; i < length; i++)
             {
-                _rng.GetBytes(randomNumber);
+                _rng.GetBytes(randomBytes);
 
-                var random = BitConverter.ToUInt32(randomNumber, 0);
+                var random = BitConverter.ToUInt32(randomBytes, 0);
                 // This maps the 32-bit draw onto the set. With the Default set of 62 characters, a
                 // draw of 1000 gives index 1000 % 62 = 8.
-                var nIndex = random % generationSet.Count;
+                var index = random % generationSet.Count;
 
-                passwordValue.AppendChar(generationSet[(int)nIndex]);
+                passwordValue.AppendChar(generationSet[(int)index]);
             }
             // The caller receives a SecureString that cannot be changed further.
             passwordValue.MakeReadOnly();
