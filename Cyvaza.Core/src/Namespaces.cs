@@ -35,11 +35,9 @@ namespace Cyvaza.Core
                 throw new ArgumentOutOfRangeException("type", type, "Type must be in the namespace 'Cyvaza'");
             }
 
-            var value = type.Namespace;
-
             // Drops the first segment and any leading DomainModel segments. For example,
             // Cyvaza.DomainModel.Orders becomes Orders.
-            value = string.Join(_separator, type.Namespace.Split(Type.Delimiter).Skip(1).SkipWhile(s => s == "DomainModel"));
+            var value = string.Join(_separator, type.Namespace.Split(Type.Delimiter).Skip(1).SkipWhile(s => s == "DomainModel"));
 
             // A type directly in Cyvaza leaves value empty, so only the type name is used.
             // Otherwise the URI ends in /Orders.Invoice for the example above.
@@ -47,9 +45,7 @@ namespace Cyvaza.Core
 
             var uriString = CyvazaNamespaceValue + "/" + computedNamespace;
 
-            var result = new Uri(uriString);
-
-            return result;
+            return new Uri(uriString);
         }
     }
 }

@@ -31,8 +31,7 @@ namespace Cyvaza.Core.Units
 		{
 			get
 			{
-				var feet = FeetPerCentimeter*_value;
-				return feet;
+				return FeetPerCentimeter*_value;
 			}
 		}
 
@@ -40,8 +39,7 @@ namespace Cyvaza.Core.Units
 		{
 			get
 			{
-				var inches = _value*InchesPerCentimeter;
-				return inches;
+				return _value*InchesPerCentimeter;
 			}
 		}
 
