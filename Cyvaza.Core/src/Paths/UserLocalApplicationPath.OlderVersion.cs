@@ -9,8 +9,7 @@ namespace Cyvaza.Core.Paths
             get 
             {
                 // Null when LOCALAPPDATA is undefined, and Exists is then false.
-                var appData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-                return appData;
+                return Environment.GetEnvironmentVariable("LOCALAPPDATA");
             }
         }
     }

@@ -11,9 +11,7 @@ namespace Cyvaza.Core.Paths
 		{
 			// The value is read once when the object is constructed. It can be an empty string if
 			// the folder is not available.
-			var appDataPath = Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData);
-			
-			_appDataPath = appDataPath;
+			_appDataPath = Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData);
 		}
 
 		public override string Path
