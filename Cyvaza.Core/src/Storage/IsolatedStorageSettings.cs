@@ -78,15 +78,15 @@ namespace Cyvaza.Core.Storage
 
         public bool TryGetValue<T>(string key, out T value) where T:StorageServiceBaseClass
         {
-            StorageServiceBaseClass returnValue;
-            if (!_settings.TryGetValue(key, out returnValue))
+            StorageServiceBaseClass storedValue;
+            if (!_settings.TryGetValue(key, out storedValue))
             {
                 value = null;
                 return false;
             }
             // A missing key gives false and null. A stored value that is not a T throws
             // InvalidCastException.
-            value = (T)returnValue;
+            value = (T)storedValue;
             return true;
         }
 
@@ -108,7 +108,7 @@ namespace Cyvaza.Core.Storage
         /// <summary>
         /// Gets the object based on the indexed string key in the settings collection.
         /// </summary>
-        public StorageServiceBaseClass this[string key] { get { return _settings[key as string]; } set {_settings[key as string] = value as StorageServiceBaseClass; } }
+        public StorageServiceBaseClass this[string key] { get { return _settings[key]; } set {_settings[key] = value; } }
 
         public void Add(string key, StorageServiceBaseClass value)
         {
