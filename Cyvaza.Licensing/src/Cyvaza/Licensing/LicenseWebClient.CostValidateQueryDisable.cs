@@ -125,7 +125,7 @@ namespace Cyvaza.Licensing
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            var response = await SendRequestAsync(request, cancellationToken);
+            var response = await SendDisableAsync(request, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 

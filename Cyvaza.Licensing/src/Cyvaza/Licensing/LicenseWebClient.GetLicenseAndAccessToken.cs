@@ -36,7 +36,7 @@ namespace Cyvaza.Licensing
 
         private async Task<Uri> AppendAccessTokenAsync(Uri licensesUri, CancellationToken cancellationToken)
         {
-            var accessToken = await ReadStringContentAsync(cancellationToken);
+            var accessToken = await GetAccessTokenTextAsync(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             var query = licensesUri.Query;
             // The token is escaped so reserved characters in it cannot split or end the query.
@@ -63,28 +63,28 @@ namespace Cyvaza.Licensing
             return await PostWithPayloadAsync(uploadData, StringResources.GetString(32474), StringResources.GetString(32511), cancellationToken);
         }
 
-        private async Task<HttpResponseMessage> PostAsync(object uploadData, string value, CancellationToken cancellationToken)
+        private async Task<HttpResponseMessage> PostAsync(object uploadData, string resource, CancellationToken cancellationToken)
         {
-            return await PostWithPayloadAsync(uploadData, StringResources.GetString(32520), value, cancellationToken);
+            return await PostWithPayloadAsync(uploadData, StringResources.GetString(32520), resource, cancellationToken);
         }
 
-        private async Task<HttpResponseMessage> PostAuthorizedAsync(object uploadData, string value, CancellationToken cancellationToken)
+        private async Task<HttpResponseMessage> PostAuthorizedAsync(object uploadData, string resource, CancellationToken cancellationToken)
         {
-            return await PostWithPayloadAsync(uploadData, StringResources.GetString(32551), value, cancellationToken);
+            return await PostWithPayloadAsync(uploadData, StringResources.GetString(32551), resource, cancellationToken);
         }
 
-        private async Task<string> ReadStringContentAsync(CancellationToken cancellationToken)
+        private async Task<string> GetAccessTokenTextAsync(CancellationToken cancellationToken)
         {
             var now = DateTime.UtcNow;
             // The cached text is reused only while all three cached values are set and the expiry
             // time plus ExpiresIn seconds is still later than now.
-            if (cachedPayloadText != null && cachedResponseText != null && cachedToken != null
-                && cachedTokenExpiry.AddSeconds(cachedToken.ExpiresIn) > now)
+            if (cachedAccessTokenText != null && cachedAccessTokenHeaders != null && cachedToken != null
+                && cachedTokenStoredAt.AddSeconds(cachedToken.ExpiresIn) > now)
             {
-                return cachedPayloadText;
+                return cachedAccessTokenText;
             }
 
-            var response = await SendAsync(cancellationToken);
+            var response = await RequestAccessTokenAsync(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             if (!response.IsSuccessStatusCode)
             {
@@ -94,8 +94,8 @@ namespace Cyvaza.Licensing
             // The body is decoded as UTF-8 whatever charset the reply declares.
             var bytes = await response.Content.ReadAsByteArrayAsync();
             var text = Encoding.UTF8.GetString(bytes);
-            cachedPayloadText = text;
-            cachedResponseText = JoinHeaderValues(response);
+            cachedAccessTokenText = text;
+            cachedAccessTokenHeaders = JoinHeaderValues(response);
             return text;
         }
     }

@@ -8,10 +8,7 @@ using Newtonsoft.Json;
 using NLog;
 
 namespace Cyvaza.Licensing {
-    public
-    partial
-    class
-    LicenseWebClient {
+    public partial class LicenseWebClient {
         private async Task<HttpResponseMessage> GetAsync(object id, CancellationToken cancellationToken) {
             return await GetWithPathAsync(StringResources.GetString(32586), id, cancellationToken);
         }
@@ -42,12 +39,10 @@ namespace Cyvaza.Licensing {
             }
             HttpResponseMessage response = await CurrentHttpClient.PostAsync(requestUri, content, cancellationToken);
             if (logger.IsDebugEnabled) {
-                object loggedUri = requestUri;
-                object statusCode = response.StatusCode;
                 // PostAsync buffers the response by default, so logging the body here still leaves
                 // it readable for the caller.
                 string responseText = await response.Content.ReadAsStringAsync();
-                logger.Debug(string.Format(StringResources.GetString(32788), loggedUri, statusCode, responseText));
+                logger.Debug(string.Format(StringResources.GetString(32788), requestUri, response.StatusCode, responseText));
             }
             return response;
         }

@@ -25,7 +25,7 @@ namespace Cyvaza.Licensing
                     throw CreateLockTimeoutException();
 
                 if (cachedToken != null &&
-                    (cachedTokenExpiry.AddSeconds(cachedToken.ExpiresIn) < DateTime.UtcNow))
+                    (cachedTokenStoredAt.AddSeconds(cachedToken.ExpiresIn) < DateTime.UtcNow))
                 {
                     cacheLock.ExitReadLock();
 
@@ -37,7 +37,7 @@ namespace Cyvaza.Licensing
 
                     // Another thread may have renewed the token while no lock was held. The expiry
                     // is checked again, so a fresh token is kept and not thrown away.
-                    if (cachedToken == null || (cachedTokenExpiry.AddSeconds(cachedToken.ExpiresIn) < DateTime.UtcNow))
+                    if (cachedToken == null || (cachedTokenStoredAt.AddSeconds(cachedToken.ExpiresIn) < DateTime.UtcNow))
                         cachedToken = null;
                 }
 
@@ -67,7 +67,7 @@ namespace Cyvaza.Licensing
                 cachedToken = oauth2Response;
                 // Expiry is measured from when the token is stored. For example, with ExpiresIn of
                 // 3600 the token counts as expired one hour after this time.
-                cachedTokenExpiry = DateTime.UtcNow;
+                cachedTokenStoredAt = DateTime.UtcNow;
                 cachedTokenText = oauth2Response.AccessToken;
                 cachedJwtToken = new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(cachedTokenText);
                 return httpClient;

@@ -37,7 +37,7 @@ namespace Cyvaza.Licensing
         /// <summary>
         /// Asks the access-token endpoint for a token.
         /// </summary>
-        private async Task<HttpResponseMessage> SendAsync(CancellationToken cancellationToken)
+        private async Task<HttpResponseMessage> RequestAccessTokenAsync(CancellationToken cancellationToken)
         {
             var request = await CreateRequestAsync(HttpMethod.Get, "api/licenses/accesstoken", cancellationToken).ConfigureAwait(false);
             return await SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -53,7 +53,7 @@ namespace Cyvaza.Licensing
         /// <summary>
         /// Sends a licence-id list to the disable endpoint.
         /// </summary>
-        private async Task<HttpResponseMessage> SendRequestAsync(object body, CancellationToken cancellationToken)
+        private async Task<HttpResponseMessage> SendDisableAsync(object body, CancellationToken cancellationToken)
         {
             var request = await CreateRequestAsync(HttpMethod.Delete, "api/licenses/disable", cancellationToken).ConfigureAwait(false);
             request.Content = CreateJsonContent(body);

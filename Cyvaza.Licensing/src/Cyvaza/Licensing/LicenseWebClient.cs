@@ -26,11 +26,11 @@ namespace Cyvaza.Licensing
         /// across threads.
         /// </summary>
         static TokenResponse cachedToken;
-        static DateTime cachedTokenExpiry;
+        static DateTime cachedTokenStoredAt;
         static JwtSecurityToken cachedJwtToken;
         static string cachedTokenText;
-        static string cachedResponseText;
-        static string cachedPayloadText;
+        static string cachedAccessTokenHeaders;
+        static string cachedAccessTokenText;
 
         readonly Uri serviceBaseUri;
         readonly Logger logger;
@@ -81,9 +81,7 @@ namespace Cyvaza.Licensing
             {
                 request.Method = HttpMethod.Put;
 
-                var shortFormModel = BuildOrderRequest(licenseOrder, charge);
-
-                request.Content = CreateJsonContent(shortFormModel);
+                request.Content = CreateJsonContent(BuildOrderRequest(licenseOrder, charge));
                 using (var response = await SendAsync(request, cancellationToken).ConfigureAwait(false))
                 {
                     return await ReadJsonContentAsync<LicenseOrderedResponse>(response, cancellationToken).ConfigureAwait(false);
@@ -95,8 +93,7 @@ namespace Cyvaza.Licensing
         {
             using (var request = await CreateRequestAsync(HttpMethod.Post, "api/licenses/new", cancellationToken).ConfigureAwait(false))
             {
-                var transactionForOrder = BuildNewOrderRequest(licenseOrder, charge);
-                request.Content = CreateJsonContent(transactionForOrder);
+                request.Content = CreateJsonContent(BuildNewOrderRequest(licenseOrder, charge));
                 using (var response = await SendAsync(request, cancellationToken).ConfigureAwait(false))
                 {
                     return await ReadJsonContentAsync<LicenseOrderedResponse>(response, cancellationToken).ConfigureAwait(false);
@@ -183,7 +180,7 @@ namespace Cyvaza.Licensing
         static string JoinHeaderValues(HttpResponseMessage response)
         {
             IEnumerable<string> headers = response.Headers.SelectMany(h => h.Value);
-            StringBuilder stringBuilder = headers.Aggregate(new StringBuilder(), (b, acc) => b.Append(acc));
+            StringBuilder stringBuilder = headers.Aggregate(new StringBuilder(), (builder, value) => builder.Append(value));
             return stringBuilder.ToString();
         }
 
