@@ -37,7 +37,7 @@ namespace Cyvaza.Licensing
 
 		private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
-		private static readonly object _formatLock = new object();
+		private static readonly object _lazyLock = new object();
 
 		/// <summary>
 		/// Indicates whether you are running in Azure using a standard VM.
@@ -91,9 +91,9 @@ namespace Cyvaza.Licensing
 		{
 			// The first computed value is kept for the life of the process. Later changes to the
 			// machine name or network do not affect it.
-			return _standardLocal = Lazy(ref _standardLocal, MachineUniqueId);
+			return _standardLocal = Lazy(ref _standardLocal, Compute);
 
-			static MachineUniqueId MachineUniqueId()
+			static MachineUniqueId Compute()
 			{
 				string machineName = NormalizeString(Environment.MachineName);
 				string domainName = ResolvedDomainName;
@@ -110,9 +110,9 @@ namespace Cyvaza.Licensing
 		/// </summary>
 		public static MachineUniqueId GetPerDomain()
 		{
-			return _perDomain = Lazy(ref _perDomain, MachineUniqueId);
+			return _perDomain = Lazy(ref _perDomain, Compute);
 
-			static MachineUniqueId MachineUniqueId()
+			static MachineUniqueId Compute()
 			{
 				string domainName = ResolvedDomainName;
 
@@ -127,9 +127,9 @@ namespace Cyvaza.Licensing
 		/// </summary>
 		public static MachineUniqueId GetByUserDomain()
 		{
-			return _byUserDomain = Lazy(ref _byUserDomain, MachineUniqueId);
+			return _byUserDomain = Lazy(ref _byUserDomain, Compute);
 
-			static MachineUniqueId MachineUniqueId()
+			static MachineUniqueId Compute()
 			{
 				string machineName = NormalizeString(Environment.MachineName);
 				string userDomain = NormalizeString(Environment.UserDomainName);
@@ -146,9 +146,9 @@ namespace Cyvaza.Licensing
 		/// </summary>
 		public static MachineUniqueId GetForAzureVm()
 		{
-			return _azureVm = Lazy(ref _azureVm, MachineUniqueId);
+			return _azureVm = Lazy(ref _azureVm, Compute);
 
-			static MachineUniqueId MachineUniqueId()
+			static MachineUniqueId Compute()
 			{
 				string machineName = NormalizeString(Environment.MachineName);
 				string subscriptionId = GetAzureVmSubscriptionId();
@@ -164,9 +164,9 @@ namespace Cyvaza.Licensing
 		/// </summary>
 		public static MachineUniqueId GetForIisAppPool()
 		{
-			return _iisAppPool = Lazy(ref _iisAppPool, MachineUniqueId);
+			return _iisAppPool = Lazy(ref _iisAppPool, Compute);
 
-			static MachineUniqueId MachineUniqueId()
+			static MachineUniqueId Compute()
 			{
 				string machineName = NormalizeString(Environment.MachineName);
 				// A fixed marker stands in for the domain, so this ID never waits on the domain
@@ -182,9 +182,9 @@ namespace Cyvaza.Licensing
 
 		private static MachineUniqueId ExplicitMachine()
 		{
-			return _explicitMachine = Lazy(ref _explicitMachine, MachineUniqueId);
+			return _explicitMachine = Lazy(ref _explicitMachine, Compute);
 
-			static MachineUniqueId MachineUniqueId()
+			static MachineUniqueId Compute()
 			{
 				string machineName = LicensingConfig.Current().ExplicitMachineId!;
 
@@ -200,24 +200,24 @@ namespace Cyvaza.Licensing
 		internal static string ResolvedDomainName {
 			get {
 				var tokenSource = new CancellationTokenSource(SearchTimeout);
-				var task = DomainNameAccess(tokenSource.Token);
+				var task = LookUpDomainNameAsync(tokenSource.Token);
 
-				string? v = null;
+				string? lookedUpName = null;
 				if (task.Wait(SearchTimeout)) {
-					v = task.Result;
+					lookedUpName = task.Result;
 				}
 
-				var domainName = v ?? NormalizeString(Environment.UserDomainName);
+				var domainName = lookedUpName ?? NormalizeString(Environment.UserDomainName);
 
 				return domainName;
 			}
 		}
 
-		private static Task<string> DomainNameAccess(CancellationToken token)
+		private static Task<string> LookUpDomainNameAsync(CancellationToken token)
 		{
-			return Task.Run(() => DomainNameAccess(token), token);
+			return Task.Run(() => LookUpDomainName(token), token);
 
-			static string? DomainNameAccess(CancellationToken token)
+			static string? LookUpDomainName(CancellationToken token)
 			{
 				string? retval;
 				int count = 0;
@@ -549,7 +549,7 @@ namespace Cyvaza.Licensing
 				: text;
 		}
 
-		private static SHA256 SHA256()
+		private static SHA256 CreateSha256()
 		{
 			bool useFips;
 
@@ -614,7 +614,7 @@ namespace Cyvaza.Licensing
 			var message = ms.ToArray();
 
 			byte[] bytes;
-			using (var provider = SHA256()) {
+			using (var provider = CreateSha256()) {
 				// The digest covers 1,001 back-to-back copies of message, so changing the count
 				// changes every ID. The output buffer is message itself, and TransformBlock copies
 				// its input there unchanged.
@@ -648,7 +648,7 @@ namespace Cyvaza.Licensing
 				return field;
 			}
 
-			lock (_formatLock) {
+			lock (_lazyLock) {
 				Thread.MemoryBarrier();
 				if (field == null) {
 					field = value;
