@@ -121,14 +121,14 @@ namespace Cyvaza.Licensing {
       /// </summary>
       private static byte[] LoadBankCardImage( string type ) {
 
-        var assembly = typeof( BankCard );
-        using ( var reader = assembly.Assembly.GetManifestResourceStream( assembly, $"BankCardImages.{ type }.png" ) ) {
-          if ( reader is null ) {
+        var ownerType = typeof( BankCard );
+        using ( var stream = ownerType.Assembly.GetManifestResourceStream( ownerType, $"BankCardImages.{ type }.png" ) ) {
+          if ( stream is null ) {
             return null;
           }
-          var dimension = ( int ) reader.Length;
-          var bytes = new byte[ dimension ];
-          var read = reader.Read( bytes, 0, dimension );
+          var length = ( int ) stream.Length;
+          var bytes = new byte[ length ];
+          stream.Read( bytes, 0, length );
           return bytes;
         }
       }
@@ -201,7 +201,7 @@ namespace Cyvaza.Licensing {
           if ( child == null ) {
             throw new ArgumentNullException( "child" );
           }
-          var wasRemoved = children.Remove( child );
+          children.Remove( child );
         }
         public override string ToString() {
           return string.Format( "{0} ({1} children)", Value, Children.Count );
@@ -284,7 +284,7 @@ namespace Cyvaza.Licensing {
                 isProcessed = true;
               }
               else {
-                string leftPrefix, righSuffix;
+                string leftPrefix, rightSuffix;
                 if ( suffix.StartsWith( cursor.Value ) ) {
                   var length = cursor.Value.Length;
                   var rest = suffix.Substring( length, suffix.Length - length );
@@ -305,20 +305,20 @@ namespace Cyvaza.Licensing {
                               .TakeWhile( _ => _.Item1 == _.Item2 )
                               .Select( _ => _.Item1 )
                               .Aggregate( string.Empty, ( f, s ) => f + s );
-                righSuffix = suffix;
+                rightSuffix = suffix;
                 if ( !string.IsNullOrEmpty( leftPrefix ) ) {
                   if ( cursor.Value != leftPrefix ) {
                     cursor.SplitValue( leftPrefix );
                   }
-                  righSuffix = suffix.Remove( 0, leftPrefix.Length );
+                  rightSuffix = suffix.Remove( 0, leftPrefix.Length );
                 }
                 // An empty remainder means the prefix ends exactly at this node, so the type is
                 // attached to it instead of to a new empty child.
-                if ( righSuffix == string.Empty ) {
+                if ( rightSuffix == string.Empty ) {
                   cursor.AddCardType( bankCardType );
                 }
                 else {
-                  cursor.AddChild( righSuffix, bankCardType );
+                  cursor.AddChild( rightSuffix, bankCardType );
                 }
                 isProcessed = true;
               }
