@@ -49,7 +49,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
     private InvalidStatus? invalidStatusPerformed;
     private InvalidStatus? invalidStatusForValidity;
     private InvalidStatus? invalidStatusPrivate;
-    private Logger invalidStatusLog;
+    private Logger logger;
     private SubscriptionInfo customerInfo;
     private LicensedProducts forProduct;
     private LicenseProfiles licensedProfile;
@@ -224,7 +224,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
         }
         string serial;
 
-        if ( TryGetValidSerialOrNull(licenseTextOrSerial, out serial, this.invalidStatusLog) )
+        if ( TryGetValidSerialOrNull(licenseTextOrSerial, out serial, this.logger) )
         {
 
             this.serial = serial;
@@ -284,8 +284,8 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
         this.ForProduct = GetProductFromKey(validationKey);
 
-        ILicenseImpl _ = this;
-        _.LoadFromTextAndSerial(licenseText, serial);
+        ILicenseImpl impl = this;
+        impl.LoadFromTextAndSerial(licenseText, serial);
 
     }
 
@@ -404,10 +404,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             // DateTime.MaxValue from the crypto licence means no expiry and is exposed as null.
             var expirationDate = (rawExpirationDate != DateTime.MaxValue ? rawExpirationDate : (DateTime?)null);
 
-            if ( this.invalidStatusLog.IsDebugEnabled )
+            if ( this.logger.IsDebugEnabled )
             {
 
-                this.invalidStatusLog.Debug("Requested ExpirationDate: {0}.", expirationDate ?? (object)"<null>");
+                this.logger.Debug("Requested ExpirationDate: {0}.", expirationDate ?? (object)"<null>");
 
             }
 
@@ -477,10 +477,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             var retVal = this.cryptoLicense.HasExpiration;
 
-            if ( this.invalidStatusLog.IsDebugEnabled )
+            if ( this.logger.IsDebugEnabled )
             {
 
-                this.invalidStatusLog.Debug("Requested HasExpirationDate: {0}.", retVal ? "Yes" : "No");
+                this.logger.Debug("Requested HasExpirationDate: {0}.", retVal ? "Yes" : "No");
 
             }
 
@@ -583,10 +583,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             if ( retVal.HasValue )
             {
 
-                if ( this.invalidStatusLog.IsDebugEnabled )
+                if ( this.logger.IsDebugEnabled )
                 {
 
-                    this.invalidStatusLog.Debug("Requested InvalidStatus: {0} (Private: {1})", (object)this.invalidStatusPrivate ?? "<null>", (object)this.invalidStatusForValidity ?? "<null>", retVal);
+                    this.logger.Debug("Requested InvalidStatus: {0} (Private: {1})", (object)this.invalidStatusPrivate ?? "<null>", (object)this.invalidStatusForValidity ?? "<null>", retVal);
 
                 }
 
@@ -603,20 +603,20 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             catch ( Exception ex )
             {
 
-                if ( this.invalidStatusLog.IsErrorEnabled )
+                if ( this.logger.IsErrorEnabled )
                 {
 
-                    this.invalidStatusLog.Error(ex, $"Failed to perform validation of serial code {this.Serial}.");
+                    this.logger.Error(ex, $"Failed to perform validation of serial code {this.Serial}.");
 
                 }
 
                 throw;
 
             }
-            if ( this.invalidStatusLog.IsDebugEnabled )
+            if ( this.logger.IsDebugEnabled )
             {
 
-                this.invalidStatusLog.Debug("Requested InvalidStatus: {0}", this.invalidStatusPerformed);
+                this.logger.Debug("Requested InvalidStatus: {0}", this.invalidStatusPerformed);
 
             }
 
@@ -1162,7 +1162,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
         // InvalidStatus read validates again.
         this.NullInvalidStatuses();
 
-        if ( TryGetValidSerialOrNull(licenseTextOrSerial, out var serial, this.invalidStatusLog) )
+        if ( TryGetValidSerialOrNull(licenseTextOrSerial, out var serial, this.logger) )
         {
 
             this.serial = serial;
@@ -1330,10 +1330,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             if ( !this.cryptoLicense.AllowChangeUser || !String.Equals(customerNumber, this.CustomerNumber) )
             {
 
-                if ( this.invalidStatusLog.IsErrorEnabled )
+                if ( this.logger.IsErrorEnabled )
                 {
 
-                    this.invalidStatusLog.Error("The customer number '{0}' doesn't match the customer number of the license '{1}'.", customerNumber, this.CustomerNumber);
+                    this.logger.Error("The customer number '{0}' doesn't match the customer number of the license '{1}'.", customerNumber, this.CustomerNumber);
 
                 }
 
@@ -1343,10 +1343,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             else if ( requestedMinVersion < minVersion || requestedMaxVersion > maxVersion )
             {
 
-                if ( this.invalidStatusLog.IsErrorEnabled )
+                if ( this.logger.IsErrorEnabled )
                 {
 
-                    this.invalidStatusLog.Error("The license version '{0} - {1}' is not in the requested version range '{2} - {3}'.", requestedMinVersion, minVersion, requestedMaxVersion, maxVersion);
+                    this.logger.Error("The license version '{0} - {1}' is not in the requested version range '{2} - {3}'.", requestedMinVersion, minVersion, requestedMaxVersion, maxVersion);
 
                 }
 
@@ -1354,10 +1354,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             }
 
-            if ( this.invalidStatusLog.IsDebugEnabled )
+            if ( this.logger.IsDebugEnabled )
             {
 
-                this.invalidStatusLog.Debug("Requested IsValidWithUserData() ({0}).", this.invalidStatusForValidity ?? (object)"<null>");
+                this.logger.Debug("Requested IsValidWithUserData() ({0}).", this.invalidStatusForValidity ?? (object)"<null>");
 
             }
 
@@ -1369,10 +1369,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
         catch ( Exception ex )
         {
 
-            if ( this.invalidStatusLog.IsErrorEnabled )
+            if ( this.logger.IsErrorEnabled )
             {
 
-                this.invalidStatusLog.Error(ex, "Failed to validate with user data.");
+                this.logger.Error(ex, "Failed to validate with user data.");
 
             }
             throw;
@@ -1402,10 +1402,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
         if ( !this.cryptoLicense.HasFeatures )
         {
 
-            if ( this.invalidStatusLog.IsWarnEnabled )
+            if ( this.logger.IsWarnEnabled )
             {
 
-                this.invalidStatusLog.Warn("Requested IsFeaturePresent({0}) ({1}).", feature, false);
+                this.logger.Warn("Requested IsFeaturePresent({0}) ({1}).", feature, false);
 
             }
             return false;
@@ -1414,10 +1414,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
         var retVal = feature.IsPresent(this.cryptoLicense);
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug("Requested IsFeaturePresent({0}) ({1}).", feature, retVal);
+            this.logger.Debug("Requested IsFeaturePresent({0}) ({1}).", feature, retVal);
 
         }
 
@@ -1528,17 +1528,17 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
         this.EnsureNotDisposed();
 
-        if ( !TryGetValidSerialOrNull(serialLicenseTextOrSerial, out var serial, this.invalidStatusLog) )
+        if ( !TryGetValidSerialOrNull(serialLicenseTextOrSerial, out var serial, this.logger) )
         {
 
             throw new ArgumentException("Must be a legal serial number.", "serial");
 
         }
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug("SetLicenseTextAndSerial(): {0} - {1}", licenseText, serialLicenseTextOrSerial);
+            this.logger.Debug("SetLicenseTextAndSerial(): {0} - {1}", licenseText, serialLicenseTextOrSerial);
 
         }
 
@@ -1676,10 +1676,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             if ( order == null )
             {
 
-                if ( this.invalidStatusLog.IsWarnEnabled )
+                if ( this.logger.IsWarnEnabled )
                 {
 
-                    this.invalidStatusLog.Warn("Call to server did not report license #{0}!", this.Id);
+                    this.logger.Warn("Call to server did not report license #{0}!", this.Id);
 
                 }
 
@@ -1699,10 +1699,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             if ( !maxActivations.HasValue )
             {
 
-                if ( this.invalidStatusLog.IsWarnEnabled )
+                if ( this.logger.IsWarnEnabled )
                 {
 
-                    this.invalidStatusLog.Warn("Call to server did not report activations for license #{0}!", this.Id);
+                    this.logger.Warn("Call to server did not report activations for license #{0}!", this.Id);
 
                 }
 
@@ -1753,10 +1753,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
     private InvalidStatus TranslateStatus ( LicenseStatus status )
     {
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug(string.Format(StringResources.GetString(20226), (int)status));
+            this.logger.Debug(string.Format(StringResources.GetString(20226), (int)status));
 
         }
 
@@ -1852,10 +1852,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             default:
 
-                if ( this.invalidStatusLog.IsErrorEnabled )
+                if ( this.logger.IsErrorEnabled )
                 {
 
-                    this.invalidStatusLog.Error(string.Format(StringResources.GetString(20408), status));
+                    this.logger.Error(string.Format(StringResources.GetString(20408), status));
 
                 }
 
@@ -1865,10 +1865,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
         }
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug(string.Format(StringResources.GetString(20511), (int)status, result));
+            this.logger.Debug(string.Format(StringResources.GetString(20511), (int)status, result));
 
         }
 
@@ -1884,7 +1884,7 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
         this.cryptoLicense = (CyvazaCryptoLicense)credentials;
         // The logger is created before anything logs. The LicenseService getter below builds the
         // service on first use.
-        this.invalidStatusLog = LogManager.GetCurrentClassLogger();
+        this.logger = LogManager.GetCurrentClassLogger();
         ((ILicenseCredentials)this.cryptoLicense).CredentialChanged += this.HandleInitWebRequest;
 
         Version highestVersion = null;
@@ -1927,10 +1927,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
         var userData = string.Format(StringResources.GetString(20620), CustomerNumberKey, this.customerNumber, SettingsSection, MinVersionKey, this.requestedMinVersion, MaxVersionKey, this.requestedMaxVersion);
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug(StringResources.GetString(20675), this.serial, this.LicenseService, userData);
+            this.logger.Debug(StringResources.GetString(20675), this.serial, this.LicenseService, userData);
 
         }
 
@@ -1948,10 +1948,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
                 this.StoredSerial = this.serial;
                 this.serial = null;
 
-                if ( this.invalidStatusLog.IsInfoEnabled )
+                if ( this.logger.IsInfoEnabled )
                 {
 
-                    this.invalidStatusLog.Info(StringResources.GetString(20809), this.StoredSerial, this.LicenseService);
+                    this.logger.Info(StringResources.GetString(20809), this.StoredSerial, this.LicenseService);
 
                 }
 
@@ -1969,10 +1969,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
                 this.invalidStatusPrivate = failures.First().Status;
 
-                if ( this.invalidStatusLog.IsErrorEnabled )
+                if ( this.logger.IsErrorEnabled )
                 {
 
-                    this.invalidStatusLog.Error(StringResources.GetString(20928), this.serial, this.LicenseService, this.invalidStatusPrivate);
+                    this.logger.Error(StringResources.GetString(20928), this.serial, this.LicenseService, this.invalidStatusPrivate);
 
                 }
 
@@ -1985,10 +1985,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
                 // again.
                 this.invalidStatusPrivate = InvalidStatus.SerialCodeMalformed;
 
-                if ( this.invalidStatusLog.IsErrorEnabled )
+                if ( this.logger.IsErrorEnabled )
                 {
 
-                    this.invalidStatusLog.Error(StringResources.GetString(21086), this.serial, this.LicenseService);
+                    this.logger.Error(StringResources.GetString(21086), this.serial, this.LicenseService);
 
                 }
 
@@ -2007,10 +2007,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
     private void NullInvalidStatuses()
     {
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug("Nulling cached InvalidStatus values.");
+            this.logger.Debug("Nulling cached InvalidStatus values.");
 
         }
         this.serial = null;
@@ -2024,10 +2024,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
     private void NullInvalidStatusesInternal ( )
     {
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug("Nulling cached InvalidStatus internal values.");
+            this.logger.Debug("Nulling cached InvalidStatus internal values.");
 
         }
         this.invalidStatusPrivate = null;
@@ -2061,10 +2061,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
             if ( !this.LicenseService.IsValid )
             {
 
-                if ( this.invalidStatusLog.IsWarnEnabled )
+                if ( this.logger.IsWarnEnabled )
                 {
 
-                    this.invalidStatusLog.Warn(StringResources.GetString(21507));
+                    this.logger.Warn(StringResources.GetString(21507));
 
                 }
 
@@ -2072,36 +2072,36 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
 
             }
 
-            if ( this.invalidStatusLog.IsDebugEnabled )
+            if ( this.logger.IsDebugEnabled )
             {
 
-                this.invalidStatusLog.Debug(string.Format(StringResources.GetString(21786), this.serial));
+                this.logger.Debug(string.Format(StringResources.GetString(21786), this.serial));
 
             }
 
             this.ValidateSerial();
 
         }
-        else if ( this.invalidStatusLog.IsDebugEnabled )
+        else if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug(string.Format(StringResources.GetString(21958), this.Serial));
+            this.logger.Debug(string.Format(StringResources.GetString(21958), this.Serial));
 
         }
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
             if ( this.LicenseType == LicenseTypes.Offline )
             {
 
-                this.invalidStatusLog.Debug(string.Format(StringResources.GetString(22065), this.ForMachineCode));
+                this.logger.Debug(string.Format(StringResources.GetString(22065), this.ForMachineCode));
 
             }
             else
             {
 
-                this.invalidStatusLog.Debug(string.Format(StringResources.GetString(22180), this.LicenseText));
+                this.logger.Debug(string.Format(StringResources.GetString(22180), this.LicenseText));
 
             }
 
@@ -2153,10 +2153,10 @@ public sealed class License : IDisposable, ILicense, ILicenseImpl, ICredentialSo
     private void HandleInitWebRequest ( object sender, WebRequestEventArgs args )
     {
 
-        if ( this.invalidStatusLog.IsDebugEnabled )
+        if ( this.logger.IsDebugEnabled )
         {
 
-            this.invalidStatusLog.Debug("Version post-processed: {0}", args.Request.Address);
+            this.logger.Debug("Version post-processed: {0}", args.Request.Address);
 
         }
 
