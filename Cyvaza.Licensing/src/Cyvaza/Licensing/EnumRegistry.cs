@@ -169,10 +169,7 @@ namespace Cyvaza.Licensing
                 string[] names = Enum.GetNames(t);
                 // Every constant name becomes a key. Descriptions are added afterwards, so a name
                 // always wins over a description with the same text.
-                nameToValue = names.Select(name => Tuple.Create(name, (object) name))
-                    .ToDictionary(
-                        nameValue => nameValue.Item1,
-                        nameValue => Enum.Parse(t, nameValue.Item1));
+                nameToValue = names.ToDictionary(name => name, name => Enum.Parse(t, name));
                 // ignore everything that doesn't have a description attribute, and do not treat
                 // this as an error if it's not there because we are only getting the description
                 var descriptions = (from field in t.GetFields(BindingFlags.Public | BindingFlags.Static)

@@ -21,8 +21,8 @@ namespace Cyvaza.Licensing {
 
         public override string ToString() {
             StringBuilder sb = new StringBuilder();
-            using (XmlWriter text = XmlWriter.Create(sb)) {
-                _serializer.WriteObject(text, this);
+            using (XmlWriter writer = XmlWriter.Create(sb)) {
+                _serializer.WriteObject(writer, this);
             }
             return sb.ToString();
         }

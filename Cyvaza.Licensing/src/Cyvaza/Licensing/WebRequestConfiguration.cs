@@ -13,13 +13,13 @@ namespace Cyvaza.Licensing {
 
             // The proxy is configured before custom authorization so that both kinds of
             // credentials are set on the same request.
-            configureProxy(request);
+            ConfigureProxy(request);
             AntiDebugging.OAuth2Credentials.ApplyBasicAuthorization(credential, request);
 
             return request;
         }
 
-        static void configureProxy(HttpWebRequest request) {
+        static void ConfigureProxy(HttpWebRequest request) {
             // authenticate against the proxy with the current user's credentials
             if (request.Proxy != null) {
                 // Requests without a proxy are left as they are; with one, the proxy authenticates
