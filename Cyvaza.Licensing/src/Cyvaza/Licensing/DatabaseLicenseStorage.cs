@@ -227,54 +227,54 @@ namespace Cyvaza.Licensing
         /// written to the registry), otherwise the first when valid (and written to the database).
         /// If neither is valid, the license is rebuilt from the stored serial.
         /// </summary>
-        private ILicense LoadProductLicense(ILicense soft, ILicense registry, string storageCode, ref string serial, ref string customerNumber)
+        private ILicense LoadProductLicense(ILicense registryLicense, ILicense databaseLicense, string storageCode, ref string serial, ref string customerNumber)
         {
             ILicense license = null;
             // Neither store had a license, so fall back to the serial, or to the legacy registry
             // when there is no serial.
-            if (soft == null && registry == null)
+            if (registryLicense == null && databaseLicense == null)
             {
                 if (!EnsureSerialNumber(ref serial, ref customerNumber, out license))
                     return null;
                 return license;
             }
-            if (soft == null)
+            if (registryLicense == null)
             {
                 if (Log.IsInfoEnabled)
                     Log.Info("Registry License did not exist; storing local license and continuing. ");
-                license = registry;
-                SaveToRegistry(registry);
+                license = databaseLicense;
+                SaveToRegistry(databaseLicense);
             }
-            else if (registry == null)
+            else if (databaseLicense == null)
             {
                 if (Log.IsInfoEnabled)
                     Log.Info("Database License did not exist; storing local license and continuing. ");
-                SaveToDb(soft);
-                license = soft;
+                SaveToDb(registryLicense);
+                license = registryLicense;
             }
             // check if theyre same: 
-            else if (registry.LicenseText != soft.LicenseText)
+            else if (databaseLicense.LicenseText != registryLicense.LicenseText)
             {
-                var softValid = registry.IsValid();
-                var regValid = soft.IsValid();
-                if (softValid)
+                var databaseValid = databaseLicense.IsValid();
+                var registryValid = registryLicense.IsValid();
+                if (databaseValid)
                 {
                     //favor database license:
-                    SaveToRegistry(registry);
-                    license = registry;
+                    SaveToRegistry(databaseLicense);
+                    license = databaseLicense;
                 }
-                else if (regValid)
+                else if (registryValid)
                 {
                     // database license was not as valid
                     // maybe registry license has better or valid attributes that can be updated in the database
-                    SaveToDb(soft);
-                    license = soft;
+                    SaveToDb(registryLicense);
+                    license = registryLicense;
                 }
             }
             else
             {
                 // if same validity prefer database value:
-                license = registry;
+                license = databaseLicense;
             }
 
             // Reached when the texts differed and neither license was valid.

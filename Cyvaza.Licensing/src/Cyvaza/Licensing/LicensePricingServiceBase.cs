@@ -67,7 +67,7 @@ namespace Cyvaza.Licensing
             // expiry on the 28th, 29th or 30th. The subscription path then turns that expiry into
             // a single-user Subscription order.
             var expiration = start.AddMonths(1);
-            return await AnnualSubscriptionPriceAsync(product, features, customerNumber, expiration, cancellation);
+            return await SubscriptionPriceAsync(product, features, customerNumber, expiration, cancellation);
         }
 
         public async Task<decimal> YearlySubscriptionPriceAsync(
@@ -77,7 +77,7 @@ namespace Cyvaza.Licensing
         {
             // AddYears moves a start of 29 February to 28 February in a non-leap year.
             var expiration = start.AddYears(1);
-            return await AnnualSubscriptionPriceAsync(product, features, customerNumber, expiration, cancellation);
+            return await SubscriptionPriceAsync(product, features, customerNumber, expiration, cancellation);
         }
 
         public async Task<decimal> PriceNewAsync(
@@ -98,7 +98,7 @@ namespace Cyvaza.Licensing
                     return await OfflinePriceAsync(userCount, product, features, customerNumber, cancellation);
 
                 case LicenseTypes.Subscription:
-                    return await AnnualSubscriptionPriceAsync(product, features, customerNumber, expiration,
+                    return await SubscriptionPriceAsync(product, features, customerNumber, expiration,
                         cancellation);
 
                 default:
@@ -165,7 +165,7 @@ namespace Cyvaza.Licensing
                 cancellation: cancellation);
         }
 
-        private async Task<decimal> AnnualSubscriptionPriceAsync(
+        private async Task<decimal> SubscriptionPriceAsync(
             LicensedProducts product, FeatureSet features, string? customerNumber,
             DateTime? expiration,
             CancellationToken? cancellation = null
