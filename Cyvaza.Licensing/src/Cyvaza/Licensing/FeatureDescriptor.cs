@@ -37,7 +37,7 @@ namespace Cyvaza.Licensing
 
         public bool Equals(FeatureDescriptor other)
         {
-            return (object)other != null && Domain == other.Domain && Name == other.Name;
+            return other != null && Domain == other.Domain && Name == other.Name;
         }
 
         public override bool Equals(object obj) => Equals(obj as FeatureDescriptor);
