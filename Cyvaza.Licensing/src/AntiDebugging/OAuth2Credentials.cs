@@ -96,11 +96,11 @@ namespace AntiDebugging
             }
             // Checks the signing key before the password is turned into plain characters.
             VerifyCaller();
-            char[] array = EncodeBasicCredentials(credential.UserName, credential.SecurePassword);
-            request.Headers[HttpRequestHeader.Authorization] = StringResources.GetString(553) + new string(array);
+            char[] encoded = EncodeBasicCredentials(credential.UserName, credential.SecurePassword);
+            request.Headers[HttpRequestHeader.Authorization] = StringResources.GetString(553) + new string(encoded);
             // Wipes the encoded credentials, though the header string built from them stays in
             // managed memory.
-            Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(array);
+            Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(encoded);
         }
 
         /// <summary>
@@ -115,40 +115,40 @@ namespace AntiDebugging
                 throw new ArgumentNullException(StringResources.GetString(568));
             }
             VerifyCaller();
-            IntPtr intPtr = IntPtr.Zero;
+            IntPtr saltPointer = IntPtr.Zero;
             // The salt read back is twice the byte length of clientSecretSalt, since SecureString
             // is copied out as UTF-16; for example a 16-byte salt gives 32 bytes.
-            int num = clientSecretSalt.Length * 2;
-            byte[] bytes = Encoding.ASCII.GetBytes(encrypted);
-            byte[] array = new byte[num];
-            GCHandle gCHandle = GCHandle.Alloc(array);
-            byte[] array2 = null;
-            byte[] array3 = new byte[48];
+            int saltLength = clientSecretSalt.Length * 2;
+            byte[] encryptedBytes = Encoding.ASCII.GetBytes(encrypted);
+            byte[] salt = new byte[saltLength];
+            GCHandle saltHandle = GCHandle.Alloc(salt);
+            byte[] derived = null;
+            byte[] encoded = new byte[48];
             try
             {
                 // Unmanaged copy of the salt; freed with zeroing in finally even when later steps
                 // throw.
-                intPtr = Marshal.SecureStringToCoTaskMemUnicode(decryptionSalt);
-                Marshal.Copy(intPtr, array, 0, num);
-                using (Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(bytes, array, 1000))
+                saltPointer = Marshal.SecureStringToCoTaskMemUnicode(decryptionSalt);
+                Marshal.Copy(saltPointer, salt, 0, saltLength);
+                using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(encryptedBytes, salt, 1000))
                 {
                     SecureString secureString = new SecureString();
-                    array2 = rfc2898DeriveBytes.GetBytes(24);
-                    int num2;
-                    fixed (byte* ptr = &array2[0])
+                    derived = pbkdf2.GetBytes(24);
+                    int encodedLength;
+                    fixed (byte* derivedPointer = &derived[0])
                     {
-                        fixed (byte* ptr2 = &array3[0])
+                        fixed (byte* encodedPointer = &encoded[0])
                         {
                             // Returns how many of the 48 output bytes were written; only that many
                             // become characters.
-                            num2 = Cyvaza.Licensing.UnmanagedHelpers.BytesToBase64StringUnmanaged(ptr, 24, ptr2, 48);
+                            encodedLength = Cyvaza.Licensing.UnmanagedHelpers.BytesToBase64StringUnmanaged(derivedPointer, 24, encodedPointer, 48);
                         }
                     }
-                    int num3 = 0;
-                    while (num3 < num2)
+                    int i = 0;
+                    while (i < encodedLength)
                     {
-                        secureString.AppendChar((char)array3[num3]);
-                        num3++;
+                        secureString.AppendChar((char)encoded[i]);
+                        i++;
                     }
                     secureString.MakeReadOnly();
                     return secureString;
@@ -156,14 +156,14 @@ namespace AntiDebugging
             }
             finally
             {
-                if (array2 != null)
+                if (derived != null)
                 {
-                    Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(array2);
+                    Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(derived);
                 }
-                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(array3);
-                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(array);
-                Marshal.ZeroFreeCoTaskMemUnicode(intPtr);
-                gCHandle.Free();
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(encoded);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(salt);
+                Marshal.ZeroFreeCoTaskMemUnicode(saltPointer);
+                saltHandle.Free();
             }
         }
 
@@ -173,7 +173,7 @@ namespace AntiDebugging
         /// </summary>
         private static TokenResponse RequestToken(NetworkCredential credential)
         {
-            OAuth2Credentials.TokenRequestContent content = new OAuth2Credentials.TokenRequestContent(credential);
+            TokenRequestContent content = new TokenRequestContent(credential);
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.Authorization = new ClientCredentialHeader(OAuth2ClientId, OAuth2ClientSecret);
@@ -229,21 +229,21 @@ namespace AntiDebugging
 
         private unsafe static SecureString CreateDecryptionSalt()
         {
-            char[] array = StringResources.GetString(584).ToCharArray();
+            char[] saltChars = StringResources.GetString(584).ToCharArray();
             SecureString result;
             try
             {
-                // Throws if the resource string is empty, since array[0] does not exist.
-                fixed (char* ptr = &array[0])
+                // Throws if the resource string is empty, since saltChars[0] does not exist.
+                fixed (char* saltPointer = &saltChars[0])
                 {
-                    SecureString secureString = new SecureString(ptr, array.Length);
+                    SecureString secureString = new SecureString(saltPointer, saltChars.Length);
                     secureString.MakeReadOnly();
                     result = secureString;
                 }
             }
             finally
             {
-                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(array);
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(saltChars);
             }
             return result;
         }
@@ -255,32 +255,30 @@ namespace AntiDebugging
         /// </summary>
         private static SecureString DeriveClientSecret()
         {
-            Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(clientSecretPassphrase, clientSecretSalt);
-            int num = (int)Math.Pow(2.0, 10.0);
+            Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(clientSecretPassphrase, clientSecretSalt);
+            int iterations = (int)Math.Pow(2.0, 10.0);
             SecureString secureString = new SecureString();
             for (int i = 0; i < 4; i++)
             {
-                rfc2898DeriveBytes.IterationCount = num;
+                pbkdf2.IterationCount = iterations;
                 // The iteration count is changed before each GetBytes, so each round uses its own
                 // count.
-                byte[] bytes = rfc2898DeriveBytes.GetBytes(8);
+                byte[] bytes = pbkdf2.GetBytes(8);
                 // Buffers are pinned so wiping clears the only copy, with none left behind by a
                 // moving GC.
-                GCHandle gCHandle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                char[] array = new char[12];
-                GCHandle gCHandle2 = GCHandle.Alloc(array, GCHandleType.Pinned);
-                Convert.ToBase64CharArray(bytes, 0, bytes.Length, array, 0);
-                char[] array2 = array;
-                for (int j = 0; j < array2.Length; j++)
+                GCHandle bytesHandle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+                char[] chars = new char[12];
+                GCHandle charsHandle = GCHandle.Alloc(chars, GCHandleType.Pinned);
+                Convert.ToBase64CharArray(bytes, 0, bytes.Length, chars, 0);
+                foreach (char c in chars)
                 {
-                    char c = array2[j];
                     secureString.AppendChar(c);
                 }
                 Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<byte>(bytes);
-                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(array);
-                gCHandle2.Free();
-                gCHandle.Free();
-                num *= 2;
+                Cyvaza.Licensing.UnmanagedHelpers.ZeroMemory<char>(chars);
+                charsHandle.Free();
+                bytesHandle.Free();
+                iterations *= 2;
             }
             secureString.MakeReadOnly();
             return secureString;
