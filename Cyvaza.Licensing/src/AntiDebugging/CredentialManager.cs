@@ -221,7 +221,7 @@ namespace AntiDebugging
 
             // FromManaged copies the strings and password into CoTaskMem blocks, which the native
             // structure points to.
-            var unmanagedStructure = NativeCredential.FromManaged(new ManagedCredential
+            var credentials = NativeCredential.FromManaged(new ManagedCredential
             {
                 TargetName = targetName,
                 Password = password,
@@ -234,8 +234,6 @@ namespace AntiDebugging
                 Persist = CredentialPersistence.LocalMachine,
                 UserName = credential.UserName
             });
-
-            var credentials = unmanagedStructure;
 
             var result = CredWrite(ref credentials, 0);
             // Captured before the result check, so no later call can change the error code.
@@ -293,7 +291,7 @@ namespace AntiDebugging
             /// Type, attributes, comment and alias are fixed here whatever the managed values are.
             /// Only target, user name, password, blob size and persistence carry over.
             /// </summary>
-            internal static NativeCredential FromManaged(ManagedCredential cf)
+            internal static NativeCredential FromManaged(ManagedCredential managed)
             {
                 return new NativeCredential
                 {
@@ -302,11 +300,11 @@ namespace AntiDebugging
                     Comment = IntPtr.Zero,
                     TargetAlias = IntPtr.Zero,
                     Type = CredentialType.Generic,
-                    Persist = (uint) cf.Persist,
-                    CredentialBlobSize = cf.CredentialBlobSize,
-                    TargetName = Marshal.StringToCoTaskMemUni(cf.TargetName),
-                    CredentialBlob = Marshal.SecureStringToCoTaskMemUnicode(cf.Password),
-                    UserName = Marshal.StringToCoTaskMemUni(cf.UserName)
+                    Persist = (uint) managed.Persist,
+                    CredentialBlobSize = managed.CredentialBlobSize,
+                    TargetName = Marshal.StringToCoTaskMemUni(managed.TargetName),
+                    CredentialBlob = Marshal.SecureStringToCoTaskMemUnicode(managed.Password),
+                    UserName = Marshal.StringToCoTaskMemUni(managed.UserName)
                 };
             }
         }

@@ -90,11 +90,11 @@ namespace AntiDebugging
 			{
 				throw new ArgumentNullException(StringResources.GetString(3473));
 			}
-			TokenResponse b = serializer.Deserialize<TokenResponse>(new JsonTextReader(new StringReader(json)));
-			AccessToken = b.AccessToken;
-			TokenType = b.TokenType;
-			ExpiresIn = b.ExpiresIn;
-			RefreshToken = b.RefreshToken;
+			TokenResponse parsed = serializer.Deserialize<TokenResponse>(new JsonTextReader(new StringReader(json)));
+			AccessToken = parsed.AccessToken;
+			TokenType = parsed.TokenType;
+			ExpiresIn = parsed.ExpiresIn;
+			RefreshToken = parsed.RefreshToken;
 		}
 
 		public static bool operator ==(TokenResponse left, TokenResponse right)
@@ -160,19 +160,11 @@ namespace AntiDebugging
 
 		public override string ToString()
 		{
-			StringWriter stringWriter = new StringWriter();
-			try
+			using (StringWriter stringWriter = new StringWriter())
 			{
 				// Writes the four properties under their snake_case JSON names.
 				serializer.Serialize(stringWriter, this);
 				return stringWriter.GetStringBuilder().ToString();
-			}
-			finally
-			{
-				if (stringWriter != null)
-				{
-					((IDisposable)stringWriter).Dispose();
-				}
 			}
 		}
 	}
