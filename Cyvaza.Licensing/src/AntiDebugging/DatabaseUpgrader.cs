@@ -56,10 +56,10 @@ namespace AntiDebugging
                     connectionString = sqlConnectionStringBuilder.ConnectionString;
                 }
             }
-            var result2 = DeployChanges.To.SqlDatabase(connectionString).WithScriptsEmbeddedInAssembly(Assembly.GetExecutingAssembly()).LogTo(new UpgradeLogAdapter(Log)).Build().PerformUpgrade();
+            var upgradeResult = DeployChanges.To.SqlDatabase(connectionString).WithScriptsEmbeddedInAssembly(Assembly.GetExecutingAssembly()).LogTo(new UpgradeLogAdapter(Log)).Build().PerformUpgrade();
             // A failed upgrade is only logged, not thrown, so callers carry on whatever the
             // outcome.
-            if (!result2.Successful)
+            if (!upgradeResult.Successful)
             {
                 if (Log.IsErrorEnabled)
                 {

@@ -30,7 +30,7 @@ namespace AntiDebugging
 	
 		public void PersistNow()
 		{  
-			bool d = PersistEntries();
+			PersistEntries();
 		}
 
 		// Writes the entries to the store.
@@ -63,7 +63,7 @@ namespace AntiDebugging
 
 		internal void Commit()
 		{
-			bool ge = PersistEntries();
+			PersistEntries();
 		}
 
 		internal void Refresh()
@@ -73,31 +73,31 @@ namespace AntiDebugging
 
 		internal void Flush()
 		{
-			bool d = PersistEntries(); 
+			PersistEntries(); 
 		}
 
 		// Create a byte array with the string array entries
 		private byte[] ToBytes()
 		{
-			EntryWriter inc = new EntryWriter(); // get the entry string
+			EntryWriter writer = new EntryWriter(); // get the entry string
 
 			//Build a string of the hash table
 			foreach(string key in Entries.Keys)
 			{ 
-				string a;
-				inc.Add(key.ToString());
+				string value;
+				writer.Add(key.ToString());
 					
 				object obj; // get the entries which can be null 
 				obj = Entries[key]; 
 				if(obj != null)
-					a = obj.ToString();
+					value = obj.ToString();
 				else
-					a = null;
+					value = null;
 
-				inc.Add(a);
+				writer.Add(value);
 			}
 
-			return inc.ToBytes();
+			return writer.ToBytes();
 		}
 
 		// Called with the byte array loaded from the register/file and load local values
@@ -109,13 +109,13 @@ namespace AntiDebugging
 			// Convert the byte array to a string
 			if(data != null)
 			{
-				string eol = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
-				ArrayList al = SplitEscaped(eol);   // Create a string array with the segments (if any)
+				string text = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
+				ArrayList segments = SplitEscaped(text);   // Create a string array with the segments (if any)
 				// Segments pair up as key then value. An odd count leaves the last key without a
-				// value, and reading al[i+1] past the end throws.
-				for(int i = 0;i < al.Count;i += 2)
-				{ string key = (string)al[i];
-					Entries[key] = al[i+1];
+				// value, and reading segments[i+1] past the end throws.
+				for(int i = 0;i < segments.Count;i += 2)
+				{ string key = (string)segments[i];
+					Entries[key] = segments[i+1];
 				}
 			}
 		}

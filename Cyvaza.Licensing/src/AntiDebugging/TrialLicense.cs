@@ -6,17 +6,17 @@ namespace AntiDebugging
 	[ComVisible(false)]
 	internal class TrialLicense : System.ComponentModel.License
 	{
-		private LicenseBase Store;
+		private LicenseBase store;
 		
 		public TrialLicense(LicenseBase store)
 		{
-			this.Store = store;
+			this.store = store;
 		}
 
 		public override string LicenseKey
 		{
 			// Read live from the store, so later changes to Key show here.
-			get { return Store.Key; }
+			get { return store.Key; }
 
 		}
 
@@ -24,14 +24,14 @@ namespace AntiDebugging
 		{
 			// Disposing releases the store, so the node should not be used through this license
 			// afterwards.
-			Store.Release();
+			store.Release();
 		}
 
 		public LicenseBase Storage
 		{
 			get
 			{
-                return Store;
+                return store;
             }
 		}
 	}

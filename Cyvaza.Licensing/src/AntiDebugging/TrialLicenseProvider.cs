@@ -29,7 +29,7 @@ namespace AntiDebugging
 
 		public static void RegisterAssembly(Assembly assembly)
 		{
-			int idx = Assemblies.Add(assembly);
+			Assemblies.Add(assembly);
 		}
 
 		// Registers the license of a type
