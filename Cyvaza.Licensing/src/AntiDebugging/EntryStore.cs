@@ -125,38 +125,38 @@ namespace AntiDebugging
 		{
 			ArrayList result = new ArrayList();
 
-			int i2 = 0;
-			int i1 = i2;
+			int searchFrom = 0;
+			int segmentStart = searchFrom;
 			if(text == null || text.Length == 0)
 			{
 		      return result;
 			}
-			while(i2 < text.Length)
+			while(searchFrom < text.Length)
 			{
-				int i = text.IndexOf('`',i2);
-				if(i == -1)
+				int separator = text.IndexOf('`',searchFrom);
+				if(separator == -1)
 				{
-					string segment= text.Substring(i2,text.Length-i2);
+					string segment= text.Substring(searchFrom,text.Length-searchFrom);
 					segment= EncodingHelper.Unescape(segment);
 					result.Add(segment);
 					break;
 				}
-				if(i > 0)            // Guard from accessing -1 if there is an escape sequence at the start
+				if(separator > 0)            // Guard from accessing -1 if there is an escape sequence at the start
 				{
 					// A backtick preceded by a tilde is escaped and stays inside the current
 					// segment.
-					if(text[i-1] == '~')     
+					if(text[separator-1] == '~')     
 					{
-						i2 = i + 1;
+						searchFrom = separator + 1;
 						continue;   // This segment needs to be combined with the next
 					}
 				}
 				// An empty segment between two separators is added as null.
-				if(i == i1)
+				if(separator == segmentStart)
 					result.Add(null);
 				else
 				{
-					string segment= text.Substring(i1,i-i1);
+					string segment= text.Substring(segmentStart,separator-segmentStart);
 					
 					segment= EncodingHelper.Unescape(segment);
 					// The two marker strings are swapped on read: the first becomes an empty
@@ -168,8 +168,8 @@ namespace AntiDebugging
 						segment = StringResources.GetString(40583);  // Use the undefined string instead
 					result.Add(segment);
 				}
-				i2 = i + 1;
-				i1 = i2;
+				searchFrom = separator + 1;
+				segmentStart = searchFrom;
 			}
 
 			return result;
